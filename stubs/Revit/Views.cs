@@ -29,6 +29,18 @@ public partial class View : Element
         IsTemplate = isTemplate;
     }
 
+    /// <summary>Views of one type (sheets aside) take unique names.</summary>
+    public override string Name
+    {
+        get => base.Name;
+        set
+        {
+            if (ViewType != ViewType.DrawingSheet && Document.Elements.OfType<View>().Any(v => v != this && v.ViewType == ViewType && v.Name == value))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use.");
+            base.Name = value;
+        }
+    }
+
     public ViewType ViewType { get; }
     public bool IsTemplate { get; }
     public virtual bool CanBePrinted => !IsTemplate && ViewType is not (ViewType.ProjectBrowser or ViewType.SystemBrowser or ViewType.Internal or ViewType.Undefined);
