@@ -343,6 +343,12 @@ namespace Autodesk.Revit.DB
         public SpatialElement(Document document, BuiltInCategory category, string name) : base(document, category, name) { }
         public double Area { get; set; }
         public Level? Level => Document.GetElement(LevelId) as Level;
+
+        public string Number
+        {
+            get => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
+            set => get_Parameter(BuiltInParameter.ROOM_NUMBER)!.Set(value);
+        }
     }
 }
 
@@ -359,12 +365,6 @@ namespace Autodesk.Revit.DB.Architecture
             Area = area;
             new Parameter(this, "Number", StorageType.String, number, BuiltInParameter.ROOM_NUMBER);
             new Parameter(this, "Name", StorageType.String, name, BuiltInParameter.ROOM_NAME);
-        }
-
-        public string Number
-        {
-            get => get_Parameter(BuiltInParameter.ROOM_NUMBER)!.AsString() ?? "";
-            set => get_Parameter(BuiltInParameter.ROOM_NUMBER)!.Set(value);
         }
 
         public override string Name
