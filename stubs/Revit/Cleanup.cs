@@ -2,8 +2,3 @@
 // model health, warning, duplicate wall and datum pin tools read and change (purgeable elements,
 // templates and filters in use, warnings, worksets deletion, groups...). Plain in-memory model state.
 namespace Autodesk.Revit.DB;
-
-public partial class SubTransaction
-{
-    public bool HasEnded() => GetStatus() is TransactionStatus.Committed or TransactionStatus.RolledBack;
-}
