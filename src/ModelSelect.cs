@@ -98,13 +98,13 @@ namespace LanmeTo.Revit
         // elevations, details and callouts. NOT templates, schedules, sheets, drafting views, legends,
         // panels, graphical column schedules: these own no model extent, so a
         // ZoomAndCenterRectangle on them can't do anything honest.
-        private static readonly HashSet<ViewType> ZoomTypes = new()
+        internal static readonly HashSet<ViewType> ZoomTypes = new()
         {
             ViewType.ThreeD, ViewType.FloorPlan, ViewType.CeilingPlan, ViewType.EngineeringPlan,
             ViewType.Section, ViewType.Elevation, ViewType.Detail, ViewType.AreaPlan,
         };
 
-        private static bool Zoom(UIDocument uidoc, Document doc, View view, List<ElementId> ids)
+        internal static bool Zoom(UIDocument uidoc, Document doc, View view, List<ElementId> ids)
         {
             try
             {

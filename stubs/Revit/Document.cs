@@ -316,7 +316,7 @@ public partial class Category
     public string Name { get; }
     public BuiltInCategory BuiltInCategory { get; }
     public CategoryType CategoryType { get; }
-    public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
+    public bool AllowsBoundParameters => CategoryType == CategoryType.Model || BuiltInCategory is BuiltInCategory.OST_Sheets or BuiltInCategory.OST_Views;
     public bool IsTagCategory => false;
     public Category? Parent => null;
 
