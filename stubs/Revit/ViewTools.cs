@@ -1,0 +1,166 @@
+// A stand-in for Revit's API (RevitAPI.dll), written from the add-in's calls: other open documents
+// and copying elements between them (with duplicate type names), view templates and the default
+// template of a view type.
+namespace Autodesk.Revit.DB;
+
+public partial class Document
+{
+    /// <summary>True for a model that is open only as a link of another one.</summary>
+    public bool IsLinked { get; set; }
+}
+
+public partial class SubTransaction
+{
+    public bool HasEnded() => status is TransactionStatus.Committed or TransactionStatus.RolledBack;
+}
+
+public partial class ViewFamilyType
+{
+    private ElementId defaultTemplate = ElementId.InvalidElementId;
+
+    /// <summary>The template new views of this type get; it must be a template of the type's kind.</summary>
+    public ElementId DefaultTemplateId
+    {
+        get => defaultTemplate;
+        set
+        {
+            Document.Changing();
+            if (value != ElementId.InvalidElementId
+                && (Document.GetElement(value) is not View { IsTemplate: true } t || t.ViewType != View.TypeOf(ViewFamily)))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The view template does not fit this view type.");
+            defaultTemplate = value;
+        }
+    }
+}
+
+public partial class View
+{
+    /// <summary>The kind of view a view family makes.</summary>
+    internal static ViewType TypeOf(ViewFamily family) => family switch
+    {
+        ViewFamily.ThreeDimensional or ViewFamily.Walkthrough => ViewType.ThreeD,
+        ViewFamily.FloorPlan => ViewType.FloorPlan,
+        ViewFamily.CeilingPlan => ViewType.CeilingPlan,
+        ViewFamily.StructuralPlan => ViewType.EngineeringPlan,
+        ViewFamily.AreaPlan => ViewType.AreaPlan,
+        ViewFamily.Section => ViewType.Section,
+        ViewFamily.Elevation => ViewType.Elevation,
+        ViewFamily.Detail => ViewType.Detail,
+        ViewFamily.Drafting => ViewType.DraftingView,
+        ViewFamily.Legend => ViewType.Legend,
+        ViewFamily.Schedule => ViewType.Schedule,
+        ViewFamily.Sheet => ViewType.DrawingSheet,
+        _ => ViewType.Undefined,
+    };
+
+    // Parameters a template leaves to its views; a new template controls them all.
+    internal HashSet<ElementId> NonControlled = new();
+
+    public ICollection<ElementId> GetNonControlledTemplateParameterIds() =>
+        IsTemplate ? NonControlled.ToList() : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view is not a template.");
+
+    public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids)
+    {
+        Document.Changing();
+        if (!IsTemplate) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view is not a template.");
+        NonControlled = ids.ToHashSet();
+    }
+
+    /// <summary>A template of this view's own kind fits it.</summary>
+    public bool IsValidViewTemplate(ElementId templateId) =>
+        Document.GetElement(templateId) is View { IsTemplate: true } t && t.ViewType == ViewType;
+
+    /// <summary>The same kind of view in another document, with its own settings.</summary>
+    internal virtual View CopyTo(Document target, string name) => new View(target, ViewType, name, IsTemplate);
+}
+
+public partial class View3D
+{
+    internal override View CopyTo(Document target, string name) => new View3D(target, name, IsPerspective, IsTemplate);
+}
+
+public partial class ViewPlan
+{
+    // The level is matched by name; a template has none.
+    internal override View CopyTo(Document target, string name) =>
+        new ViewPlan(target, ViewType, name, target.Elements.OfType<Level>().FirstOrDefault(l => l.Name == GenLevel?.Name), IsTemplate);
+}
+
+public partial class Parameter
+{
+    internal object? Value => value;
+}
+
+public enum DuplicateTypeAction { Abort, UseDestinationTypes }
+
+public partial class DuplicateTypeNamesHandlerArgs
+{
+    internal DuplicateTypeNamesHandlerArgs(Document document, IList<ElementId> typeIds) { Document = document; this.typeIds = typeIds; }
+    private readonly IList<ElementId> typeIds;
+    public Document Document { get; }
+    public ICollection<ElementId> GetTypeIds() => typeIds.ToList();
+}
+
+public interface IDuplicateTypeNamesHandler
+{
+    DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
+}
+
+public partial class CopyPasteOptions
+{
+    internal IDuplicateTypeNamesHandler? Handler { get; private set; }
+    public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
+}
+
+public static partial class ElementTransformUtils
+{
+    /// <summary>
+    /// Copies views of another document into this one. A copy whose name is taken among views of
+    /// its kind gets a number after its name. The type a copied view uses comes along unless the
+    /// destination has a type of that name: then the handler decides, and without one the copy stops.
+    /// </summary>
+    public static ICollection<ElementId> CopyElements(Document source, ICollection<ElementId> ids, Document target, Transform? transform, CopyPasteOptions? options)
+    {
+        target.Changing();
+        if (source == target)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The documents must differ.");
+        var views = ids.Select(id => source.GetElement(id) as View
+            ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Element " + id + " cannot be copied.")).ToList();
+
+        var types = views.Select(v => source.GetElement(v.GetTypeId())).OfType<ElementType>().Distinct().ToList();
+        var clash = types.Where(t => target.Elements.OfType<ElementType>().Any(d => d.GetType() == t.GetType() && d.Name == t.Name)).ToList();
+        if (clash.Count > 0 && (options?.Handler is null
+            || options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(target, clash.Select(t => t.Id).ToList())) != DuplicateTypeAction.UseDestinationTypes))
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("The copy was cancelled over duplicate type names.");
+
+        var typeMap = new Dictionary<ElementId, ElementId>();
+        var created = new List<ElementId>();
+        foreach (var t in types)
+        {
+            var own = target.Elements.OfType<ElementType>().FirstOrDefault(d => d.GetType() == t.GetType() && d.Name == t.Name);
+            if (own is null && t is ViewFamilyType vft)
+            {
+                own = new ViewFamilyType(target, vft.ViewFamily, vft.Name);
+                created.Add(own.Id);
+            }
+            if (own is not null) typeMap[t.Id] = own.Id;
+        }
+
+        foreach (var v in views)
+        {
+            var name = v.Name;
+            for (int n = 1; target.Elements.OfType<View>().Any(o => o.ViewType == v.ViewType && o.Name == name); n++)
+                name = v.Name + " " + n.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var copy = v.CopyTo(target, name);
+            copy.Scale = v.Scale;
+            copy.HiddenCategories.UnionWith(v.HiddenCategories);
+            copy.NonControlled = v.NonControlled.ToHashSet();
+            if (typeMap.TryGetValue(v.GetTypeId(), out var typeId)) copy.SetTypeIdOnCreate(typeId);
+            foreach (var p in v.Params)
+                new Parameter(copy, p.Definition.Name, p.StorageType, p.StorageType == StorageType.ElementId ? null : p.Value,
+                    p.Definition.BuiltInParameter, p.Definition.GetDataType(), p.GUID, p.IsReadOnly);
+            created.Add(copy.Id);
+        }
+        return created;
+    }
+}
