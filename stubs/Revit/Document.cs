@@ -276,7 +276,7 @@ public partial class Categories : IEnumerable<Category>
     {
         this.document = document;
         foreach (BuiltInCategory bic in Enum.GetValues(typeof(BuiltInCategory)))
-            if (bic != BuiltInCategory.INVALID && !byId.ContainsKey((long)bic)) byId[(long)bic] = new Category(bic);
+            if (bic != BuiltInCategory.INVALID && !byId.ContainsKey((long)bic)) byId[(long)bic] = new Category(bic) { Doc = document };
     }
 
     internal Category? ById(ElementId? id) => id is not null && byId.TryGetValue(id.Value, out var c) ? c : null;
