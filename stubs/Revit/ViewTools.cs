@@ -159,3 +159,71 @@ public static partial class ElementTransformUtils
         return created;
     }
 }
+
+public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
+
+/// <summary>
+/// A plan's view range: each plane a level (one of the named ones or a real level) and an offset in
+/// feet. What a plan hands out is a copy; it changes the plan only when set back.
+/// </summary>
+public partial class PlanViewRange
+{
+    public static ElementId Current { get; } = new(-9001L);
+    public static ElementId LevelAbove { get; } = new(-9002L);
+    public static ElementId LevelBelow { get; } = new(-9003L);
+    public static ElementId Unlimited { get; } = new(-9004L);
+
+    private readonly Dictionary<PlanViewPlane, (ElementId Level, double Offset)> planes;
+
+    internal PlanViewRange(Dictionary<PlanViewPlane, (ElementId, double)> planes) { this.planes = new(planes); }
+
+    /// <summary>The range a new plan has: top 2300 mm, cut 1200 mm, bottom and depth at its level.</summary>
+    internal static PlanViewRange Default() => new(new()
+    {
+        [PlanViewPlane.TopClipPlane] = (Current, 2300 / 304.8),
+        [PlanViewPlane.CutPlane] = (Current, 1200 / 304.8),
+        [PlanViewPlane.BottomClipPlane] = (Current, 0),
+        [PlanViewPlane.ViewDepthPlane] = (Current, 0),
+    });
+
+    internal PlanViewRange Copy() => new(planes);
+
+    public ElementId GetLevelId(PlanViewPlane plane) => planes.TryGetValue(plane, out var p) ? p.Level : ElementId.InvalidElementId;
+    public double GetOffset(PlanViewPlane plane) => planes.TryGetValue(plane, out var p) ? p.Offset : 0;
+    public void SetLevelId(PlanViewPlane plane, ElementId levelId) => planes[plane] = (levelId, GetOffset(plane));
+    public void SetOffset(PlanViewPlane plane, double offset) => planes[plane] = (GetLevelId(plane), offset);
+
+    /// <summary>The plane's height for the plan's level; an unlimited plane, or no level above or below, is endless.</summary>
+    internal double Elevation(ViewPlan view, PlanViewPlane plane)
+    {
+        var (id, offset) = planes.TryGetValue(plane, out var p) ? p : (Unlimited, 0);
+        var levels = view.Document.Elements.OfType<Level>().OrderBy(l => l.Elevation).ToList();
+        double own = view.GenLevel?.Elevation ?? 0;
+        if (id == Unlimited) return plane == PlanViewPlane.TopClipPlane ? double.PositiveInfinity : double.NegativeInfinity;
+        if (id == Current) return own + offset;
+        if (id == LevelAbove) return (levels.FirstOrDefault(l => l.Elevation > own)?.Elevation ?? double.PositiveInfinity) + offset;
+        if (id == LevelBelow) return (levels.LastOrDefault(l => l.Elevation < own)?.Elevation ?? double.NegativeInfinity) + offset;
+        return view.Document.GetElement(id) is Level level ? level.Elevation + offset
+            : throw new Autodesk.Revit.Exceptions.ArgumentException("The view range names no level.");
+    }
+}
+
+public partial class ViewPlan
+{
+    private PlanViewRange viewRange = PlanViewRange.Default();
+
+    public PlanViewRange GetViewRange() => viewRange.Copy();
+
+    /// <summary>Takes the range when top, cut, bottom and depth stand in that order from the top down.</summary>
+    public void SetViewRange(PlanViewRange range)
+    {
+        Document.Changing();
+        if (range.GetLevelId(PlanViewPlane.CutPlane) == PlanViewRange.Unlimited || range.GetLevelId(PlanViewPlane.BottomClipPlane) == PlanViewRange.Unlimited)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("Only the top and the view depth can be unlimited.");
+        double top = range.Elevation(this, PlanViewPlane.TopClipPlane), cut = range.Elevation(this, PlanViewPlane.CutPlane),
+            bottom = range.Elevation(this, PlanViewPlane.BottomClipPlane), depth = range.Elevation(this, PlanViewPlane.ViewDepthPlane);
+        if (!(top >= cut && cut >= bottom && bottom >= depth))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The view range is not valid: top, cut, bottom and depth must go down in that order.");
+        viewRange = range.Copy();
+    }
+}

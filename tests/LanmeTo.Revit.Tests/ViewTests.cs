@@ -68,4 +68,52 @@ public class ViewTests
         Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>(), v => v.IsTemplate && v.ViewType == ViewType.Section);
         Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>(), v => v.IsTemplate && v.Name == "Arch Plan");
     }
+
+    // The parameter the add-in reads as a plan's view range among a template's settings.
+    private static readonly ElementId RangeParameter = new((BuiltInParameter)(-1005162L));
+
+    [Fact]
+    public void PlanRangesAreListedAndApplied()
+    {
+        var (doc, ui) = Model.Project();
+        var (l1, l2) = Model.Change(doc, () => (new Level(doc, "L1", 0), new Level(doc, "L2", 10)));
+        var free = Template(doc, ViewType.FloorPlan, "Free");
+        var locked = Template(doc, ViewType.FloorPlan, "Locked");
+        var (upper, ground, fixedPlan) = Model.Change(doc, () =>
+        {
+            free.SetNonControlledTemplateParameterIds(new List<ElementId> { RangeParameter });
+            return (new ViewPlan(doc, ViewType.FloorPlan, "Upper", l2),
+                new ViewPlan(doc, ViewType.FloorPlan, "Ground", l1) { ViewTemplateId = free.Id },
+                new ViewPlan(doc, ViewType.FloorPlan, "Fixed", l1) { ViewTemplateId = locked.Id });
+        });
+        var sheet = Model.Change(doc, () => new ViewSheet(doc, "A-101", "Plans"));
+        Model.Change(doc, () => Viewport.Create(doc, sheet.Id, ground.Id, XYZ.Zero));
+
+        var scan = Parse(ViewRange.Scan(ui)).GetProperty("views").EnumerateArray().ToList();
+        Assert.Equal(new[] { "Fixed", "Ground", "Upper" }, scan.Select(v => v.GetProperty("name").GetString()));
+        Assert.Equal(new[] { true, false, false }, scan.Select(v => v.GetProperty("locked").GetBoolean()));
+        Assert.Equal("A-101", scan[1].GetProperty("sheet").GetString());
+        Assert.Equal(1200, scan[1].GetProperty("range").GetProperty("cut").GetProperty("offsetMm").GetDouble());
+
+        var payload = "P\tcut\tcurrent\t1500\nP\ttop\tabove\t0\nP\tdepth\tunlimited\t99\nV\t" + ground.UniqueId + "\nV\t" + fixedPlan.UniqueId + "\nV\t" + sheet.UniqueId;
+        var preview = Parse(ViewRange.Apply(ui, "M\tpreview\n" + payload));
+        Assert.Equal(new[] { "ready", "locked", "missing" }, Statuses(preview));
+        Assert.Equal(1200 / 304.8, ground.GetViewRange().GetOffset(PlanViewPlane.CutPlane), 6);
+
+        var reply = Parse(ViewRange.Apply(ui, "M\tapply\n" + payload));
+        Assert.Equal(new[] { "done", "locked", "missing" }, Statuses(reply));
+        Assert.Equal(1, reply.GetProperty("done").GetInt32());
+        var range = ground.GetViewRange();
+        Assert.Equal(1500 / 304.8, range.GetOffset(PlanViewPlane.CutPlane), 6);
+        Assert.Equal(PlanViewRange.LevelAbove, range.GetLevelId(PlanViewPlane.TopClipPlane));
+        Assert.Equal(PlanViewRange.Unlimited, range.GetLevelId(PlanViewPlane.ViewDepthPlane));
+        var rescanned = Parse(ViewRange.Scan(ui)).GetProperty("views")[1].GetProperty("range");
+        Assert.Equal("above", rescanned.GetProperty("top").GetProperty("level").GetString());
+        Assert.Equal("unlimited", rescanned.GetProperty("depth").GetProperty("level").GetString());
+
+        // A cut above the top is refused for that plan only; the plan keeps its range.
+        reply = Parse(ViewRange.Apply(ui, "M\tapply\nP\tcut\tcurrent\t5000\nP\ttop\tcurrent\t2300\nV\t" + upper.UniqueId));
+        Assert.Equal("failed", Statuses(reply).Single());
+        Assert.Equal(1200 / 304.8, upper.GetViewRange().GetOffset(PlanViewPlane.CutPlane), 6);
+    }
 }
