@@ -363,6 +363,8 @@ public enum BuiltInCategory : long
     OST_RvtLinks = -2000030,
     OST_ImportObjectStyles = -2000031,
     OST_GenericAnnotation = -2000032,
+    OST_Revisions = -2008001,
+    OST_RevisionClouds = -2008002,
 }
 
 public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }

@@ -184,8 +184,7 @@ namespace Autodesk.Revit.DB
     public partial class ViewPlan : View
     {
         public ViewPlan(Document document, ViewType viewType, string name, Level? level, bool isTemplate = false)
-            : base(document, viewType, name, isTemplate) { GenLevel = level; if (level is not null) LevelId = level.Id; }
-        public Level? GenLevel { get; }
+            : base(document, viewType, name, isTemplate) { if (level is not null) LevelId = level.Id; }
     }
 
     public partial class ViewDrafting : View

@@ -43,6 +43,7 @@ public partial class View : Element
 
     public ViewType ViewType { get; }
     public bool IsTemplate { get; }
+    public Level? GenLevel => Document.GetElement(LevelId) as Level;
     public virtual bool CanBePrinted => !IsTemplate && ViewType is not (ViewType.ProjectBrowser or ViewType.SystemBrowser or ViewType.Internal or ViewType.Undefined);
 
     private ElementId template = ElementId.InvalidElementId;
