@@ -234,8 +234,3 @@ public partial class Viewport
         return new Transform { Origin = GetBoxCenter(), BasisX = bx, BasisY = new XYZ(-bx.Y, bx.X, 0), BasisZ = new XYZ(0, 0, k) };
     }
 }
-
-public partial class SubTransaction
-{
-    public bool HasEnded() => status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-}
