@@ -9,11 +9,6 @@ public partial class Document
     public bool IsLinked { get; set; }
 }
 
-public partial class SubTransaction
-{
-    public bool HasEnded() => status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-}
-
 public partial class ViewFamilyType
 {
     private ElementId defaultTemplate = ElementId.InvalidElementId;
