@@ -116,4 +116,34 @@ public class ViewTests
         Assert.Equal("failed", Statuses(reply).Single());
         Assert.Equal(1200 / 304.8, upper.GetViewRange().GetOffset(PlanViewPlane.CutPlane), 6);
     }
+
+    [Fact]
+    public void ChosenViewsGetOrLoseATemplate()
+    {
+        var (doc, ui) = Model.Project();
+        var level = Model.Change(doc, () => new Level(doc, "L1", 0));
+        var planTemplate = Template(doc, ViewType.FloorPlan, "Plan 1:100");
+        Template(doc, ViewType.Section, "Section 1:50");
+        var (bare, styled, cut) = Model.Change(doc, () => (new ViewPlan(doc, ViewType.FloorPlan, "Bare", level),
+            new ViewPlan(doc, ViewType.FloorPlan, "Styled", level) { ViewTemplateId = planTemplate.Id }, new View(doc, ViewType.Section, "Cut")));
+
+        var scan = Parse(TemplateAssign.Scan(ui));
+        Assert.Equal(new[] { 1, 0 }, scan.GetProperty("templates").EnumerateArray().Select(t => t.GetProperty("used").GetInt32()));
+        Assert.Equal(planTemplate.UniqueId, scan.GetProperty("views").EnumerateArray().Single(v => v.GetProperty("name").GetString() == "Styled").GetProperty("templateId").GetString());
+
+        Assert.Equal("failed", Parse(TemplateAssign.Run(ui, "M\tapply\nV\t" + bare.UniqueId)).GetProperty("reason").GetString());
+        Assert.Equal("noTemplate", Parse(TemplateAssign.Run(ui, "T\t" + bare.UniqueId)).GetProperty("reason").GetString());
+
+        var views = "\nV\t" + bare.UniqueId + "\nV\t" + styled.UniqueId + "\nV\t" + cut.UniqueId + "\nV\t" + planTemplate.UniqueId;
+        Assert.Equal(new[] { "ready", "same", "invalid", "missing" }, Statuses(Parse(TemplateAssign.Run(ui, "T\t" + planTemplate.UniqueId + views))));
+        Assert.Equal(ElementId.InvalidElementId, bare.ViewTemplateId);
+        var reply = Parse(TemplateAssign.Run(ui, "M\tapply\nT\t" + planTemplate.UniqueId + views));
+        Assert.Equal(new[] { "done", "same", "invalid", "missing" }, Statuses(reply));
+        Assert.Equal(planTemplate.Id, bare.ViewTemplateId);
+
+        // An empty template line takes the template off.
+        reply = Parse(TemplateAssign.Run(ui, "M\tapply\nT\t\nV\t" + styled.UniqueId + "\nV\t" + cut.UniqueId));
+        Assert.Equal(new[] { "done", "same" }, Statuses(reply));
+        Assert.Equal(ElementId.InvalidElementId, styled.ViewTemplateId);
+    }
 }
