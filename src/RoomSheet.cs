@@ -325,12 +325,12 @@ internal static class RoomSheet
 
     /// <summary>Seviye başına bir kat planı: bağımlı olmayan planlar önce,
     /// sonra Id sırası; seviye başına ilk olan kazanır.</summary>
-    private static Dictionary<ElementId, ViewPlan> PlansByLevel(Document doc)
+    internal static Dictionary<ElementId, ViewPlan> PlansByLevel(Document doc)
     {
         var map = new Dictionary<ElementId, ViewPlan>();
         foreach (var plan in new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
             .Where(v => !v.IsTemplate && v.ViewType == ViewType.FloorPlan && v.GenLevel is not null)
-            .OrderBy(v => v.GetPrimaryViewId() != ElementId.InvalidElementId ? 1 : 0).ThenBy(v => v.Id.ToString()))
+            .OrderBy(v => v.GetPrimaryViewId() != ElementId.InvalidElementId ? 1 : 0).ThenBy(v => v.Id.Value))
         {
             if (!map.ContainsKey(plan.GenLevel!.Id)) map[plan.GenLevel.Id] = plan;
         }
