@@ -184,8 +184,7 @@ namespace Autodesk.Revit.DB
     public partial class ViewPlan : View
     {
         public ViewPlan(Document document, ViewType viewType, string name, Level? level, bool isTemplate = false)
-            : base(document, viewType, name, isTemplate) { GenLevel = level; if (level is not null) LevelId = level.Id; }
-        public Level? GenLevel { get; }
+            : base(document, viewType, name, isTemplate) { if (level is not null) LevelId = level.Id; }
     }
 
     public partial class ViewDrafting : View
@@ -343,6 +342,12 @@ namespace Autodesk.Revit.DB
         public SpatialElement(Document document, BuiltInCategory category, string name) : base(document, category, name) { }
         public double Area { get; set; }
         public Level? Level => Document.GetElement(LevelId) as Level;
+
+        public string Number
+        {
+            get => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
+            set => get_Parameter(BuiltInParameter.ROOM_NUMBER)!.Set(value);
+        }
     }
 }
 
@@ -359,12 +364,6 @@ namespace Autodesk.Revit.DB.Architecture
             Area = area;
             new Parameter(this, "Number", StorageType.String, number, BuiltInParameter.ROOM_NUMBER);
             new Parameter(this, "Name", StorageType.String, name, BuiltInParameter.ROOM_NAME);
-        }
-
-        public string Number
-        {
-            get => get_Parameter(BuiltInParameter.ROOM_NUMBER)!.AsString() ?? "";
-            set => get_Parameter(BuiltInParameter.ROOM_NUMBER)!.Set(value);
         }
 
         public override string Name

@@ -239,7 +239,7 @@ public class RoomTests
         var r = J(RoomViews.Run(s.Ui, head
             + "R\tnope\tA\n"
             + $"R\t{noPlan.UniqueId}\tB\n"
-            + $"R\t{s.Room.UniqueId}\tC:1\n"
+            + $"R\t{s.Room.UniqueId}\tC;1\n"
             + $"R\t{s.Room.UniqueId}\tlevel 1\n"
             + $"R\t{other.UniqueId}\tX|Y\n"
             + $"R\t{third.UniqueId}\tx\n"));
