@@ -107,11 +107,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class SubTransaction
-    {
-        public bool HasEnded() => status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-    }
-
     public partial class Parameter
     {
         /// <summary>Leaves the parameter with no value.</summary>
