@@ -227,3 +227,46 @@ public partial class ViewPlan
         viewRange = range.Copy();
     }
 }
+
+public partial class View
+{
+    /// <summary>A category of the model's own that is drawn (not an internal one) can be hidden in a view.</summary>
+    public bool CanCategoryBeHidden(ElementId categoryId) =>
+        Document.Settings.Categories.ById(categoryId) is { } c && c.CategoryType != CategoryType.Internal;
+
+    public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
+
+    public void SetCategoryHidden(ElementId categoryId, bool hide)
+    {
+        Document.Changing();
+        if (!CanCategoryBeHidden(categoryId))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The category cannot be hidden in this view.");
+        if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId);
+    }
+
+    public void HideElements(ICollection<ElementId> ids)
+    {
+        Document.Changing();
+        foreach (var id in ids)
+        {
+            if (Document.GetElement(id) is not { } e || !e.CanBeHidden(this))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("Element " + id + " cannot be hidden in this view.");
+            HiddenElements.Add(id);
+        }
+    }
+
+    public void UnhideElements(ICollection<ElementId> ids)
+    {
+        Document.Changing();
+        foreach (var id in ids) HiddenElements.Remove(id);
+    }
+}
+
+public partial class Element
+{
+    /// <summary>A drawn element of the model, or one of the view's own, can be hidden there; types and views cannot.</summary>
+    public bool CanBeHidden(View view) =>
+        this is not ElementType && this is not View && Category is not null && (!ViewSpecific || OwnerViewId == view.Id);
+
+    public bool IsHidden(View view) => view.HiddenElements.Contains(Id);
+}

@@ -146,4 +146,42 @@ public class ViewTests
         Assert.Equal(new[] { "done", "same" }, Statuses(reply));
         Assert.Equal(ElementId.InvalidElementId, styled.ViewTemplateId);
     }
+
+    [Fact]
+    public void SelectionIsHiddenAndShownInChosenViews()
+    {
+        var (doc, ui) = Model.Project();
+        var wall = Model.Box(doc, BuiltInCategory.OST_Walls, 0, 0, 0);
+        var door = Model.Box(doc, BuiltInCategory.OST_Doors, 5, 0, 0);
+        var (plan, cut) = Model.Change(doc, () => (new View(doc, ViewType.FloorPlan, "Plan"), new View(doc, ViewType.Section, "Cut")));
+        ui.ActiveUIDocument!.Selection.SetElementIds(new List<ElementId> { wall.Id, door.Id });
+
+        var scan = Parse(HideInViews.Scan(ui));
+        Assert.Equal(new[] { "OST_Walls", "OST_Doors" }, scan.GetProperty("selection").EnumerateArray().Select(e => e.GetProperty("bic").GetString()));
+        Assert.Equal(2, scan.GetProperty("views").GetArrayLength());
+
+        var targets = "\nE\t" + wall.UniqueId + "\nE\tgone\nV\t" + plan.UniqueId + "\nV\t" + cut.UniqueId + "\nV\t" + wall.UniqueId;
+        var preview = Parse(HideInViews.Run(ui, "A\thide" + targets));
+        Assert.Equal(new[] { "ready", "ready", "missing" }, Statuses(preview));
+        Assert.False(wall.IsHidden(plan));
+
+        var reply = Parse(HideInViews.Run(ui, "M\tapply\nA\thide" + targets));
+        Assert.Equal(new[] { "done", "done", "missing" }, Statuses(reply));
+        Assert.Equal(1, reply.GetProperty("found").GetInt32());
+        Assert.DoesNotContain(wall.Id, new FilteredElementCollector(doc, plan.Id).ToElementIds());
+        Assert.Contains(door.Id, new FilteredElementCollector(doc, plan.Id).ToElementIds());
+        reply = Parse(HideInViews.Run(ui, "M\tapply\nA\thide" + targets));
+        Assert.Equal(1, reply.GetProperty("rows")[0].GetProperty("already").GetInt32());
+        Assert.Equal(0, reply.GetProperty("views").GetInt32());
+
+        Assert.Equal(new[] { "done", "done", "missing" }, Statuses(Parse(HideInViews.Run(ui, "M\tapply\nA\tunhide" + targets))));
+        Assert.False(wall.IsHidden(cut));
+
+        // By category: an unreadable id is dropped, an internal category cannot be hidden.
+        reply = Parse(HideInViews.Run(ui, "M\tapply\nK\tcategories\nC\t-2000002\nC\tdoors\nC\t" + (long)BuiltInCategory.OST_Views + "\nV\t" + plan.UniqueId));
+        Assert.Equal(2, reply.GetProperty("found").GetInt32());
+        var row = reply.GetProperty("rows")[0];
+        Assert.Equal(("done", 1, 1), (row.GetProperty("status").GetString(), row.GetProperty("change").GetInt32(), row.GetProperty("cannot").GetInt32()));
+        Assert.DoesNotContain(door.Id, new FilteredElementCollector(doc, plan.Id).ToElementIds());
+    }
 }
