@@ -276,7 +276,7 @@ public partial class Categories : IEnumerable<Category>
     {
         this.document = document;
         foreach (BuiltInCategory bic in Enum.GetValues(typeof(BuiltInCategory)))
-            if (bic != BuiltInCategory.INVALID && !byId.ContainsKey((long)bic)) byId[(long)bic] = new Category(bic);
+            if (bic != BuiltInCategory.INVALID && !byId.ContainsKey((long)bic)) byId[(long)bic] = new Category(bic) { Doc = document };
     }
 
     internal Category? ById(ElementId? id) => id is not null && byId.TryGetValue(id.Value, out var c) ? c : null;
@@ -363,6 +363,8 @@ public enum BuiltInCategory : long
     OST_RvtLinks = -2000030,
     OST_ImportObjectStyles = -2000031,
     OST_GenericAnnotation = -2000032,
+    OST_Revisions = -2008001,
+    OST_RevisionClouds = -2008002,
 }
 
 public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
