@@ -252,6 +252,20 @@ public class RoomTests
     }
 
     [Fact]
+    public void ViewsRollBackARoomThatFailsAndKeepNothingWhenNoneIsDone()
+    {
+        var s = Build();
+        new View(s.Doc, ViewType.Elevation, "101 - B", isTemplate: true);
+
+        var r = J(RoomViews.Run(s.Ui, $"M\tapply\nT\t{s.Elevation.UniqueId}\nR\t{s.Room.UniqueId}\t101 - A|101 - B"));
+
+        Assert.Equal(0, r.GetProperty("done").GetInt32());
+        Assert.Equal("failed", r.GetProperty("rows")[0].GetProperty("status").GetString());
+        Assert.Empty(All<ElevationMarker>(s.Doc));
+        Assert.Single(All<View>(s.Doc), v => v.ViewType == ViewType.Elevation);
+    }
+
+    [Fact]
     public void SheetScanListsRoomsTitleBlocksAndViews()
     {
         var s = Build();
