@@ -109,10 +109,12 @@ namespace Autodesk.Revit.DB
 
     public partial class Parameter
     {
-        /// <summary>Leaves the parameter with no value.</summary>
+        /// <summary>Leaves the parameter with no value: only a shared one that hides when it has none.</summary>
         public bool ClearValue()
         {
             Element.Document.Changing();
+            if (Element.Document.GetElement(Id) is not SharedParameterElement { } sp || !sp.ShouldHideWhenNoValue())
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter cannot be cleared.");
             if (IsReadOnly) return false;
             value = null;
             return true;

@@ -96,7 +96,9 @@ public partial class Parameter
         Element = element;
         StorageType = storageType;
         Definition = new InternalDefinition(name, dataType ?? DefaultType(storageType)) { BuiltInParameter = builtIn };
-        Id = builtIn != BuiltInParameter.INVALID ? new ElementId(builtIn) : new ElementId(-900000L - Math.Abs(name.GetHashCode() % 100000));
+        Id = builtIn != BuiltInParameter.INVALID ? new ElementId(builtIn)
+            : element.Document.Elements.OfType<SharedParameterElement>().FirstOrDefault(s => guid is { } g && s.GuidValue == g) is { } sp ? sp.Id
+            : new ElementId(-900000L - Math.Abs(name.GetHashCode() % 100000));
         GUID = guid ?? Guid.Empty;
         IsReadOnly = isReadOnly;
         this.value = Normal(value);

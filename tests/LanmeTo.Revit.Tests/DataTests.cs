@@ -168,10 +168,10 @@ public class DataTests
         var reply = Parse(ParamWrite.Run(m.Ui, string.Join("\n",
             $"V\t{d1}\tFire Rating\tEI90", $"V\t{d2}\tFire Rating\tEI60", $"V\t{d1}\tCount\tçok", $"V\t{d1}\tOpenable\tbelki",
             $"V\t{d1}\tSill\tabc", $"V\t{d1}\tArea\t5", $"V\t{d1}\tYok\t1", $"V\t{d1}\tWidth\t900", $"V\t{d2}\tWidth\t1000",
-            $"V\t{d1}\tCount\t", "V\tnope\tCount\t1", "M\tapply", "M\tpreview")));
+            $"V\t{d1}\tCount\t", "V\tnope\tCount\t1", $"X\t{d1}\tCount", "M\tapply", "M\tpreview")));
 
         Assert.Equal("preview", reply.GetProperty("mode").GetString());
-        Assert.Equal(new[] { "ready", "same", "badValue", "badValue", "badValue", "readOnly", "noParameter", "conflict", "conflict", "badValue", "notFound" },
+        Assert.Equal(new[] { "ready", "same", "badValue", "badValue", "badValue", "readOnly", "noParameter", "conflict", "conflict", "badValue", "notFound", "cannotClear" },
             Statuses(reply));
         var rows = reply.GetProperty("rows");
         Assert.Equal("type", rows[7].GetProperty("level").GetString());
@@ -184,13 +184,18 @@ public class DataTests
     public void ParamWriteApplyWritesEachStorageOnInstanceOrType()
     {
         var m = Valued();
+        // A shared number that hides when empty can be cleared.
+        var guid = Guid.NewGuid();
+        new SharedParameterElement(m.Doc, "Sınıf", guid, hideWhenNoValue: true);
+        new Parameter(m.Door, "Sınıf", StorageType.Integer, 2, guid: guid);
         string d1 = m.Door.UniqueId, d2 = m.Door2.UniqueId;
-        var reply = Parse(ParamWrite.Run(m.Ui, string.Join("\n", "M\tapply",
+        var reply = Parse(ParamWrite.Run(m.Ui, string.Join("\n", "M\tapply", $"X\t{d1}\tSınıf",
             $"V\t{d1}\tFire Rating\tEI90", $"V\t{d1}\tCount\t3", $"V\t{d1}\tOpenable\tEvet", $"V\t{d1}\tSill\t3000",
             $"V\t{d1}\tWidth\t900", $"V\t{d2}\tWidth\t900", $"X\t{d2}\tFire Rating")));
 
-        Assert.Equal(Enumerable.Repeat("written", 7), Statuses(reply));
+        Assert.Equal(Enumerable.Repeat("written", 8), Statuses(reply));
         Assert.Equal("instance", reply.GetProperty("rows")[0].GetProperty("level").GetString());
+        Assert.False(m.Door.LookupParameter("Sınıf")!.HasValue);
         Assert.Equal("EI90", m.Door.LookupParameter("Fire Rating")!.AsString());
         Assert.Equal(3, m.Door.LookupParameter("Count")!.AsInteger());
         Assert.Equal(1, m.Door.LookupParameter("Openable")!.AsInteger());
