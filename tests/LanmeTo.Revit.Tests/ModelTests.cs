@@ -159,4 +159,113 @@ public class ModelTests
         Assert.Equal("failed", Json(DuplicateWalls.Run(ui, "M\tapply")).GetProperty("reason").GetString());
         Assert.Equal("failed", Json(DuplicateWalls.Run(ui, "")).GetProperty("reason").GetString());
     }
+
+    // --- clean-up ---
+
+    private sealed record Unused(Document Doc, UIApplication Ui, WallType Spare, Family Family, FamilySymbol Symbol,
+        View UsedTemplate, View SpareTemplate, ParameterFilterElement SpareFilter, Element Unplaced, Element Imported,
+        View Loose, View Section);
+
+    /// <summary>A workshared model with one used and one unused item of each kind the clean-up reads.</summary>
+    private static Unused Cleanable()
+    {
+        var (doc, ui) = Model.Project();
+        var level = new Level(doc, "Level 1", 0);
+        var used = new WallType(doc, "Used");
+        var spare = new WallType(doc, "Spare");
+        new Wall(doc, Line.CreateBound(XYZ.Zero, new XYZ(10, 0, 0)), used, level.Id);
+        var family = new Family(doc, "Chair", BuiltInCategory.OST_Furniture);
+        var symbol = new FamilySymbol(doc, family, "Chair 1");
+        var planType = new ViewFamilyType(doc, ViewFamily.FloorPlan, "Floor Plan");
+        var byView = new ViewPlan(doc, ViewType.FloorPlan, "T used", null, true);
+        var byDefault = new ViewPlan(doc, ViewType.FloorPlan, "T default", null, true);
+        var spareTemplate = new ViewPlan(doc, ViewType.FloorPlan, "T spare", null, true);
+        var plan = new ViewPlan(doc, ViewType.FloorPlan, "Level 1", level);
+        var active = new ViewPlan(doc, ViewType.FloorPlan, "Active", level);
+        var start = new ViewPlan(doc, ViewType.FloorPlan, "Start", level);
+        var loose = new ViewPlan(doc, ViewType.FloorPlan, "Loose", level);
+        var section = new View(doc, ViewType.Section, "Section 1");
+        new ViewSchedule(doc, "Doors");
+        var sheet = new ViewSheet(doc, "A101", "Plans");
+        new Autodesk.Revit.DB.Architecture.Room(doc, level, "101", "Office", XYZ.Zero, 10);
+        var unplaced = new Autodesk.Revit.DB.Architecture.Room(doc, level, "102", "Store");
+        var cadType = new CADLinkType(doc, "site.dwg");
+        var imported = new ImportInstance(doc, cadType, false, plan.Id);
+        new ImportInstance(doc, cadType, true);
+        var spareFilter = Model.Change(doc, () =>
+        {
+            plan.ViewTemplateId = byView.Id;
+            planType.DefaultTemplateId = byDefault.Id;
+            Viewport.Create(doc, sheet.Id, plan.Id, XYZ.Zero);
+            StartingViewSettings.GetStartingViewSettings(doc).ViewId = start.Id;
+            var walls = new[] { new ElementId(BuiltInCategory.OST_Walls) };
+            plan.AddFilter(ParameterFilterElement.Create(doc, "Used", walls).Id);
+            return ParameterFilterElement.Create(doc, "Spare", walls);
+        });
+        ui.ActiveUIDocument!.ActiveView = active;
+        doc.EnableWorksharing("Shared Levels and Grids", "Workset1");
+        Model.Change(doc, () => Workset.Create(doc, "Empty"));
+        return new Unused(doc, ui, spare, family, symbol, byView, spareTemplate, spareFilter, unplaced, imported, loose, section);
+    }
+
+    [Fact]
+    public void CleanupScanListsTheUnusedItemsOfEachKind()
+    {
+        var m = Cleanable();
+
+        var root = Json(ModelCleanup.Scan(m.Ui));
+
+        var items = root.GetProperty("items").EnumerateArray().ToList();
+        string[] Kind(string k) => items.Where(i => i.GetProperty("kind").GetString() == k).Select(i => i.GetProperty("uid").GetString()!).ToArray();
+        Assert.Equal(new[] { m.Loose.UniqueId, m.Section.UniqueId }, Kind("view"));
+        Assert.Equal(new[] { m.SpareTemplate.UniqueId }, Kind("template"));
+        Assert.Equal(new[] { m.SpareFilter.UniqueId }, Kind("filter"));
+        Assert.Equal(new[] { m.Unplaced.UniqueId }, Kind("room"));
+        Assert.Equal(new[] { m.Imported.UniqueId }, Kind("cad"));
+        Assert.Equal(new[] { "ws:3" }, Kind("workset"));
+        Assert.Contains(m.Spare.UniqueId, Kind("purge"));
+        Assert.Contains(m.Family.UniqueId, Kind("purge"));
+        Assert.Equal("Level 1", items.Single(i => i.GetProperty("kind").GetString() == "cad").GetProperty("detail").GetString());
+        Assert.Contains(items, i => i.GetProperty("detail").GetString() == "ViewFamilyType");
+        Assert.Equal("102 Store", items.Single(i => i.GetProperty("kind").GetString() == "room").GetProperty("name").GetString());
+        var totals = root.GetProperty("totals");
+        Assert.Equal(4, totals.GetProperty("purge").GetInt32());
+        Assert.Equal(1, totals.GetProperty("workset").GetInt32());
+        Assert.Empty(root.GetProperty("unread").EnumerateArray());
+    }
+
+    [Fact]
+    public void CleanupDeletesWhatIsStillUnusedAndAnswersPerRow()
+    {
+        var m = Cleanable();
+
+        var root = Json(ModelCleanup.Run(m.Ui, "X\tpurge\t" + m.Family.UniqueId + "\nX\tpurge\t" + m.Symbol.UniqueId
+            + "\r\nX\tview\t " + m.Loose.UniqueId + "\nX\ttemplate\t" + m.UsedTemplate.UniqueId + "\nX\troom\tnone"
+            + "\nX\tworkset\tws:3\nX\tworkset\tws:2\nX\tbogus\t" + m.Section.UniqueId + "\nY\tview\t" + m.Section.UniqueId + "\nX\tview"));
+
+        Assert.Equal(3, root.GetProperty("removed").GetInt32());
+        var rows = root.GetProperty("rows").EnumerateArray().Select(r => (r.GetProperty("status").GetString()!, r.GetProperty("removed").GetInt32())).ToArray();
+        Assert.Equal(new[] { ("deleted", 2), ("gone", 0), ("deleted", 1), ("changed", 0), ("gone", 0), ("deleted", 0), ("changed", 0) }, rows);
+        Assert.Null(m.Doc.GetElement(m.Family.UniqueId));
+        Assert.Null(m.Doc.GetElement(m.Loose.UniqueId));
+        Assert.NotNull(m.Doc.GetElement(m.Section.UniqueId));
+        Assert.NotNull(m.Doc.GetElement(m.UsedTemplate.UniqueId));
+        Assert.Equal(new[] { "Shared Levels and Grids", "Workset1" },
+            new FilteredWorksetCollector(m.Doc).OfKind(WorksetKind.UserWorkset).Select(w => w.Name).ToArray());
+    }
+
+    [Fact]
+    public void CleanupSkipsWhatAnotherUserOwnsAndNeedsPicks()
+    {
+        var m = Cleanable();
+        new Parameter(m.SpareFilter, "Edited by", StorageType.String, "someone", BuiltInParameter.EDITED_BY);
+
+        var root = Json(ModelCleanup.Run(m.Ui, "X\tfilter\t" + m.SpareFilter.UniqueId));
+        Assert.Equal("owned", Rows(root)[m.SpareFilter.UniqueId]);
+        Assert.NotNull(m.Doc.GetElement(m.SpareFilter.UniqueId));
+
+        Assert.Equal("Nothing to delete.", Json(ModelCleanup.Run(m.Ui, "")).GetProperty("message").GetString()!.Split(" / ")[1]);
+        var none = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
+        Assert.Equal("noDocument", Json(ModelCleanup.Scan(none)).GetProperty("reason").GetString());
+    }
 }
