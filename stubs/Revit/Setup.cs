@@ -1,122 +1,12 @@
 // A stand-in for Revit's API (RevitAPI.dll and RevitAPIUI.dll), written from the add-in's calls:
-// project parameter bindings and the shared parameter file they are defined in, browser
-// organizations, parameter labels, postable commands, and the camera of a 3D view. The shared
-// parameter file is a real text file; bindings and organizations live in the document.
+// project parameter bindings (their definitions come from the shared parameter file in
+// Families.cs), browser organizations, parameter labels, postable commands, and the camera of a
+// 3D view. Bindings and organizations live in the document.
 using System.Collections;
 using Autodesk.Revit.DB;
 
-namespace Autodesk.Revit.ApplicationServices
-{
-    public partial class Application
-    {
-        public string SharedParametersFilename { get; set; } = "";
-
-        /// <summary>The file named by SharedParametersFilename; null when there is none.</summary>
-        public DefinitionFile? OpenSharedParameterFile() =>
-            SharedParametersFilename.Length > 0 && File.Exists(SharedParametersFilename) ? new DefinitionFile(SharedParametersFilename) : null;
-    }
-}
-
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A shared parameter file: tab-separated GROUP and PARAM lines.</summary>
-    public partial class DefinitionFile
-    {
-        internal DefinitionFile(string path)
-        {
-            Filename = path;
-            Groups = new DefinitionGroups(this);
-            foreach (var line in File.ReadAllLines(path))
-            {
-                var f = line.Split('\t');
-                if (f[0] == "GROUP" && f.Length > 2) Groups.Add(f[2], f[1]);
-                else if (f[0] == "PARAM" && f.Length > 5 && Groups.FirstOrDefault(g => g.Key == f[5]) is { } g)
-                    g.Definitions.Add(new ExternalDefinition(f[2], new ForgeTypeId(f[3]), Guid.Parse(f[1])));
-            }
-        }
-
-        public string Filename { get; }
-        public DefinitionGroups Groups { get; }
-        internal void Append(string line) => File.AppendAllText(Filename, line + "\n");
-    }
-
-    public partial class DefinitionGroups : IEnumerable<DefinitionGroup>
-    {
-        private readonly DefinitionFile file;
-        private readonly List<DefinitionGroup> groups = new();
-        internal DefinitionGroups(DefinitionFile file) { this.file = file; }
-
-        internal DefinitionGroup Add(string name, string key)
-        {
-            var g = new DefinitionGroup(file, name, key);
-            groups.Add(g);
-            return g;
-        }
-
-        public DefinitionGroup Create(string name)
-        {
-            if (get_Item(name) is not null) throw new Autodesk.Revit.Exceptions.ArgumentException("The group already exists.");
-            var key = (groups.Count + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            file.Append("GROUP\t" + key + "\t" + name);
-            return Add(name, key);
-        }
-
-        public DefinitionGroup? get_Item(string name) => groups.FirstOrDefault(g => g.Name == name);
-        public IEnumerator<DefinitionGroup> GetEnumerator() => groups.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class DefinitionGroup
-    {
-        internal DefinitionGroup(DefinitionFile file, string name, string key)
-        { Name = name; Key = key; Definitions = new Definitions(file, this); }
-        public string Name { get; }
-        internal string Key { get; }
-        public Definitions Definitions { get; }
-    }
-
-    public partial class Definitions : IEnumerable<Definition>
-    {
-        private readonly DefinitionFile file;
-        private readonly DefinitionGroup group;
-        private readonly List<Definition> items = new();
-        internal Definitions(DefinitionFile file, DefinitionGroup group) { this.file = file; this.group = group; }
-        internal void Add(Definition d) => items.Add(d);
-
-        public Definition Create(ExternalDefinitionCreationOptions options)
-        {
-            if (items.Any(d => d.Name == options.Name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use.");
-            var guid = options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID;
-            file.Append("PARAM\t" + guid.ToString("D") + "\t" + options.Name + "\t" + options.Type.TypeId + "\t\t" + group.Key + "\t1\t\t1");
-            var d = new ExternalDefinition(options.Name, options.Type, guid);
-            items.Add(d);
-            return d;
-        }
-
-        public Definition? get_Item(string name) => items.FirstOrDefault(d => d.Name == name);
-        public IEnumerator<Definition> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class ExternalDefinitionCreationOptions
-    {
-        public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; Type = dataType; }
-        public string Name { get; set; }
-        public ForgeTypeId Type { get; set; }
-        public Guid GUID { get; set; }
-    }
-
-    public partial class ExternalDefinition : Definition
-    {
-        internal ExternalDefinition(string name, ForgeTypeId dataType, Guid guid) : base(name, dataType) { GUID = guid; }
-        public Guid GUID { get; }
-    }
-
-    public static partial class GroupTypeId
-    {
-        public static ForgeTypeId Data { get; } = new("autodesk.parameter.group:data-1.0.0");
-    }
-
     /// <summary>The element that stands for a project parameter once it is bound.</summary>
     public partial class ParameterElement : Element
     {
