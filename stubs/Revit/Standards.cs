@@ -166,3 +166,223 @@ public partial class Categories
         return sub;
     }
 }
+
+/// <summary>A view filter of the model.</summary>
+public partial class FilterElement : Element
+{
+    public FilterElement(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+}
+
+/// <summary>A view filter that picks elements of its categories by parameter rules.</summary>
+public partial class ParameterFilterElement : FilterElement
+{
+    private List<ElementId> categories;
+    private ElementFilter? elementFilter;
+
+    private ParameterFilterElement(Document document, string name, ICollection<ElementId> categories, ElementFilter? filter)
+        : base(document, name)
+    {
+        this.categories = categories.ToList();
+        elementFilter = filter;
+    }
+
+    public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
+        Create(document, name, categories, null);
+
+    public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter? elementFilter)
+    {
+        document.Changing();
+        if (string.IsNullOrWhiteSpace(name) || document.Elements.OfType<FilterElement>().Any(f => f.Name == name))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The filter name is empty or already in use.");
+        Check(document, categories, elementFilter);
+        return new ParameterFilterElement(document, name, categories, elementFilter);
+    }
+
+    public ICollection<ElementId> GetCategories() => categories.ToList();
+    public ElementFilter? GetElementFilter() => elementFilter;
+
+    public void SetCategories(ICollection<ElementId> value)
+    {
+        Document.Changing();
+        Check(Document, value, elementFilter);
+        categories = value.ToList();
+    }
+
+    public bool SetElementFilter(ElementFilter value)
+    {
+        Document.Changing();
+        Check(Document, categories, value);
+        elementFilter = value;
+        return true;
+    }
+
+    public void ClearRules() { Document.Changing(); elementFilter = null; }
+
+    private static void Check(Document document, ICollection<ElementId> categories, ElementFilter? filter)
+    {
+        var filterable = ParameterFilterUtilities.GetAllFilterableCategories();
+        if (categories.Any(c => !filterable.Contains(c)))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("A category cannot be filtered.");
+        if (filter is not null && !ElementFilterIsAcceptableForParameterFilterElement(document, categories.ToHashSet(), filter))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The element filter cannot be used by a view filter.");
+    }
+
+    /// <summary>
+    /// A view filter takes parameter rules joined by and/or, each on a built-in parameter or a
+    /// parameter of the model.
+    /// </summary>
+    public static bool ElementFilterIsAcceptableForParameterFilterElement(Document document, ISet<ElementId> categoryIds, ElementFilter elementFilter) =>
+        elementFilter switch
+        {
+            LogicalAndFilter a => a.GetFilters().Count > 0 && a.GetFilters().All(f => ElementFilterIsAcceptableForParameterFilterElement(document, categoryIds, f)),
+            LogicalOrFilter o => o.GetFilters().Count > 0 && o.GetFilters().All(f => ElementFilterIsAcceptableForParameterFilterElement(document, categoryIds, f)),
+            ElementParameterFilter p => p.GetRules().Count > 0 && p.GetRules().All(r => Known(document, r.GetRuleParameter())),
+            _ => false,
+        };
+
+    private static bool Known(Document document, ElementId id) =>
+        id.Value < 0 ? Enum.IsDefined(typeof(BuiltInParameter), id.Value) && id.Value != (long)BuiltInParameter.INVALID
+            : document.GetElement(id) is ParameterElement;
+}
+
+public static partial class ParameterFilterUtilities
+{
+    /// <summary>Model categories take view filters; annotation and internal ones do not.</summary>
+    public static ICollection<ElementId> GetAllFilterableCategories() =>
+        Enum.GetValues<BuiltInCategory>()
+            .Where(c => c != BuiltInCategory.INVALID && new Category(c).CategoryType == CategoryType.Model)
+            .Select(c => new ElementId(c)).ToHashSet();
+}
+
+/// <summary>A parameter the model defines (a project parameter).</summary>
+public partial class ParameterElement : Element
+{
+    public ParameterElement(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+}
+
+/// <summary>The element that stands for a shared parameter in the project.</summary>
+public partial class SharedParameterElement : ParameterElement
+{
+    public SharedParameterElement(Document document, string name, Guid guid, bool hideWhenNoValue = false)
+        : base(document, name) { GuidValue = guid; hide = hideWhenNoValue; }
+    public Guid GuidValue { get; }
+    private readonly bool hide;
+    public bool ShouldHideWhenNoValue() => hide;
+
+    public static SharedParameterElement? Lookup(Document document, Guid guid) =>
+        document.Elements.OfType<SharedParameterElement>().FirstOrDefault(p => p.GuidValue == guid);
+}
+
+public static partial class LabelUtils
+{
+    /// <summary>The parameter's name in words: FIRE_RATING reads "Fire Rating".</summary>
+    public static string GetLabelFor(BuiltInParameter parameter)
+    {
+        if (parameter == BuiltInParameter.INVALID || !Enum.IsDefined(parameter))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter has no label.");
+        return string.Join(" ", parameter.ToString().Split('_', StringSplitOptions.RemoveEmptyEntries)
+            .Select(w => w.Substring(0, 1) + w.Substring(1).ToLowerInvariant()));
+    }
+}
+
+public partial class LogicalAndFilter { public IList<ElementFilter> GetFilters() => filters.ToList(); }
+
+public partial class LogicalOrFilter { public IList<ElementFilter> GetFilters() => filters.ToList(); }
+
+/// <summary>A rule that passes what its inner rule does not.</summary>
+public partial class FilterInverseRule : FilterRule
+{
+    private readonly FilterRule inner;
+    public FilterInverseRule(FilterRule innerRule) : base(innerRule.GetRuleParameter()) { inner = innerRule; }
+    public FilterRule GetInnerRule() => inner;
+    public override bool ElementPasses(Element e) => !inner.ElementPasses(e);
+}
+
+public partial class HasNoValueFilterRule : FilterRule
+{
+    internal HasNoValueFilterRule(ElementId parameter) : base(parameter) { }
+    public override bool ElementPasses(Element e) => new HasValueFilterRule(Parameter, false).ElementPasses(e);
+}
+
+public abstract partial class FilterStringRuleEvaluator { }
+public partial class FilterStringEquals : FilterStringRuleEvaluator { }
+public partial class FilterStringContains : FilterStringRuleEvaluator { }
+public partial class FilterStringBeginsWith : FilterStringRuleEvaluator { }
+public partial class FilterStringEndsWith : FilterStringRuleEvaluator { }
+public partial class FilterStringGreater : FilterStringRuleEvaluator { }
+public partial class FilterStringGreaterOrEqual : FilterStringRuleEvaluator { }
+public partial class FilterStringLess : FilterStringRuleEvaluator { }
+public partial class FilterStringLessOrEqual : FilterStringRuleEvaluator { }
+
+public abstract partial class FilterNumericRuleEvaluator { }
+public partial class FilterNumericEquals : FilterNumericRuleEvaluator { }
+public partial class FilterNumericGreater : FilterNumericRuleEvaluator { }
+public partial class FilterNumericGreaterOrEqual : FilterNumericRuleEvaluator { }
+public partial class FilterNumericLess : FilterNumericRuleEvaluator { }
+public partial class FilterNumericLessOrEqual : FilterNumericRuleEvaluator { }
+
+public partial class FilterStringRule
+{
+    public FilterStringRuleEvaluator GetEvaluator() => Kind switch
+    {
+        "equals" => new FilterStringEquals(),
+        "contains" => new FilterStringContains(),
+        "begins" => new FilterStringBeginsWith(),
+        "ends" => new FilterStringEndsWith(),
+        "greater" => new FilterStringGreater(),
+        "greaterEq" => new FilterStringGreaterOrEqual(),
+        "less" => new FilterStringLess(),
+        _ => new FilterStringLessOrEqual(),
+    };
+}
+
+public partial class FilterIntegerRule
+{
+    public FilterNumericRuleEvaluator GetEvaluator() => ParameterFilterRuleFactory.Numeric(Kind);
+}
+
+public partial class FilterDoubleRule
+{
+    public FilterNumericRuleEvaluator GetEvaluator() => ParameterFilterRuleFactory.Numeric(Kind);
+}
+
+/// <summary>The "not" rules are the positive rule wrapped in an inverse rule.</summary>
+public static partial class ParameterFilterRuleFactory
+{
+    internal static FilterNumericRuleEvaluator Numeric(string kind) => kind switch
+    {
+        "equals" => new FilterNumericEquals(),
+        "greater" => new FilterNumericGreater(),
+        "greaterEq" => new FilterNumericGreaterOrEqual(),
+        "less" => new FilterNumericLess(),
+        "lessEq" => new FilterNumericLessOrEqual(),
+        _ => throw new Autodesk.Revit.Exceptions.InvalidOperationException("The rule has no numeric evaluator."),
+    };
+
+    public static FilterRule CreateHasValueParameterRule(ElementId parameter) => new HasValueFilterRule(parameter, true);
+    public static FilterRule CreateHasNoValueParameterRule(ElementId parameter) => new HasNoValueFilterRule(parameter);
+
+    public static FilterRule CreateNotEqualsRule(ElementId parameter, string value) => new FilterInverseRule(CreateEqualsRule(parameter, value));
+    public static FilterRule CreateContainsRule(ElementId parameter, string value) => new FilterStringRule(parameter, "contains", value, false);
+    public static FilterRule CreateNotContainsRule(ElementId parameter, string value) => new FilterInverseRule(CreateContainsRule(parameter, value));
+    public static FilterRule CreateBeginsWithRule(ElementId parameter, string value) => new FilterStringRule(parameter, "begins", value, false);
+    public static FilterRule CreateNotBeginsWithRule(ElementId parameter, string value) => new FilterInverseRule(CreateBeginsWithRule(parameter, value));
+    public static FilterRule CreateEndsWithRule(ElementId parameter, string value) => new FilterStringRule(parameter, "ends", value, false);
+    public static FilterRule CreateNotEndsWithRule(ElementId parameter, string value) => new FilterInverseRule(CreateEndsWithRule(parameter, value));
+    public static FilterRule CreateGreaterRule(ElementId parameter, string value) => new FilterStringRule(parameter, "greater", value, false);
+    public static FilterRule CreateGreaterOrEqualRule(ElementId parameter, string value) => new FilterStringRule(parameter, "greaterEq", value, false);
+    public static FilterRule CreateLessRule(ElementId parameter, string value) => new FilterStringRule(parameter, "less", value, false);
+    public static FilterRule CreateLessOrEqualRule(ElementId parameter, string value) => new FilterStringRule(parameter, "lessEq", value, false);
+
+    public static FilterRule CreateNotEqualsRule(ElementId parameter, int value) => new FilterInverseRule(CreateEqualsRule(parameter, value));
+    public static FilterRule CreateGreaterRule(ElementId parameter, int value) => new FilterIntegerRule(parameter, "greater", value);
+    public static FilterRule CreateGreaterOrEqualRule(ElementId parameter, int value) => new FilterIntegerRule(parameter, "greaterEq", value);
+    public static FilterRule CreateLessRule(ElementId parameter, int value) => new FilterIntegerRule(parameter, "less", value);
+    public static FilterRule CreateLessOrEqualRule(ElementId parameter, int value) => new FilterIntegerRule(parameter, "lessEq", value);
+
+    public static FilterRule CreateNotEqualsRule(ElementId parameter, double value, double epsilon) => new FilterInverseRule(CreateEqualsRule(parameter, value, epsilon));
+    public static FilterRule CreateGreaterRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, "greater", value, epsilon);
+    public static FilterRule CreateGreaterOrEqualRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, "greaterEq", value, epsilon);
+    public static FilterRule CreateLessRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, "less", value, epsilon);
+    public static FilterRule CreateLessOrEqualRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, "lessEq", value, epsilon);
+}

@@ -79,4 +79,68 @@ public class StandardTests
         Assert.True(r.GetProperty("created").GetBoolean());
         Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(ExportDWGSettings)).Count());
     }
+
+    private static List<JsonElement> Rows(JsonElement r) => r.GetProperty("rows").EnumerateArray().ToList();
+
+    [Fact]
+    public void FiltersAreReadWithCategoriesAndRuleTree()
+    {
+        var (doc, ui) = Model.Project();
+        var fire = new SharedParameterElement(doc, "Yangın", Guid.NewGuid());
+        Model.Change(doc, () => ParameterFilterElement.Create(doc, "Fire walls",
+            [new ElementId(BuiltInCategory.OST_Walls), new ElementId(BuiltInCategory.OST_Doors)],
+            new LogicalAndFilter(new ElementFilter[]
+            {
+                new ElementParameterFilter(ParameterFilterRuleFactory.CreateContainsRule(new ElementId(BuiltInParameter.FIRE_RATING), "60")),
+                new LogicalOrFilter(new ElementFilter[]
+                {
+                    new ElementParameterFilter(ParameterFilterRuleFactory.CreateNotEqualsRule(fire.Id, 2)),
+                    new ElementParameterFilter(ParameterFilterRuleFactory.CreateHasNoValueParameterRule(fire.Id)),
+                }),
+            })));
+
+        var f = Reply(ViewFilterStandard.Read(ui)).GetProperty("filters")[0];
+
+        Assert.Equal(["OST_Doors", "OST_Walls"], f.GetProperty("categories").EnumerateArray().Select(c => c.GetString()));
+        var root = f.GetProperty("root");
+        Assert.Equal("and", root.GetProperty("kind").GetString());
+        var rule = root.GetProperty("items")[0];
+        Assert.Equal(("bip:FIRE_RATING", "Fire Rating", "contains", "60"), (rule.GetProperty("param").GetString(), rule.GetProperty("paramLabel").GetString(), rule.GetProperty("op").GetString(), rule.GetProperty("text").GetString()));
+        var or = root.GetProperty("items")[1].GetProperty("items");
+        Assert.Equal(("guid:" + fire.GuidValue.ToString("D"), "notEquals", "integer"), (or[0].GetProperty("param").GetString(), or[0].GetProperty("op").GetString(), or[0].GetProperty("value").GetString()));
+        Assert.Equal("hasNoValue", or[1].GetProperty("op").GetString());
+    }
+
+    [Fact]
+    public void FilterStandardCreatesUpdatesAndReportsMissingParameters()
+    {
+        var (doc, ui) = Model.Project();
+        Model.Change(doc, () => ParameterFilterElement.Create(doc, "ROOMS ONLY", [new ElementId(BuiltInCategory.OST_Walls)]));
+        const string standard = "M\tapply\nU\t1\nF\tFire walls\tOST_Walls,OST_Doors\nN\t0\tand\nR\t1\tbip:FIRE_RATING\tcontains\tstring\t60\nR\t1\tbip:WALL_BASE_OFFSET\tgreater\tdouble\t0.5\nF\tRooms only\tOST_Rooms\nF\tKeynotes\tOST_Walls\nR\t0\tname:Anahtar\tequals\tstring\tK1";
+
+        var r = Reply(ViewFilterStandard.Apply(ui, standard));
+
+        Assert.Equal(2, r.GetProperty("changed").GetInt32());
+        Assert.Equal(["created", "updated", "noParameter"], Rows(r).Select(x => x.GetProperty("status").GetString()));
+        Assert.Equal("categories", Rows(r)[1].GetProperty("diff")[0].GetString());
+        Assert.Equal("name:Anahtar", Rows(r)[2].GetProperty("message").GetString());
+        var rooms = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>().Single(f => f.Name == "ROOMS ONLY");
+        Assert.Equal([new ElementId(BuiltInCategory.OST_Rooms)], rooms.GetCategories());
+
+        // The standard applied again finds the filters it wrote the same.
+        r = Reply(ViewFilterStandard.Apply(ui, standard.Replace("M\tapply", "M\tpreview")));
+        Assert.Equal(["same", "same", "noParameter"], Rows(r).Select(x => x.GetProperty("status").GetString()));
+    }
+
+    [Fact]
+    public void BrokenFilterPayloadsWriteNothing()
+    {
+        var (doc, ui) = Model.Project();
+
+        Assert.Equal("badPayload", Reply(ViewFilterStandard.Apply(ui, "M\tapply\nF\tA\tOST_Walls\nR\t2\tbip:FIRE_RATING\tequals\tstring\tx")).GetProperty("reason").GetString());
+        // An unknown operator fails the whole run, and the filter made before it is rolled back.
+        var r = Reply(ViewFilterStandard.Apply(ui, "M\tapply\nF\tA\tOST_Walls\nF\tB\tOST_Walls\nR\t0\tbip:FIRE_RATING\tlike\tstring\tx"));
+        Assert.Equal("failed", r.GetProperty("reason").GetString());
+        Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)));
+    }
 }
