@@ -242,7 +242,7 @@ public partial class ParameterFilterElement : FilterElement
 
     private static bool Known(Document document, ElementId id) =>
         id.Value < 0 ? Enum.IsDefined(typeof(BuiltInParameter), id.Value) && id.Value != (long)BuiltInParameter.INVALID
-            : document.GetElement(id) is ParameterElement;
+            : document.GetElement(id) is ParameterElement or SharedParameterElement;
 }
 
 public static partial class ParameterFilterUtilities
@@ -260,15 +260,8 @@ public partial class ParameterElement : Element
     public ParameterElement(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
 }
 
-/// <summary>The element that stands for a shared parameter in the project.</summary>
-public partial class SharedParameterElement : ParameterElement
+public partial class SharedParameterElement
 {
-    public SharedParameterElement(Document document, string name, Guid guid, bool hideWhenNoValue = false)
-        : base(document, name) { GuidValue = guid; hide = hideWhenNoValue; }
-    public Guid GuidValue { get; }
-    private readonly bool hide;
-    public bool ShouldHideWhenNoValue() => hide;
-
     public static SharedParameterElement? Lookup(Document document, Guid guid) =>
         document.Elements.OfType<SharedParameterElement>().FirstOrDefault(p => p.GuidValue == guid);
 }
