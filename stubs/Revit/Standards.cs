@@ -167,45 +167,28 @@ public partial class Categories
     }
 }
 
-/// <summary>A view filter of the model.</summary>
-public partial class FilterElement : Element
+/// <summary>A view filter's rules (Cleanup.cs holds its categories).</summary>
+public partial class ParameterFilterElement
 {
-    public FilterElement(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
-}
-
-/// <summary>A view filter that picks elements of its categories by parameter rules.</summary>
-public partial class ParameterFilterElement : FilterElement
-{
-    private List<ElementId> categories;
     private ElementFilter? elementFilter;
 
-    private ParameterFilterElement(Document document, string name, ICollection<ElementId> categories, ElementFilter? filter)
-        : base(document, name)
-    {
-        this.categories = categories.ToList();
-        elementFilter = filter;
-    }
-
-    public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
-        Create(document, name, categories, null);
-
-    public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter? elementFilter)
+    public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
     {
         document.Changing();
-        if (string.IsNullOrWhiteSpace(name) || document.Elements.OfType<FilterElement>().Any(f => f.Name == name))
-            throw new Autodesk.Revit.Exceptions.ArgumentException("The filter name is empty or already in use.");
         Check(document, categories, elementFilter);
-        return new ParameterFilterElement(document, name, categories, elementFilter);
+        var filter = Create(document, name, categories);
+        filter.elementFilter = elementFilter;
+        return filter;
     }
 
-    public ICollection<ElementId> GetCategories() => categories.ToList();
     public ElementFilter? GetElementFilter() => elementFilter;
 
     public void SetCategories(ICollection<ElementId> value)
     {
         Document.Changing();
         Check(Document, value, elementFilter);
-        categories = value.ToList();
+        categories.Clear();
+        categories.AddRange(value);
     }
 
     public bool SetElementFilter(ElementFilter value)
