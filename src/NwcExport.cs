@@ -159,13 +159,13 @@ namespace LanmeTo.Revit
                     foreach (Document d in app.Documents) if (!d.IsLinked && string.Equals(d.PathName, r.Scope, StringComparison.OrdinalIgnoreCase)) doc = d;
                     if (doc == null)
                     {
-                        // Denetimsiz aç; paylaşımlı modeli merkezden ayır, tüm iş kümeleri kapalı.
+                        // Denetimsiz aç; paylaşımlı modeli merkezden ayır, tüm iş kümeleri açık.
                         var mp = ModelPathUtils.ConvertUserVisiblePathToModelPath(r.Scope);
                         var open = new OpenOptions { Audit = false };
                         // Only workshared files are detached (worksets kept), and every workset is
-                        // set to open closed.
+                        // opened, so the whole model is loaded for the export.
                         if (BasicFileInfo.Extract(r.Scope).IsWorkshared) open.DetachFromCentralOption = DetachFromCentralOption.DetachAndPreserveWorksets;
-                        open.SetOpenWorksetsConfiguration(new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets));
+                        open.SetOpenWorksetsConfiguration(new WorksetConfiguration(WorksetConfigurationOption.OpenAllWorksets));
                         doc = app.OpenDocumentFile(mp, open);
                         // Marks the document as owned by this command, so the finally below closes
                         // it.
@@ -333,7 +333,7 @@ namespace LanmeTo.Revit
             // With no success, an empty folder is removed only when it lies under Root, so a
             // user-chosen folder outside it is never deleted.
             if (rows.Any(r => r.Status == "done")) _lastFolder = folder;
-            else { try { if (folder.StartsWith(Root, StringComparison.OrdinalIgnoreCase) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder); } catch (Exception) { } }
+            else { try { if (folder.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && !Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder); } catch (Exception) { } }
 
             Log.Info("NwcExport: rows=" + rows.Count + " done=" + rows.Count(r => r.Status == "done"));
             var sb = new System.Text.StringBuilder();

@@ -75,7 +75,7 @@ public partial class DWGExportOptions
     public PropOverrideMode PropOverrides { get; set; } = PropOverrideMode.ByEntity;
     public ExportLayerTable GetExportLayerTable() => table.Copy();
     public void SetExportLayerTable(ExportLayerTable value) => table = value.Copy();
-    internal DWGExportOptions Copy() => new() { Colors = Colors, PropOverrides = PropOverrides, table = table.Copy() };
+    internal DWGExportOptions Copy() => new() { Colors = Colors, PropOverrides = PropOverrides, MergedViews = MergedViews, table = table.Copy() };
 }
 
 /// <summary>A named DWG export setup kept in the model.</summary>

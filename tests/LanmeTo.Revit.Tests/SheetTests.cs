@@ -142,4 +142,112 @@ public class SheetTests
         Assert.Equal(new[] { "pinned" }, Statuses(reply));
         Assert.True(vp.GetBoxCenter().IsAlmostEqualTo(new XYZ(1.5, 0, 0)));
     }
+
+    /// <summary>A new empty folder of the test run.</summary>
+    private static string Folder()
+    {
+        var dir = Path.Combine(Model.Home, "out-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void SheetListAndSheetExportWritePdfAndDwgFilesNamedByThePayload()
+    {
+        var (doc, ui, sheet, plan) = Sheeted();
+        Model.Change(doc, () => Viewport.Create(doc, sheet.Id, plan.Id, XYZ.Zero));
+        new ExportDWGSettings(doc, "AIA");
+        var dir = Folder();
+
+        var list = Reply(SheetExport.List(ui));
+        Assert.True(list.GetProperty("sheets")[0].GetProperty("printable").GetBoolean());
+        Assert.Equal("[\"AIA\"]", list.GetProperty("dwgSetups").GetRawText());
+
+        var payload = $"F\tpdf\nF\tdwg\nD\tAIA\nO\t{dir}\nE\t{sheet.UniqueId}\tA-101 Ground";
+        var reply = Reply(SheetExport.Run(ui, payload));
+        var row = reply.GetProperty("rows")[0];
+        Assert.Equal("done", row.GetProperty("status").GetString());
+        Assert.Equal("[\"A-101 Ground.pdf\",\"A-101 Ground.dwg\"]", row.GetProperty("files").GetRawText());
+        Assert.Equal(new[] { "A-101 Ground.dwg", "A-101 Ground.pdf" }, Directory.GetFiles(dir).Select(Path.GetFileName).Order().ToArray());
+        Assert.Contains("A-101 - Ground", File.ReadAllText(Path.Combine(dir, "A-101 Ground.pdf")));
+
+        Assert.Equal(new[] { "exists" }, Statuses(Reply(SheetExport.Run(ui, payload))));
+        Assert.Equal(new[] { "done" }, Statuses(Reply(SheetExport.Run(ui, payload + "\nW\t1"))));
+    }
+
+    [Fact]
+    public void SheetExportRefusesBadFoldersAndRows()
+    {
+        var (doc, ui, sheet, _) = Sheeted();
+        var placeholder = new ViewSheet(doc, "P-1", "Later") { IsPlaceholder = true };
+        var dir = Folder();
+
+        Assert.Equal("failed", Reply(SheetExport.Run(ui, $"O\t{dir}\nE\t{sheet.UniqueId}\tA")).GetProperty("reason").GetString());
+        Assert.Equal("badFolder", Reply(SheetExport.Run(ui, $"F\tpdf\nO\t{Path.Combine(dir, "none")}\nE\t{sheet.UniqueId}\tA")).GetProperty("reason").GetString());
+        var reply = Reply(SheetExport.Run(ui, string.Join("\n", "F\tpdf", $"O\t{dir}", "E\tgone\tA", $"E\t{placeholder.UniqueId}\tB",
+            $"E\t{sheet.UniqueId}\tC.", $"E\t{sheet.UniqueId}\tD", $"E\t{sheet.UniqueId}\td")));
+        Assert.Equal(new[] { "notFound", "notPrintable", "invalidName", "done", "duplicate" }, Statuses(reply));
+        Assert.Single(Directory.GetFiles(dir));
+
+        Assert.False(Reply(SheetExport.OpenFolder(Path.GetTempPath())).GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public void NwcInfoAndNwcExportWriteTheModelAndA3DView()
+    {
+        var (doc, ui) = Model.Project("Proje");
+        var wall = Model.Box(doc, BuiltInCategory.OST_Walls, 0, 0, 0, name: "Duvar");
+        var coord = new View3D(doc, "Coord");
+        var dir = Folder();
+
+        var info = Reply(NwcExport.Info(ui));
+        Assert.True(info.GetProperty("available").GetBoolean());
+        Assert.Equal(coord.UniqueId, info.GetProperty("views")[0].GetProperty("uniqueId").GetString());
+
+        var reply = Reply(NwcExport.Run(ui, $"C\tinternal\nW\t1\nD\t{dir}\nE\tmodel\tWhole model\nE\t{coord.UniqueId}\tCoord"));
+        Assert.Equal(new[] { "done", "done" }, Statuses(reply));
+        Assert.Equal("Coord.nwc", reply.GetProperty("rows")[1].GetProperty("file").GetString());
+        Assert.Contains(wall.Id + "\tWalls\tDuvar", File.ReadAllText(Path.Combine(dir, "Whole model.nwc")));
+        Assert.True(File.Exists(Path.Combine(dir, "Coord.nwc")));
+    }
+
+    [Fact]
+    public void NwcBatchOpensExportsAndClosesWorksharedModelFiles()
+    {
+        var (_, ui) = Model.Project();
+        var dir = Folder();
+        var arch = new Document(ui.Application, "Arch");
+        Model.Box(arch, BuiltInCategory.OST_Walls, 0, 0, 0, name: "Duvar");
+        arch.EnableWorksharing("Shared Levels and Grids", "Mimari");
+        var path = Path.Combine(dir, "Arch.rvt");
+        arch.SaveAs(path);
+        arch.Close(false);
+
+        var reply = Reply(NwcExport.Batch(ui, $"D\t{dir}\nF\t{path}\tArch\nF\t{Path.Combine(dir, "none.rvt")}\tNone"));
+        Assert.Equal(new[] { "done", "notFound" }, Statuses(reply));
+        Assert.Equal(path, reply.GetProperty("rows")[0].GetProperty("path").GetString());
+        Assert.Contains("Duvar", File.ReadAllText(Path.Combine(dir, "Arch.nwc")));
+        Assert.DoesNotContain(ui.Application.Documents, d => d.PathName == path);
+    }
+
+    [Fact]
+    public void NwcExportAnswersEachStatusAndKeepsAChosenFolderBesideItsRoot()
+    {
+        var (doc, ui) = Model.Project("Proje");
+        var dir = Folder();
+        File.WriteAllText(Path.Combine(dir, "Old.nwc"), "");
+        var reply = Reply(NwcExport.Run(ui, $"D\t{dir}\nE\tmodel\tA:\0\nE\tmodel\tOld\nE\tgone\tX\nE\tmodel\tx\nE\tmodel\tOld"));
+        Assert.Equal(new[] { "invalidName", "exists", "notFound", "duplicate", "duplicate" }, Statuses(reply));
+        Assert.Equal("badFolder", Reply(NwcExport.Run(ui, $"D\t{Path.Combine(dir, "none")}\nE\tmodel\tA")).GetProperty("reason").GetString());
+
+        // A folder whose name only starts like the exporters' root is the user's own and stays.
+        // (On Linux the Documents folder is HOME/Documents once it exists.)
+        var beside = Directory.CreateDirectory(Path.Combine(Model.Home, "Documents", "LanmeTo Backup")).FullName;
+        Assert.Equal(new[] { "notFound" }, Statuses(Reply(NwcExport.Run(ui, $"D\t{beside}\nE\tgone\tA"))));
+        Assert.True(Directory.Exists(beside));
+
+        OptionalFunctionalityUtils.NavisworksExporterInstalled = false;
+        try { Assert.Equal("noExporter", Reply(NwcExport.Batch(ui, $"D\t{dir}\nF\t{dir}\tA")).GetProperty("reason").GetString()); }
+        finally { OptionalFunctionalityUtils.NavisworksExporterInstalled = true; }
+    }
 }
