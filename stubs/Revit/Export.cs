@@ -57,16 +57,8 @@ namespace Autodesk.Revit.DB
         public static bool IsNavisworksExporterAvailable() => NavisworksExporterInstalled;
     }
 
-    /// <summary>A path to a model, as Revit passes it to its file calls.</summary>
-    public partial class ModelPath
-    {
-        internal ModelPath(string path) { Path = path; }
-        internal string Path { get; }
-    }
-
     public static partial class ModelPathUtils
     {
-        public static string ConvertModelPathToUserVisiblePath(ModelPath path) => path.Path;
         public static ModelPath ConvertUserVisiblePathToModelPath(string path) => new(path);
     }
 
@@ -98,16 +90,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        /// <summary>The central file of a local copy, as the host knows it; a workshared model without one is its own central.</summary>
-        public string? CentralPathName { get; set; }
-
-        public ModelPath? GetWorksharingCentralModelPath()
-        {
-            if (!IsWorkshared) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
-            var path = CentralPathName ?? PathName;
-            return string.IsNullOrEmpty(path) ? null : new ModelPath(path);
-        }
-
         /// <summary>Writes the project to the file, which becomes its path.</summary>
         public void SaveAs(string filepath)
         {
@@ -116,15 +98,6 @@ namespace Autodesk.Revit.DB
             PathName = filepath;
             Title = Path.GetFileNameWithoutExtension(filepath);
             IsModified = false;
-        }
-
-        /// <summary>Closes the document; the session no longer holds it.</summary>
-        public bool Close(bool saveModified)
-        {
-            if (Open.Count > 0) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has an open transaction.");
-            if (saveModified && IsModified && PathName.Length > 0) File.WriteAllText(PathName, ModelFile.Write(this), new UTF8Encoding(false));
-            Application.Documents.Erase(this);
-            return true;
         }
 
         /// <summary>Prints the views (sheets among them) to PDF: one combined file, or one file a view.</summary>

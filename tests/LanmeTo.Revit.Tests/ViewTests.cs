@@ -68,4 +68,82 @@ public class ViewTests
         Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>(), v => v.IsTemplate && v.ViewType == ViewType.Section);
         Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>(), v => v.IsTemplate && v.Name == "Arch Plan");
     }
+
+    // The parameter the add-in reads as a plan's view range among a template's settings.
+    private static readonly ElementId RangeParameter = new((BuiltInParameter)(-1005162L));
+
+    [Fact]
+    public void PlanRangesAreListedAndApplied()
+    {
+        var (doc, ui) = Model.Project();
+        var (l1, l2) = Model.Change(doc, () => (new Level(doc, "L1", 0), new Level(doc, "L2", 10)));
+        var free = Template(doc, ViewType.FloorPlan, "Free");
+        var locked = Template(doc, ViewType.FloorPlan, "Locked");
+        var (upper, ground, fixedPlan) = Model.Change(doc, () =>
+        {
+            free.SetNonControlledTemplateParameterIds(new List<ElementId> { RangeParameter });
+            return (new ViewPlan(doc, ViewType.FloorPlan, "Upper", l2),
+                new ViewPlan(doc, ViewType.FloorPlan, "Ground", l1) { ViewTemplateId = free.Id },
+                new ViewPlan(doc, ViewType.FloorPlan, "Fixed", l1) { ViewTemplateId = locked.Id });
+        });
+        var sheet = Model.Change(doc, () => new ViewSheet(doc, "A-101", "Plans"));
+        Model.Change(doc, () => Viewport.Create(doc, sheet.Id, ground.Id, XYZ.Zero));
+
+        var scan = Parse(ViewRange.Scan(ui)).GetProperty("views").EnumerateArray().ToList();
+        Assert.Equal(new[] { "Fixed", "Ground", "Upper" }, scan.Select(v => v.GetProperty("name").GetString()));
+        Assert.Equal(new[] { true, false, false }, scan.Select(v => v.GetProperty("locked").GetBoolean()));
+        Assert.Equal("A-101", scan[1].GetProperty("sheet").GetString());
+        Assert.Equal(1200, scan[1].GetProperty("range").GetProperty("cut").GetProperty("offsetMm").GetDouble());
+
+        var payload = "P\tcut\tcurrent\t1500\nP\ttop\tabove\t0\nP\tdepth\tunlimited\t99\nV\t" + ground.UniqueId + "\nV\t" + fixedPlan.UniqueId + "\nV\t" + sheet.UniqueId;
+        var preview = Parse(ViewRange.Apply(ui, "M\tpreview\n" + payload));
+        Assert.Equal(new[] { "ready", "locked", "missing" }, Statuses(preview));
+        Assert.Equal(1200 / 304.8, ground.GetViewRange().GetOffset(PlanViewPlane.CutPlane), 6);
+
+        var reply = Parse(ViewRange.Apply(ui, "M\tapply\n" + payload));
+        Assert.Equal(new[] { "done", "locked", "missing" }, Statuses(reply));
+        Assert.Equal(1, reply.GetProperty("done").GetInt32());
+        var range = ground.GetViewRange();
+        Assert.Equal(1500 / 304.8, range.GetOffset(PlanViewPlane.CutPlane), 6);
+        Assert.Equal(PlanViewRange.LevelAbove, range.GetLevelId(PlanViewPlane.TopClipPlane));
+        Assert.Equal(PlanViewRange.Unlimited, range.GetLevelId(PlanViewPlane.ViewDepthPlane));
+        var rescanned = Parse(ViewRange.Scan(ui)).GetProperty("views")[1].GetProperty("range");
+        Assert.Equal("above", rescanned.GetProperty("top").GetProperty("level").GetString());
+        Assert.Equal("unlimited", rescanned.GetProperty("depth").GetProperty("level").GetString());
+
+        // A cut above the top is refused for that plan only; the plan keeps its range.
+        reply = Parse(ViewRange.Apply(ui, "M\tapply\nP\tcut\tcurrent\t5000\nP\ttop\tcurrent\t2300\nV\t" + upper.UniqueId));
+        Assert.Equal("failed", Statuses(reply).Single());
+        Assert.Equal(1200 / 304.8, upper.GetViewRange().GetOffset(PlanViewPlane.CutPlane), 6);
+    }
+
+    [Fact]
+    public void ChosenViewsGetOrLoseATemplate()
+    {
+        var (doc, ui) = Model.Project();
+        var level = Model.Change(doc, () => new Level(doc, "L1", 0));
+        var planTemplate = Template(doc, ViewType.FloorPlan, "Plan 1:100");
+        Template(doc, ViewType.Section, "Section 1:50");
+        var (bare, styled, cut) = Model.Change(doc, () => (new ViewPlan(doc, ViewType.FloorPlan, "Bare", level),
+            new ViewPlan(doc, ViewType.FloorPlan, "Styled", level) { ViewTemplateId = planTemplate.Id }, new View(doc, ViewType.Section, "Cut")));
+
+        var scan = Parse(TemplateAssign.Scan(ui));
+        Assert.Equal(new[] { 1, 0 }, scan.GetProperty("templates").EnumerateArray().Select(t => t.GetProperty("used").GetInt32()));
+        Assert.Equal(planTemplate.UniqueId, scan.GetProperty("views").EnumerateArray().Single(v => v.GetProperty("name").GetString() == "Styled").GetProperty("templateId").GetString());
+
+        Assert.Equal("failed", Parse(TemplateAssign.Run(ui, "M\tapply\nV\t" + bare.UniqueId)).GetProperty("reason").GetString());
+        Assert.Equal("noTemplate", Parse(TemplateAssign.Run(ui, "T\t" + bare.UniqueId)).GetProperty("reason").GetString());
+
+        var views = "\nV\t" + bare.UniqueId + "\nV\t" + styled.UniqueId + "\nV\t" + cut.UniqueId + "\nV\t" + planTemplate.UniqueId;
+        Assert.Equal(new[] { "ready", "same", "invalid", "missing" }, Statuses(Parse(TemplateAssign.Run(ui, "T\t" + planTemplate.UniqueId + views))));
+        Assert.Equal(ElementId.InvalidElementId, bare.ViewTemplateId);
+        var reply = Parse(TemplateAssign.Run(ui, "M\tapply\nT\t" + planTemplate.UniqueId + views));
+        Assert.Equal(new[] { "done", "same", "invalid", "missing" }, Statuses(reply));
+        Assert.Equal(planTemplate.Id, bare.ViewTemplateId);
+
+        // An empty template line takes the template off.
+        reply = Parse(TemplateAssign.Run(ui, "M\tapply\nT\t\nV\t" + styled.UniqueId + "\nV\t" + cut.UniqueId));
+        Assert.Equal(new[] { "done", "same" }, Statuses(reply));
+        Assert.Equal(ElementId.InvalidElementId, styled.ViewTemplateId);
+    }
 }
