@@ -1,8 +1,7 @@
 // A stand-in for Revit's API (RevitAPI.dll), written from the add-in's calls: exporting sheets and
 // views to PDF and DWG and the model to Navisworks (each export writes real files into the given
 // folder, describing what the model holds), the export options and setups, and model files on
-// disk: saving a project, reading what a file is, opening it (with worksets open or closed) and
-// closing it.
+// disk: saving a project, reading what a file is and opening it (with worksets open or closed).
 using System.Text;
 using Autodesk.Revit.DB;
 
