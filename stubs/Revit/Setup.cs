@@ -1,18 +1,12 @@
 // A stand-in for Revit's API (RevitAPI.dll and RevitAPIUI.dll), written from the add-in's calls:
 // project parameter bindings (their definitions come from the shared parameter file in
-// Families.cs), browser organizations, parameter labels, postable commands, and the camera of a
-// 3D view. Bindings and organizations live in the document.
+// Families.cs), browser organizations, postable commands, and the camera of a 3D view. Bindings
+// and organizations live in the document.
 using System.Collections;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>The element that stands for a project parameter once it is bound.</summary>
-    public partial class ParameterElement : Element
-    {
-        internal ParameterElement(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
-    }
-
     public partial class CategorySet : IEnumerable<Category>
     {
         private readonly List<Category> items = new();
@@ -74,7 +68,9 @@ namespace Autodesk.Revit.DB
             var categories = new CategorySet();
             foreach (var c in binding.Categories) categories.Insert(c);
             ElementBinding copy = binding is TypeBinding ? new TypeBinding(categories) : new InstanceBinding(categories);
-            new ParameterElement(document, key.Name);
+            // A definition from a shared parameter file makes a shared parameter in the project.
+            if (key is ExternalDefinition external) new SharedParameterElement(document, key.Name, external.GUID);
+            else new ParameterElement(document, key.Name);
             document.Bindings.Add(new(new InternalDefinition(key.Name, key.GetDataType()), copy));
             return true;
         }
@@ -134,18 +130,6 @@ namespace Autodesk.Revit.DB
             if (!AreFiltersSatisfied(elementId))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not organized by this browser organization.");
             return folders.Select(f => new FolderItemInfo(f)).ToList();
-        }
-    }
-
-    public static partial class LabelUtils
-    {
-        /// <summary>The parameter's name in words: SHEET_CURRENT_REVISION reads "Sheet Current Revision".</summary>
-        public static string GetLabelFor(BuiltInParameter parameter)
-        {
-            if (parameter == BuiltInParameter.INVALID || !Enum.IsDefined(parameter))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("Not a built-in parameter.");
-            return string.Join(" ", parameter.ToString().Split('_', StringSplitOptions.RemoveEmptyEntries)
-                .Select(w => w[..1] + w[1..].ToLowerInvariant()));
         }
     }
 

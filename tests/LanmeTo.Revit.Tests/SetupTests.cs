@@ -22,7 +22,7 @@ public class SetupTests
     }
 
     private static ElementId ParameterId(Document doc, string name) =>
-        new FilteredElementCollector(doc).OfClass(typeof(ParameterElement)).First(e => e.Name == name).Id;
+        new FilteredElementCollector(doc).OfClass(typeof(SharedParameterElement)).First(e => e.Name == name).Id;
 
     private static readonly ElementId Revision = new(BuiltInParameter.SHEET_CURRENT_REVISION);
 
