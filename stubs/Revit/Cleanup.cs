@@ -146,3 +146,32 @@ public partial class WorksetTable
         document.Worksets.RemoveAll(w => w.Id == worksetId);
     }
 }
+
+/// <summary>A schedule placed on a sheet; it belongs to the sheet.</summary>
+public partial class ScheduleSheetInstance : Element
+{
+    public ScheduleSheetInstance(Document document, ViewSheet sheet, ViewSchedule schedule) : base(document, BuiltInCategory.INVALID, schedule.Name)
+    {
+        OwnerViewId = sheet.Id;
+        ScheduleId = schedule.Id;
+    }
+    public ElementId ScheduleId { get; }
+}
+
+/// <summary>A raster image loaded into the model.</summary>
+public partial class ImageType : ElementType
+{
+    public ImageType(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+}
+
+public partial class DesignOption : Element
+{
+    public DesignOption(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+}
+
+public partial class RevitLinkType
+{
+    /// <summary>A link is loaded when one of its instances has the linked model open.</summary>
+    public static bool IsLoaded(Document document, ElementId typeId) =>
+        document.Elements.OfType<RevitLinkInstance>().Any(i => i.GetTypeId() == typeId && i.GetLinkDocument() is not null);
+}

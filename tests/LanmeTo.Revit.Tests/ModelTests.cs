@@ -268,4 +268,77 @@ public class ModelTests
         var none = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
         Assert.Equal("noDocument", Json(ModelCleanup.Scan(none)).GetProperty("reason").GetString());
     }
+
+    // --- model health ---
+
+    [Fact]
+    public void ModelHealthCountsWhatTheModelHolds()
+    {
+        var (doc, ui) = Model.Project("Tower");
+        doc.PathName = Path.Combine(Model.Home, "Tower.rvt");
+        File.WriteAllBytes(doc.PathName, new byte[1234]);
+        var (level, a, b, _) = TwoWalls(doc);
+        new Family(doc, "Stair", BuiltInCategory.OST_Stairs, isInPlace: true);
+        var cadType = new CADLinkType(doc, "site.dwg");
+        var plan = new ViewPlan(doc, ViewType.FloorPlan, "Level 1", level);
+        var template = new ViewPlan(doc, ViewType.FloorPlan, "Plan template", null, true);
+        new ViewPlan(doc, ViewType.FloorPlan, "Spare template", null, true);
+        var sheet = new ViewSheet(doc, "A101", "Plans");
+        new ScheduleSheetInstance(doc, sheet, new ViewSchedule(doc, "Doors"));
+        new ViewSchedule(doc, "Walls");
+        new ImportInstance(doc, cadType, false, plan.Id);
+        new ImportInstance(doc, cadType, true);
+        new ImageType(doc, "logo.png");
+        var group = new ElementType(doc, BuiltInCategory.OST_IOSModelGroups, "Group A");
+        new Element(doc, BuiltInCategory.OST_IOSModelGroups, "Group A").SetTypeIdOnCreate(group.Id);
+        new Element(doc, BuiltInCategory.OST_IOSModelGroups, "Group A").SetTypeIdOnCreate(group.Id);
+        new Autodesk.Revit.DB.Architecture.Room(doc, level, "101", "Office", XYZ.Zero, 10);
+        new Autodesk.Revit.DB.Architecture.Room(doc, level, "102", "Open", XYZ.Zero, 0);
+        new Autodesk.Revit.DB.Architecture.Room(doc, level, "103", "Store");
+        var linked = new RevitLinkType(doc, "Structure.rvt");
+        new RevitLinkInstance(doc, linked, new Document(doc.Application, "Structure"));
+        new RevitLinkInstance(doc, new RevitLinkType(doc, "MEP.rvt"));
+        Model.Change(doc, () =>
+        {
+            plan.ViewTemplateId = template.Id;
+            Viewport.Create(doc, sheet.Id, plan.Id, XYZ.Zero);
+            level.Pinned = true;
+            doc.PostFailure(new FailureMessage(BuiltInFailures.OverlapFailures.WallsOverlap) { Description = "Walls overlap. " }.SetFailingElements(new[] { a.Id, b.Id }));
+            doc.PostFailure(new FailureMessage(BuiltInFailures.RoomFailures.RoomNotEnclosed) { Description = "Room is not enclosed." });
+            doc.PostFailure(new FailureMessage(BuiltInFailures.OverlapFailures.WallsOverlap) { Description = "Walls overlap." }.SetFailingElements(new[] { b.Id }));
+        });
+        doc.EnableWorksharing("Shared Levels and Grids", "Workset1");
+
+        var root = Json(ModelHealth.Run(ui));
+
+        Assert.Equal("ok", root.GetProperty("status").GetString());
+        Assert.Equal("Tower", root.GetProperty("central").GetString());
+        Assert.Equal(1234, root.GetProperty("fileBytes").GetInt64());
+        Assert.Equal(3, root.GetProperty("warnings").GetInt32());
+        var top = root.GetProperty("warningTypes")[0];
+        Assert.Equal(("Walls overlap.", 2), (top.GetProperty("text").GetString(), top.GetProperty("count").GetInt32()));
+        var expected = new Dictionary<string, int>
+        {
+            ["inPlaceFamilies"] = 1, ["loadableFamilies"] = 1, ["importedCad"] = 1, ["linkedCad"] = 1, ["cadIn3d"] = 1,
+            ["imageTypes"] = 1, ["modelGroups"] = 2, ["modelGroupTypes"] = 1, ["detailGroups"] = 0, ["rooms"] = 3,
+            ["roomsUnplaced"] = 1, ["roomsNotEnclosed"] = 1, ["views"] = 1, ["viewsNotOnSheets"] = 0, ["viewTemplates"] = 2,
+            ["unusedViewTemplates"] = 1, ["sheets"] = 1, ["viewsWithoutTemplate"] = 0, ["schedules"] = 2,
+            ["schedulesNotOnSheets"] = 1, ["unpinnedLevels"] = 0, ["unpinnedLinks"] = 2, ["revitLinks"] = 2,
+            ["revitLinksUnloaded"] = 1, ["worksets"] = 2,
+        };
+        Assert.Equal(expected, expected.ToDictionary(kv => kv.Key, kv => root.GetProperty(kv.Key).GetInt32()));
+        Assert.Equal(1, root.GetProperty("templatesInUse")[0].GetProperty("views").GetInt32());
+        Assert.Equal(2, root.GetProperty("purgeable").GetInt32());
+        Assert.Equal(new[] { "Family", "ImageType" },
+            root.GetProperty("purgeableByType").EnumerateArray().Select(t => t.GetProperty("name").GetString()).Order().ToArray());
+    }
+
+    [Fact]
+    public void ModelHealthWithoutAProjectSaysNoDocument()
+    {
+        var family = new Document(new Autodesk.Revit.ApplicationServices.Application(), "Chair", isFamilyDocument: true);
+        var root = Json(ModelHealth.Run(new UIApplication(family)));
+        Assert.Equal("noDocument", root.GetProperty("status").GetString());
+        Assert.False(root.TryGetProperty("ok", out _));
+    }
 }
