@@ -176,12 +176,10 @@ internal static class ModelCleanup
             if (rows.Any(r => r.s == "deleted")) t.Commit(); else t.RollBack();
         }
 
-        // Worksets are handled after the element transaction has been closed, in one transaction
-        // of their own (Revit deletes a workset only inside one), and they never add to removedTotal.
+        // Worksets are handled only after the element transaction has been closed, and they never
+        // add to removedTotal.
         if (worksetPicks.Count > 0)
         {
-            using var wt = new Transaction(doc, "LanmeTo: boş workset'leri sil");
-            wt.Start();
             var empties = doc.IsWorkshared
                 ? EmptyWorksets(doc).ToDictionary(w => "ws:" + w.Id.IntegerValue.ToString(CultureInfo.InvariantCulture), w => w)
                 : new Dictionary<string, Workset>();
@@ -203,7 +201,6 @@ internal static class ModelCleanup
                 }
                 catch (Exception ex) { rows.Add((uid, "failed", 0, ex.Message)); }
             }
-            if (rows.Any(r => r.s == "deleted" && r.u.StartsWith("ws:", StringComparison.Ordinal))) wt.Commit(); else wt.RollBack();
         }
 
         var outSb = new StringBuilder();

@@ -137,12 +137,12 @@ public partial class WorksetTable
         && worksetId != document.ActiveWorksetId
         && document.Worksets.Count(w => w.Kind == WorksetKind.UserWorkset) > 1;
 
+    /// <summary>Like the other workset-table edits, this runs outside a transaction.</summary>
     public static void DeleteWorkset(Document document, WorksetId worksetId, DeleteWorksetSettings settings)
     {
-        document.Changing();
         if (!CanDeleteWorkset(document, worksetId, settings))
             throw new Autodesk.Revit.Exceptions.ArgumentException("The workset cannot be deleted.");
-        document.Delete(document.Elements.Where(e => e.WorksetId == worksetId).Select(e => e.Id).ToList());
+        document.Remove(document.Elements.Where(e => e.WorksetId == worksetId).ToList());
         document.Worksets.RemoveAll(w => w.Id == worksetId);
     }
 }

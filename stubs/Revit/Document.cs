@@ -172,6 +172,14 @@ public partial class Document
         return gone;
     }
 
+    internal ICollection<ElementId> Remove(IEnumerable<Element> elements)
+    {
+        var gone = new List<ElementId>();
+        foreach (var e in elements) Remove(e, gone);
+        IsModified = true;
+        return gone;
+    }
+
     private void Remove(Element element, List<ElementId> gone)
     {
         if (gone.Contains(element.Id)) return;

@@ -117,10 +117,14 @@ namespace Autodesk.Revit.UI
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be made active.");
                 if (Document.Open.Count > 0)
                     throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view cannot change inside a transaction.");
+                var previous = Document.ActiveView;
                 Document.ActiveView = value;
                 if (!views.Any(v => v.ViewId == value.Id)) views.Add(new UIView(value.Id));
+                if (previous != value) OnViewActivated(previous, value);
             }
         }
+
+        partial void OnViewActivated(View? previous, View current);
 
         private readonly List<UIView> views = new();
         public IList<UIView> GetOpenUIViews() => views.Where(v => Document.GetElement(v.ViewId) is not null).ToList();
@@ -160,7 +164,16 @@ namespace Autodesk.Revit.UI
     /// <summary>Revit's UI theme, as the user set it in Options.</summary>
     public static partial class UIThemeManager
     {
-        public static UITheme CurrentTheme { get; set; } = UITheme.Light;
+        private static UITheme current = UITheme.Light;
+
+        /// <summary>Set as the user sets it in Options; a change raises ThemeChanged.</summary>
+        public static UITheme CurrentTheme
+        {
+            get => current;
+            set { if (current == value) return; current = value; Changed?.Invoke(null, new Events.ThemeChangedEventArgs()); }
+        }
+
+        internal static event EventHandler<Events.ThemeChangedEventArgs>? Changed;
         public static bool FollowSystemColorTheme { get; set; }
     }
 
