@@ -270,3 +270,24 @@ public partial class Element
 
     public bool IsHidden(View view) => view.HiddenElements.Contains(Id);
 }
+
+public enum WorksetVisibility { Visible, Hidden, UseGlobalSetting }
+
+public partial class View
+{
+    // Each workset's visibility set in this view; a workset not set here shows as its default does.
+    internal Dictionary<WorksetId, WorksetVisibility> WorksetShown = new();
+
+    public void SetWorksetVisibility(WorksetId worksetId, WorksetVisibility visibility)
+    {
+        Document.Changing();
+        if (!Document.Worksets.Any(w => w.Id == worksetId))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The workset is not in the document.");
+        WorksetShown[worksetId] = visibility;
+    }
+
+    /// <summary>Whether the view shows what stands on the element's workset.</summary>
+    internal bool ShowsWorkset(Element e) =>
+        !WorksetShown.TryGetValue(e.WorksetId, out var v) || v == WorksetVisibility.Visible
+        || (v == WorksetVisibility.UseGlobalSetting && Document.Worksets.FirstOrDefault(w => w.Id == e.WorksetId) is not { IsVisibleByDefault: false });
+}

@@ -52,7 +52,7 @@ public partial class View : Element
     private int scale = 100;
     public int Scale { get => scale; set { Document.Changing(); scale = value; } }
 
-    internal virtual bool Shows(Element e) => !HiddenElements.Contains(e.Id) && !HiddenCategories.Contains(e.CategoryId);
+    internal virtual bool Shows(Element e) => !HiddenElements.Contains(e.Id) && !HiddenCategories.Contains(e.CategoryId) && ShowsWorkset(e);
 }
 
 public partial class ViewFamilyType : ElementType

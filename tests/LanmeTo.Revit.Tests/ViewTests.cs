@@ -184,4 +184,53 @@ public class ViewTests
         Assert.Equal(("done", 1, 1), (row.GetProperty("status").GetString(), row.GetProperty("change").GetInt32(), row.GetProperty("cannot").GetInt32()));
         Assert.DoesNotContain(door.Id, new FilteredElementCollector(doc, plan.Id).ToElementIds());
     }
+
+    [Fact]
+    public void CoordinationViewsAreMadeOrUpdated()
+    {
+        var (doc, ui) = Model.Project();
+        var wall = Model.Box(doc, BuiltInCategory.OST_Walls, 0, 0, 0);
+        doc.EnableWorksharing("Shared Levels and Grids", "Architecture");
+        var structure = Model.Change(doc, () => Workset.Create(doc, "Structure"));
+        var beam = Model.Box(doc, BuiltInCategory.OST_StructuralFraming, 5, 0, 0);
+        new Parameter(beam, "Workset", StorageType.Integer, structure.Id.IntegerValue, BuiltInParameter.ELEM_PARTITION_PARAM);
+        var room = Model.Box(doc, BuiltInCategory.OST_Rooms, 9, 0, 0);
+        var strLink = new RevitLinkInstance(doc, new RevitLinkType(doc, "Structure.rvt"));
+        var mepLink = new RevitLinkInstance(doc, new RevitLinkType(doc, "MEP.rvt"));
+        new ViewFamilyType(doc, ViewFamily.ThreeDimensional, "3D View");
+        var old = Model.Change(doc, () =>
+        {
+            new View(doc, ViewType.FloorPlan, "Plan");
+            var v = new View3D(doc, "COORD - Old");
+            v.HideElements(new List<ElementId> { strLink.Id });
+            return v;
+        });
+
+        var scan = Parse(CoordViews.Scan(ui));
+        Assert.Equal(new[] { "Architecture", "Shared Levels and Grids", "Structure" }, scan.GetProperty("worksets").EnumerateArray().Select(w => w.GetProperty("name").GetString()));
+        Assert.Equal(new[] { "Structure", "MEP" }, scan.GetProperty("links").EnumerateArray().Select(l => l.GetProperty("name").GetString()));
+        Assert.True(scan.GetProperty("has3d").GetBoolean());
+
+        var payload = "V\tws\t" + structure.Id.IntegerValue + "\tCOORD - Structure\nV\tlink\t" + strLink.UniqueId + "\tcoord - old\nV\tnwc\t\tNavisworks"
+            + "\nV\tws\t999\tX\nV\tlink\t" + wall.UniqueId + "\tY\nV\tnwc\t\tplan\nV\tnwc\t\tA|B\nV\tnwc";
+        var preview = Parse(CoordViews.Run(ui, "M\tpreview\n" + payload));
+        Assert.Equal(new[] { "create", "update", "create", "notFound", "notFound", "blocked", "invalid" }, Statuses(preview));
+        int before = new FilteredElementCollector(doc).OfClass(typeof(View3D)).GetElementCount();
+
+        var reply = Parse(CoordViews.Run(ui, "M\tapply\n" + payload));
+        Assert.Equal(new[] { "created", "updated", "created", "notFound", "notFound", "blocked", "invalid" }, Statuses(reply));
+        Assert.Equal(3, reply.GetProperty("done").GetInt32());
+        var views = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().ToDictionary(v => v.Name);
+        Assert.Equal(before + 2, views.Count);
+
+        var shown = new FilteredElementCollector(doc, views["COORD - Structure"].Id).ToElementIds();
+        Assert.Contains(beam.Id, shown);
+        Assert.DoesNotContain(wall.Id, shown);
+        shown = new FilteredElementCollector(doc, old.Id).ToElementIds();
+        Assert.Contains(strLink.Id, shown);
+        Assert.DoesNotContain(mepLink.Id, shown);
+        shown = new FilteredElementCollector(doc, views["Navisworks"].Id).ToElementIds();
+        Assert.DoesNotContain(room.Id, shown);
+        Assert.Contains(wall.Id, shown);
+    }
 }
