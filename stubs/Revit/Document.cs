@@ -279,7 +279,7 @@ public partial class Categories : IEnumerable<Category>
             if (bic != BuiltInCategory.INVALID && !byId.ContainsKey((long)bic)) byId[(long)bic] = new Category(bic) { Doc = document };
     }
 
-    internal Category? ById(ElementId? id) => id is not null && byId.TryGetValue(id.Value, out var c) ? c : null;
+    internal Category? ById(ElementId? id) => id is not null && byId.TryGetValue(id.Value, out var c) ? c : document.SubCategoryList.FirstOrDefault(s => s.Id == id);
     public Category? get_Item(BuiltInCategory category) => ById(new ElementId(category));
     public Category? get_Item(string name) => byId.Values.FirstOrDefault(c => c.Name == name);
     public int Size => byId.Count;

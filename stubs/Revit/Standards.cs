@@ -362,3 +362,203 @@ public static partial class ParameterFilterRuleFactory
     public static FilterRule CreateLessRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, "less", value, epsilon);
     public static FilterRule CreateLessOrEqualRule(ElementId parameter, double value, double epsilon) => new FilterDoubleRule(parameter, "lessEq", value, epsilon);
 }
+
+public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+
+public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 4096, Coordination = 4095 }
+
+public enum DisplayStyle { Undefined = -1, Wireframe = 1, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
+
+public enum FillPatternTarget { Drafting, Model }
+
+public partial class FillPattern
+{
+    public FillPatternTarget Target { get; init; } = FillPatternTarget.Drafting;
+}
+
+public partial class FillPatternElement
+{
+    /// <summary>A model or drafting fill pattern, as the host has it.</summary>
+    public FillPatternElement(Document document, string name, FillPatternTarget target) : this(document, name, false)
+    { pattern = new FillPattern(name, false) { Target = target }; }
+}
+
+/// <summary>A line pattern of the model. The solid pattern is not an element of its own.</summary>
+public partial class LinePatternElement : Element
+{
+    public LinePatternElement(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+    public static ElementId GetSolidPatternId() => new(-3010001L);
+}
+
+public partial class PhaseFilter : Element
+{
+    public PhaseFilter(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+}
+
+/// <summary>The rest of what an override sets; pen weights run 1 to 16, -1 meaning not set.</summary>
+public partial class OverrideGraphicSettings
+{
+    private int projectionLineWeight = -1;
+    private int cutLineWeight = -1;
+    private ElementId projectionLinePatternId = ElementId.InvalidElementId;
+    private ElementId cutLinePatternId = ElementId.InvalidElementId;
+    private bool surfaceForegroundVisible = true;
+    private bool surfaceBackgroundVisible = true;
+    private Color surfaceBackgroundPatternColor = Color.InvalidColorValue;
+    private ElementId surfaceBackgroundPatternId = ElementId.InvalidElementId;
+    private bool cutForegroundVisible = true;
+    private bool cutBackgroundVisible = true;
+    private Color cutBackgroundPatternColor = Color.InvalidColorValue;
+    private ElementId cutBackgroundPatternId = ElementId.InvalidElementId;
+    private bool halftone;
+    private int transparency;
+    private ViewDetailLevel detailLevel = ViewDetailLevel.Undefined;
+
+    public int ProjectionLineWeight => projectionLineWeight;
+    public int CutLineWeight => cutLineWeight;
+    public ElementId ProjectionLinePatternId => projectionLinePatternId;
+    public ElementId CutLinePatternId => cutLinePatternId;
+    public bool IsSurfaceForegroundPatternVisible => surfaceForegroundVisible;
+    public bool IsSurfaceBackgroundPatternVisible => surfaceBackgroundVisible;
+    public Color SurfaceBackgroundPatternColor => surfaceBackgroundPatternColor;
+    public ElementId SurfaceBackgroundPatternId => surfaceBackgroundPatternId;
+    public bool IsCutForegroundPatternVisible => cutForegroundVisible;
+    public bool IsCutBackgroundPatternVisible => cutBackgroundVisible;
+    public Color CutBackgroundPatternColor => cutBackgroundPatternColor;
+    public ElementId CutBackgroundPatternId => cutBackgroundPatternId;
+    public bool Halftone => halftone;
+    public int Transparency => transparency;
+    public ViewDetailLevel DetailLevel => detailLevel;
+
+    private static int Pen(int weight) => weight is -1 or (>= 1 and <= 16) ? weight
+        : throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("The line weight must be between 1 and 16.");
+
+    public OverrideGraphicSettings SetProjectionLineWeight(int weight) { projectionLineWeight = Pen(weight); return this; }
+    public OverrideGraphicSettings SetCutLineWeight(int weight) { cutLineWeight = Pen(weight); return this; }
+    public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { projectionLinePatternId = id; return this; }
+    public OverrideGraphicSettings SetCutLinePatternId(ElementId id) { cutLinePatternId = id; return this; }
+    public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { surfaceForegroundVisible = visible; return this; }
+    public OverrideGraphicSettings SetSurfaceBackgroundPatternVisible(bool visible) { surfaceBackgroundVisible = visible; return this; }
+    public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color color) { surfaceBackgroundPatternColor = color; return this; }
+    public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { surfaceBackgroundPatternId = id; return this; }
+    public OverrideGraphicSettings SetCutForegroundPatternVisible(bool visible) { cutForegroundVisible = visible; return this; }
+    public OverrideGraphicSettings SetCutBackgroundPatternVisible(bool visible) { cutBackgroundVisible = visible; return this; }
+    public OverrideGraphicSettings SetCutBackgroundPatternColor(Color color) { cutBackgroundPatternColor = color; return this; }
+    public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) { cutBackgroundPatternId = id; return this; }
+    public OverrideGraphicSettings SetHalftone(bool value) { halftone = value; return this; }
+    public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel value) { detailLevel = value; return this; }
+
+    public OverrideGraphicSettings SetSurfaceTransparency(int value)
+    {
+        transparency = value is >= 0 and <= 100 ? value
+            : throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("The transparency must be between 0 and 100.");
+        return this;
+    }
+}
+
+/// <summary>
+/// What a view or template draws: its detail, discipline and style, how each category is drawn,
+/// and the settings of each filter it applies. Overrides are kept as copies.
+/// </summary>
+public partial class View
+{
+    private ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
+    private ViewDiscipline discipline = ViewDiscipline.Architectural;
+    private DisplayStyle displayStyle = DisplayStyle.HLR;
+    internal readonly Dictionary<ElementId, OverrideGraphicSettings> CategoryOverrides = new();
+    internal readonly Dictionary<ElementId, bool> FilterVisible = new();
+    internal readonly Dictionary<ElementId, bool> FilterEnabled = new();
+    internal readonly Dictionary<ElementId, OverrideGraphicSettings> FilterOverrides = new();
+
+    public ViewDetailLevel DetailLevel { get => detailLevel; set { Document.Changing(); detailLevel = value; } }
+    public DisplayStyle DisplayStyle { get => displayStyle; set { Document.Changing(); displayStyle = value; } }
+
+    public bool HasViewDiscipline() => AreGraphicsOverridesAllowed();
+
+    public ViewDiscipline Discipline
+    {
+        get => HasViewDiscipline() ? discipline : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view has no discipline.");
+        set
+        {
+            Document.Changing();
+            if (!HasViewDiscipline()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view has no discipline.");
+            discipline = value;
+        }
+    }
+
+    public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) =>
+        CategoryOverrides.TryGetValue(categoryId, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+
+    public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings overrides)
+    {
+        Document.Changing();
+        if (!CanCategoryBeHidden(categoryId))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The category cannot be overridden in this view.");
+        CategoryOverrides[categoryId] = new OverrideGraphicSettings(overrides);
+    }
+
+    /// <summary>The applied filters in the order they were added.</summary>
+    public IList<ElementId> GetOrderedFilters() => Filters.Where(id => Document.GetElement(id) is FilterElement).ToList();
+
+    private ElementId Applied(ElementId filterId) => Filters.Contains(filterId) && Document.GetElement(filterId) is FilterElement ? filterId
+        : throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is not applied to this view.");
+
+    public void RemoveFilter(ElementId filterId)
+    {
+        Document.Changing();
+        Filters.Remove(Applied(filterId));
+        FilterVisible.Remove(filterId);
+        FilterEnabled.Remove(filterId);
+        FilterOverrides.Remove(filterId);
+    }
+
+    public bool GetFilterVisibility(ElementId filterId) => !FilterVisible.TryGetValue(Applied(filterId), out var v) || v;
+    public void SetFilterVisibility(ElementId filterId, bool visible) { Document.Changing(); FilterVisible[Applied(filterId)] = visible; }
+    public bool GetIsFilterEnabled(ElementId filterId) => !FilterEnabled.TryGetValue(Applied(filterId), out var v) || v;
+    public void SetIsFilterEnabled(ElementId filterId, bool enable) { Document.Changing(); FilterEnabled[Applied(filterId)] = enable; }
+
+    public OverrideGraphicSettings GetFilterOverrides(ElementId filterId) =>
+        FilterOverrides.TryGetValue(Applied(filterId), out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
+
+    public void SetFilterOverrides(ElementId filterId, OverrideGraphicSettings overrides)
+    {
+        Document.Changing();
+        FilterOverrides[Applied(filterId)] = new OverrideGraphicSettings(overrides);
+    }
+
+    public bool IsViewValidForTemplateCreation() => !IsTemplate && AreGraphicsOverridesAllowed();
+
+    /// <summary>A new template of this view's kind that takes over the view's settings.</summary>
+    public View CreateViewTemplate()
+    {
+        Document.Changing();
+        if (!IsViewValidForTemplateCreation())
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("A template cannot be made from this view.");
+        string name = FreeName(Document, ViewType, Name);
+        View t = this switch
+        {
+            ViewPlan => new ViewPlan(Document, ViewType, name, null, isTemplate: true),
+            View3D v3 => new View3D(Document, name, v3.IsPerspective, isTemplate: true),
+            _ => new View(Document, ViewType, name, isTemplate: true),
+        };
+        if (this is ViewPlan source && t is ViewPlan copy) copy.TakeRange(source);
+        t.Scale = Scale;
+        t.detailLevel = detailLevel;
+        t.discipline = discipline;
+        t.displayStyle = displayStyle;
+        t.HiddenCategories.UnionWith(HiddenCategories);
+        foreach (var (k, v) in CategoryOverrides) t.CategoryOverrides[k] = v;
+        t.Filters.AddRange(Filters);
+        foreach (var (k, v) in FilterVisible) t.FilterVisible[k] = v;
+        foreach (var (k, v) in FilterEnabled) t.FilterEnabled[k] = v;
+        foreach (var (k, v) in FilterOverrides) t.FilterOverrides[k] = v;
+        foreach (var p in Params) p.CopyTo(t);
+        return t;
+    }
+}
+
+public partial class ViewPlan
+{
+    // A template has no level to check the range against, so it takes the source's range as it is.
+    internal void TakeRange(ViewPlan source) => viewRange = source.GetViewRange();
+}

@@ -143,4 +143,118 @@ public class StandardTests
         Assert.Equal("failed", r.GetProperty("reason").GetString());
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)));
     }
+
+    // An office model: levels, patterns, a phase filter, a view filter, a Walls subcategory and a
+    // floor plan to make templates from; with a template when asked.
+    private static (Document, UIApplication) Office(string title, bool withTemplate)
+    {
+        var (doc, ui) = Model.Project(title);
+        var l1 = new Level(doc, "L1", 0);
+        new Level(doc, "L2", 10);
+        var dash = new LinePatternElement(doc, "Dash");
+        var hatch = new FillPatternElement(doc, "Crosshatch", FillPatternTarget.Model);
+        var phase = new PhaseFilter(doc, "Show All");
+        var plan = new ViewPlan(doc, ViewType.FloorPlan, "Level 1", l1);
+        new Parameter(plan, "Phase Filter", StorageType.ElementId, null, BuiltInParameter.VIEW_PHASE_FILTER);
+        var cats = doc.Settings.Categories;
+        var (filter, edges) = Model.Change(doc, () => (
+            ParameterFilterElement.Create(doc, "Demolished", [new ElementId(BuiltInCategory.OST_Walls)]),
+            cats.NewSubcategory(cats.get_Item(BuiltInCategory.OST_Walls)!, "Common Edges")));
+        if (!withTemplate) return (doc, ui);
+
+        var t = new ViewPlan(doc, ViewType.FloorPlan, "A-Plan 1-50", null, isTemplate: true);
+        new Parameter(t, "Phase Filter", StorageType.ElementId, phase.Id, BuiltInParameter.VIEW_PHASE_FILTER);
+        new ViewSchedule(doc, "Door schedule", isTemplate: true);
+        Model.Change(doc, () =>
+        {
+            t.Scale = 50;
+            t.DetailLevel = ViewDetailLevel.Fine;
+            t.DisplayStyle = DisplayStyle.Shading;
+            var range = t.GetViewRange();
+            range.SetLevelId(PlanViewPlane.TopClipPlane, PlanViewRange.LevelAbove);
+            range.SetOffset(PlanViewPlane.CutPlane, 4);
+            range.SetLevelId(PlanViewPlane.ViewDepthPlane, l1.Id);
+            t.SetViewRange(range);
+            t.SetCategoryHidden(new ElementId(BuiltInCategory.OST_Furniture), true);
+            t.SetCategoryHidden(edges.Id, true);
+            t.SetCategoryOverrides(new ElementId(BuiltInCategory.OST_Walls), new OverrideGraphicSettings()
+                .SetProjectionLineColor(new Color(255, 0, 0)).SetProjectionLineWeight(5).SetProjectionLinePatternId(dash.Id)
+                .SetSurfaceForegroundPatternId(hatch.Id).SetHalftone(true));
+            t.AddFilter(filter.Id);
+            t.SetIsFilterEnabled(filter.Id, false);
+            t.SetFilterOverrides(filter.Id, new OverrideGraphicSettings().SetCutLinePatternId(LinePatternElement.GetSolidPatternId()));
+            t.SetNonControlledTemplateParameterIds([new ElementId(BuiltInParameter.VIEW_PHASE_FILTER)]);
+        });
+        return (doc, ui);
+    }
+
+    // The vt-apply lines the page writes for a template that vt-read gave.
+    private static string VtLines(JsonElement t)
+    {
+        string P(string name) => t.GetProperty(name).ValueKind == JsonValueKind.String ? t.GetProperty(name).GetString()! : t.GetProperty(name).GetRawText();
+        var lines = new List<string> { string.Join("\t", "T", P("name"), P("viewType"), P("scale"), P("detailLevel"), P("discipline"), P("displayStyle"), P("phaseFilter")) };
+        if (t.GetProperty("viewRange").ValueKind == JsonValueKind.Object)
+            lines.Add("V\t" + string.Join("\t", new[] { "top", "cut", "bottom", "depth" }.Select(k => t.GetProperty("viewRange").GetProperty(k))
+                .Select(x => x.GetProperty("level").GetString() + "\t" + x.GetProperty("offset").GetRawText())));
+        foreach (var c in t.GetProperty("categories").EnumerateArray())
+            lines.Add($"C\t{c.GetProperty("cat").GetString()}\t{(c.GetProperty("hidden").GetBoolean() ? 1 : 0)}\t{c.GetProperty("ovr").GetString()}");
+        foreach (var f in t.GetProperty("filters").EnumerateArray())
+            lines.Add($"F\t{f.GetProperty("name").GetString()}\t{(f.GetProperty("visible").GetBoolean() ? 1 : 0)}\t{(f.GetProperty("enabled").GetBoolean() ? 1 : 0)}\t{f.GetProperty("ovr").GetString()}");
+        lines.Add("X\t" + string.Join(",", t.GetProperty("uncontrolled").EnumerateArray().Select(x => x.GetString())));
+        return string.Join("\n", lines);
+    }
+
+    [Fact]
+    public void TemplatesAreReadInTheirEncoding()
+    {
+        var (_, ui) = Office("Ofis", withTemplate: true);
+
+        var templates = Reply(ViewTemplateStandard.Read(ui)).GetProperty("templates");
+
+        var t = templates[0];
+        Assert.Equal(("A-Plan 1-50", 50, "Fine", "Shading", "Show All"), (t.GetProperty("name").GetString(), t.GetProperty("scale").GetInt32(),
+            t.GetProperty("detailLevel").GetString(), t.GetProperty("displayStyle").GetString(), t.GetProperty("phaseFilter").GetString()));
+        var range = t.GetProperty("viewRange");
+        Assert.Equal(("above", "current", 4.0, "level:L1"), (range.GetProperty("top").GetProperty("level").GetString(),
+            range.GetProperty("cut").GetProperty("level").GetString(), range.GetProperty("cut").GetProperty("offset").GetDouble(), range.GetProperty("depth").GetProperty("level").GetString()));
+        Assert.Equal(["OST_Furniture=True:", "OST_Walls=False:pc=#ff0000;pw=5;pp=Dash;sfp=Crosshatch%40m;ht=1", "OST_Walls/Common Edges=True:"],
+            t.GetProperty("categories").EnumerateArray().Select(c => $"{c.GetProperty("cat").GetString()}={c.GetProperty("hidden").GetBoolean()}:{c.GetProperty("ovr").GetString()}"));
+        var f = t.GetProperty("filters")[0];
+        Assert.Equal(("Demolished", true, false, "cp=Solid"), (f.GetProperty("name").GetString(), f.GetProperty("visible").GetBoolean(), f.GetProperty("enabled").GetBoolean(), f.GetProperty("ovr").GetString()));
+        Assert.Equal("VIEW_PHASE_FILTER", t.GetProperty("uncontrolled")[0].GetString());
+        Assert.Equal("viewType", templates[1].GetProperty("unsupported").GetString());
+    }
+
+    [Fact]
+    public void TemplateStandardRoundTripsIntoAnotherModel()
+    {
+        var (_, office) = Office("Ofis", withTemplate: true);
+        var (doc, ui) = Office("Proje", withTemplate: false);
+        var read = Reply(ViewTemplateStandard.Read(office)).GetProperty("templates")[0];
+
+        var r = Reply(ViewTemplateStandard.Apply(ui, "M\tapply\n" + VtLines(read)));
+
+        Assert.Equal("created", Rows(r)[0].GetProperty("status").GetString());
+        var made = Reply(ViewTemplateStandard.Read(ui)).GetProperty("templates")[0];
+        Assert.Equal(read.GetRawText(), made.GetRawText());
+        Assert.Equal("Level 1", new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Single(v => !v.IsTemplate).Name);
+        r = Reply(ViewTemplateStandard.Apply(ui, "M\tapply\nU\t1\n" + VtLines(made)));
+        Assert.Equal(("same", 0), (Rows(r)[0].GetProperty("status").GetString(), r.GetProperty("changed").GetInt32()));
+    }
+
+    [Fact]
+    public void TemplateRowsThatCannotBeWrittenSayWhy()
+    {
+        var (doc, ui) = Office("Proje", withTemplate: false);
+        new View(doc, ViewType.Section, "Kesit", isTemplate: true);
+
+        var r = Reply(ViewTemplateStandard.Apply(ui, "M\tapply\nT\tKesit\tFloorPlan\nT\tYeni\tFloorPlan\t100\nF\tYok\t1\t1\nT\tUyarı\tFloorPlan\t100\nC\tOST_Walls\t0\tpp=Dotted;pc=#00ff00"));
+
+        Assert.Equal(["typeMismatch", "noFilter", "created"], Rows(r).Select(x => x.GetProperty("status").GetString()));
+        Assert.Equal("Yok", Rows(r)[1].GetProperty("message").GetString());
+        Assert.Equal("Dotted", Rows(r)[2].GetProperty("warnings")[0].GetString());
+        var made = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Single(v => v.Name == "Uyarı");
+        Assert.Equal(255, made.GetCategoryOverrides(new ElementId(BuiltInCategory.OST_Walls)).ProjectionLineColor.Green);
+        Assert.Equal("badPayload", Reply(ViewTemplateStandard.Apply(ui, "T\tA\tFloorPlan\nV\tcurrent\tx\tcurrent\t0\tcurrent\t0\tcurrent\t0")).GetProperty("reason").GetString());
+    }
 }
