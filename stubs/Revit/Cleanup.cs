@@ -137,12 +137,41 @@ public partial class WorksetTable
         && worksetId != document.ActiveWorksetId
         && document.Worksets.Count(w => w.Kind == WorksetKind.UserWorkset) > 1;
 
+    /// <summary>Like the other workset-table edits, this runs outside a transaction.</summary>
     public static void DeleteWorkset(Document document, WorksetId worksetId, DeleteWorksetSettings settings)
     {
-        document.Changing();
         if (!CanDeleteWorkset(document, worksetId, settings))
             throw new Autodesk.Revit.Exceptions.ArgumentException("The workset cannot be deleted.");
-        document.Delete(document.Elements.Where(e => e.WorksetId == worksetId).Select(e => e.Id).ToList());
+        document.Remove(document.Elements.Where(e => e.WorksetId == worksetId).ToList());
         document.Worksets.RemoveAll(w => w.Id == worksetId);
     }
+}
+
+/// <summary>A schedule placed on a sheet; it belongs to the sheet.</summary>
+public partial class ScheduleSheetInstance : Element
+{
+    public ScheduleSheetInstance(Document document, ViewSheet sheet, ViewSchedule schedule) : base(document, BuiltInCategory.INVALID, schedule.Name)
+    {
+        OwnerViewId = sheet.Id;
+        ScheduleId = schedule.Id;
+    }
+    public ElementId ScheduleId { get; }
+}
+
+/// <summary>A raster image loaded into the model.</summary>
+public partial class ImageType : ElementType
+{
+    public ImageType(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+}
+
+public partial class DesignOption : Element
+{
+    public DesignOption(Document document, string name) : base(document, BuiltInCategory.INVALID, name) { }
+}
+
+public partial class RevitLinkType
+{
+    /// <summary>A link is loaded when one of its instances has the linked model open.</summary>
+    public static bool IsLoaded(Document document, ElementId typeId) =>
+        document.Elements.OfType<RevitLinkInstance>().Any(i => i.GetTypeId() == typeId && i.GetLinkDocument() is not null);
 }

@@ -172,6 +172,14 @@ public partial class Document
         return gone;
     }
 
+    internal ICollection<ElementId> Remove(IEnumerable<Element> elements)
+    {
+        var gone = new List<ElementId>();
+        foreach (var e in elements) Remove(e, gone);
+        IsModified = true;
+        return gone;
+    }
+
     private void Remove(Element element, List<ElementId> gone)
     {
         if (gone.Contains(element.Id)) return;
@@ -316,7 +324,7 @@ public partial class Category
     public string Name { get; }
     public BuiltInCategory BuiltInCategory { get; }
     public CategoryType CategoryType { get; }
-    public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
+    public bool AllowsBoundParameters => CategoryType == CategoryType.Model || BuiltInCategory is BuiltInCategory.OST_Sheets or BuiltInCategory.OST_Views;
     public bool IsTagCategory => false;
     public Category? Parent => null;
 
