@@ -38,6 +38,13 @@ public enum BuiltInParameter : long
     SHEET_HEIGHT = -1000025,
     SHEET_CURRENT_REVISION = -1000026,
     EDITED_BY = -1000027,
+    TEXT_FONT = -1010001,
+    TEXT_WIDTH_SCALE = -1010002,
+    TEXT_STYLE_BOLD = -1010003,
+    TEXT_STYLE_ITALIC = -1010004,
+    TEXT_STYLE_UNDERLINE = -1010005,
+    TEXT_BACKGROUND = -1010006,
+    LINE_COLOR = -1010007,
 }
 
 /// <summary>A data type, such as a length or a Yes/No.</summary>

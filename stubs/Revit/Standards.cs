@@ -562,3 +562,80 @@ public partial class ViewPlan
     // A template has no level to check the range against, so it takes the source's range as it is.
     internal void TakeRange(ViewPlan source) => viewRange = source.GetViewRange();
 }
+
+public partial class TextNoteType
+{
+    /// <summary>A text style with its font and look, as the host has it: LINE_COLOR holds red + green·256 + blue·65536,
+    /// TEXT_BACKGROUND 0 for opaque and 1 for transparent.</summary>
+    public TextNoteType(Document document, string name, double textSize, string font, double widthScale = 1,
+        bool bold = false, bool italic = false, bool underline = false, bool transparent = true, int color = 0)
+        : this(document, name, textSize)
+    {
+        new Parameter(this, "Text Font", StorageType.String, font, BuiltInParameter.TEXT_FONT);
+        new Parameter(this, "Width Factor", StorageType.Double, widthScale, BuiltInParameter.TEXT_WIDTH_SCALE, SpecTypeId.Number);
+        new Parameter(this, "Bold", StorageType.Integer, bold, BuiltInParameter.TEXT_STYLE_BOLD, SpecTypeId.Boolean.YesNo);
+        new Parameter(this, "Italic", StorageType.Integer, italic, BuiltInParameter.TEXT_STYLE_ITALIC, SpecTypeId.Boolean.YesNo);
+        new Parameter(this, "Underline", StorageType.Integer, underline, BuiltInParameter.TEXT_STYLE_UNDERLINE, SpecTypeId.Boolean.YesNo);
+        new Parameter(this, "Background", StorageType.Integer, transparent ? 1 : 0, BuiltInParameter.TEXT_BACKGROUND);
+        new Parameter(this, "Color", StorageType.Integer, color, BuiltInParameter.LINE_COLOR);
+    }
+
+    protected override ElementType Copy(string name) => new TextNoteType(Document, name, get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 0);
+}
+
+/// <summary>A dimension style of the model.</summary>
+public partial class DimensionType : ElementType
+{
+    public DimensionType(Document document, string name) : base(document, BuiltInCategory.OST_Dimensions, name) { }
+    internal DimensionType CopyTo(Document target)
+    {
+        var copy = new DimensionType(target, Name);
+        foreach (var p in Params) p.CopyTo(copy);
+        return copy;
+    }
+}
+
+public enum GraphicsStyleType { Projection, Cut }
+
+public partial class Document
+{
+    // How each category draws its lines, kept whole per category so a rollback puts it back.
+    internal readonly Dictionary<long, (int? Projection, int? Cut, Color Color, ElementId Pattern)> LineStyles = new();
+}
+
+/// <summary>How a category (a line style, under Lines) draws its lines; new ones are thin, black and solid.</summary>
+public partial class Category
+{
+    private (int? Projection, int? Cut, Color Color, ElementId Pattern) Style =>
+        Doc!.LineStyles.TryGetValue(Id.Value, out var s) ? s
+        : (1, CategoryType == CategoryType.Model ? 1 : null, new Color(0, 0, 0), LinePatternElement.GetSolidPatternId());
+
+    private void Restyle(Func<(int? Projection, int? Cut, Color Color, ElementId Pattern), (int?, int?, Color, ElementId)> change)
+    {
+        Doc!.Changing();
+        Doc.LineStyles[Id.Value] = change(Style);
+    }
+
+    public Color LineColor
+    {
+        get => Style.Color;
+        set => Restyle(s => s with { Color = value.IsValid ? value : throw new Autodesk.Revit.Exceptions.ArgumentException("The colour is not valid.") });
+    }
+
+    public int? GetLineWeight(GraphicsStyleType type) => type == GraphicsStyleType.Projection ? Style.Projection : Style.Cut;
+
+    public void SetLineWeight(int weight, GraphicsStyleType type)
+    {
+        if (weight is < 1 or > 16) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("The line weight must be between 1 and 16.");
+        Restyle(s => type == GraphicsStyleType.Projection ? s with { Projection = weight } : s with { Cut = weight });
+    }
+
+    public ElementId GetLinePatternId(GraphicsStyleType type) => Style.Pattern;
+
+    public void SetLinePatternId(ElementId id, GraphicsStyleType type)
+    {
+        if (id != LinePatternElement.GetSolidPatternId() && Doc!.GetElement(id) is not LinePatternElement)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a line pattern.");
+        Restyle(s => s with { Pattern = id });
+    }
+}

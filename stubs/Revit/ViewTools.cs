@@ -110,7 +110,7 @@ public partial class CopyPasteOptions
 public static partial class ElementTransformUtils
 {
     /// <summary>
-    /// Copies views of another document into this one. A copy whose name is taken among views of
+    /// Copies views (and dimension types) of another document into this one. A copy whose name is taken among views of
     /// its kind gets a number after its name. The type a copied view uses comes along unless the
     /// destination has a type of that name: then the handler decides, and without one the copy stops.
     /// </summary>
@@ -119,10 +119,11 @@ public static partial class ElementTransformUtils
         target.Changing();
         if (source == target)
             throw new Autodesk.Revit.Exceptions.ArgumentException("The documents must differ.");
-        var views = ids.Select(id => source.GetElement(id) as View
-            ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Element " + id + " cannot be copied.")).ToList();
+        var picked = ids.Select(id => source.GetElement(id) is { } e and (View or DimensionType) ? e
+            : throw new Autodesk.Revit.Exceptions.ArgumentException("Element " + id + " cannot be copied.")).ToList();
+        var views = picked.OfType<View>().ToList();
 
-        var types = views.Select(v => source.GetElement(v.GetTypeId())).OfType<ElementType>().Distinct().ToList();
+        var types = views.Select(v => source.GetElement(v.GetTypeId())).OfType<ElementType>().Concat(picked.OfType<DimensionType>()).Distinct().ToList();
         var clash = types.Where(t => target.Elements.OfType<ElementType>().Any(d => d.GetType() == t.GetType() && d.Name == t.Name)).ToList();
         if (clash.Count > 0 && (options?.Handler is null
             || options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(target, clash.Select(t => t.Id).ToList())) != DuplicateTypeAction.UseDestinationTypes))
@@ -136,6 +137,11 @@ public static partial class ElementTransformUtils
             if (own is null && t is ViewFamilyType vft)
             {
                 own = new ViewFamilyType(target, vft.ViewFamily, vft.Name);
+                created.Add(own.Id);
+            }
+            else if (own is null && t is DimensionType dim)
+            {
+                own = dim.CopyTo(target);
                 created.Add(own.Id);
             }
             if (own is not null) typeMap[t.Id] = own.Id;

@@ -257,4 +257,71 @@ public class StandardTests
         Assert.Equal(255, made.GetCategoryOverrides(new ElementId(BuiltInCategory.OST_Walls)).ProjectionLineColor.Green);
         Assert.Equal("badPayload", Reply(ViewTemplateStandard.Apply(ui, "T\tA\tFloorPlan\nV\tcurrent\tx\tcurrent\t0\tcurrent\t0\tcurrent\t0")).GetProperty("reason").GetString());
     }
+
+    // A model with a text type, a dashed line style, and an office project open beside it.
+    private static (Document, UIApplication, Document) Styled()
+    {
+        var (doc, ui) = Model.Project();
+        new TextNoteType(doc, "2.5 mm Arial", 2.5 / 304.8, "Arial", color: 255);
+        var dash = new LinePatternElement(doc, "Dash");
+        new DimensionType(doc, "Angular");
+        var office = new Document(ui.Application, "Ofis");
+        new DimensionType(office, "Linear 2.5");
+        new DimensionType(office, "Angular");
+        Model.Change(doc, () =>
+        {
+            var thin = doc.Settings.Categories.NewSubcategory(doc.Settings.Categories.get_Item(BuiltInCategory.OST_Lines)!, "A-İnce");
+            thin.SetLineWeight(3, GraphicsStyleType.Projection);
+            thin.SetLinePatternId(dash.Id, GraphicsStyleType.Projection);
+        });
+        return (doc, ui, office);
+    }
+
+    [Fact]
+    public void StylesAreRead()
+    {
+        var (_, ui, _) = Styled();
+
+        var r = Reply(StyleStandard.Read(ui));
+
+        Assert.Equal("""{"name":"2.5 mm Arial","font":"Arial","sizeMm":2.5,"widthFactor":1,"bold":false,"italic":false,"underline":false,"background":"transparent","color":"#ff0000"}""",
+            r.GetProperty("textTypes")[0].GetRawText());
+        Assert.Equal("""{"name":"A-İnce","weight":3,"color":"#000000","pattern":"Dash"}""", r.GetProperty("lineStyles")[0].GetRawText());
+        Assert.Equal("""[{"title":"Ofis","dimTypes":["Angular","Linear 2.5"]}]""", r.GetProperty("sources").GetRawText());
+    }
+
+    [Fact]
+    public void StyleStandardCreatesAndUpdatesTextTypesAndLineStyles()
+    {
+        var (doc, ui, _) = Styled();
+        const string standard = "U\t1\nT\t2.5 mm Arial\tArial\t2.5\t0.8\t0\t0\t0\topaque\t#ff0000\nT\t3.5 mm Arial\tArial\t3.5\t1\t1\t0\t0\ttransparent\t#000000\nL\tA-Kalın\t5\t#0000ff\tSolid\nL\tA-İnce\t3\t#000000\tDotted";
+
+        var r = Reply(StyleStandard.Apply(ui, standard));
+        Assert.Equal(["different", "missing", "missing", "different"], Rows(r).Select(x => x.GetProperty("status").GetString()));
+        Assert.Equal(["width", "background"], Rows(r)[0].GetProperty("diff").EnumerateArray().Select(x => x.GetString()));
+        Assert.Equal("Dotted", Rows(r)[3].GetProperty("warnings")[0].GetString());
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)));
+
+        r = Reply(StyleStandard.Apply(ui, "M\tapply\n" + standard));
+
+        Assert.Equal(["updated", "created", "created", "updated"], Rows(r).Select(x => x.GetProperty("status").GetString()));
+        var made = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().Single(t => t.Name == "3.5 mm Arial");
+        Assert.Equal((3.5, 1), (Math.Round(made.get_Parameter(BuiltInParameter.TEXT_SIZE)!.AsDouble() * 304.8, 6), made.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)!.AsInteger()));
+        var thick = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Lines)!.SubCategories.Single(c => c.Name == "A-Kalın");
+        Assert.Equal((5, (byte)255), (thick.GetLineWeight(GraphicsStyleType.Projection), thick.LineColor.Blue));
+        Assert.Equal("badPayload", Reply(StyleStandard.Apply(ui, "L\tX\tkalın\t#000000\tSolid")).GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public void DimensionTypesAreCopiedFromTheOpenOfficeProject()
+    {
+        var (doc, ui, _) = Styled();
+
+        var r = Reply(StyleStandard.CopyDims(ui, "S\tOfis\nD\tLinear 2.5\nD\tangular\nD\tYok"));
+
+        Assert.Equal(1, r.GetProperty("copied").GetInt32());
+        Assert.Equal(["copied", "exists", "notFound"], Rows(r).Select(x => x.GetProperty("status").GetString()));
+        Assert.Contains(new FilteredElementCollector(doc).OfClass(typeof(DimensionType)), t => t.Name == "Linear 2.5");
+        Assert.Equal("noSource", Reply(StyleStandard.CopyDims(ui, "S\tModel\nD\tAngular")).GetProperty("reason").GetString());
+    }
 }
