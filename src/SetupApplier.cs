@@ -190,7 +190,7 @@ internal sealed class SetupApplier
             var set = new CategorySet();
             foreach (var c in cats) set.Insert(c);
             Binding binding = p.Instance ? new InstanceBinding(set) : new TypeBinding(set);
-            if (!doc.ParameterBindings.Insert(shared.Define(p), binding, p.Group))
+            if (!doc.ParameterBindings.Insert(shared.Define(p.Name, p.Spec, p.Guid), binding, p.Group))
             {
                 st.RollBack();
                 message = "Revit bağlamayı kabul etmedi. / Revit did not take the binding.";
@@ -211,13 +211,13 @@ internal sealed class SetupApplier
     /// A project parameter is bound from a shared parameter definition, so the definitions are
     /// made in a temporary shared parameter file; the user's own file is put back afterwards.
     /// </summary>
-    private sealed class SharedFile(Autodesk.Revit.ApplicationServices.Application app)
+    internal sealed class SharedFile(Autodesk.Revit.ApplicationServices.Application app)
     {
         private string? _temp;
         private string _previous = "";
         private DefinitionGroup? _group;
 
-        public Definition Define(Param p)
+        public Definition Define(string name, ForgeTypeId spec, Guid guid)
         {
             if (_group is null)
             {
@@ -228,7 +228,7 @@ internal sealed class SetupApplier
                 var file = app.OpenSharedParameterFile() ?? throw new InvalidOperationException("Paylaşılan parametre dosyası açılamadı. / The shared parameter file could not be opened.");
                 _group = file.Groups.Create(SharedGroup);
             }
-            return _group.Definitions.Create(new ExternalDefinitionCreationOptions(p.Name, p.Spec) { GUID = p.Guid == Guid.Empty ? Guid.NewGuid() : p.Guid });
+            return _group.Definitions.Create(new ExternalDefinitionCreationOptions(name, spec) { GUID = guid == Guid.Empty ? Guid.NewGuid() : guid });
         }
 
         public void Restore()
