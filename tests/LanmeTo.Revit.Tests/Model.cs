@@ -17,7 +17,8 @@ internal static class Model
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Home);
+        // The Documents folder counts only when it exists, so exports without a folder land there.
+        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
