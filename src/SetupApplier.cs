@@ -92,10 +92,10 @@ internal sealed class SetupApplier
                         message = "Parametre alamayan ya da bilinmeyen kategori: " + string.Join(", ", unknown) +
                             " / Unknown categories, or ones that take no parameters: " + string.Join(", ", unknown);
                     }
-                    else if (!bound.TryGetValue(p.Name, out var binding)) status = "missing";
+                    else if (!bound.TryGetValue(p.Name, out var found)) status = "missing";
                     else
                     {
-                        message = Difference(p, binding, cats);
+                        message = Difference(p, found.Definition, found.Binding, cats);
                         status = message.Length == 0 ? "same" : "different";
                     }
                     if (apply && status == "missing")
@@ -139,13 +139,13 @@ internal sealed class SetupApplier
     }
 
     /// <summary>The bound project parameters by name; the first binding of a name wins.</summary>
-    private static Dictionary<string, ElementBinding> Bound(Document doc)
+    private static Dictionary<string, (Definition Definition, ElementBinding Binding)> Bound(Document doc)
     {
-        var bound = new Dictionary<string, ElementBinding>(StringComparer.Ordinal);
+        var bound = new Dictionary<string, (Definition, ElementBinding)>(StringComparer.Ordinal);
         var it = doc.ParameterBindings.ForwardIterator();
         it.Reset();
         while (it.MoveNext())
-            if (it.Current is ElementBinding b && it.Key?.Name is { } name) bound.TryAdd(name, b);
+            if (it.Current is ElementBinding b && it.Key is { Name: { } name } d) bound.TryAdd(name, (d, b));
         return bound;
     }
 
@@ -165,11 +165,13 @@ internal sealed class SetupApplier
         return cats;
     }
 
-    /// <summary>How the model's binding differs from the setup; "" when it binds as the setup says.
+    /// <summary>How the model's parameter differs from the setup; "" when it has the setup's data type and binds as the setup says.
     /// Categories the model binds beyond the setup are not a difference.</summary>
-    private static string Difference(Param p, ElementBinding binding, List<Category> cats)
+    private static string Difference(Param p, Definition definition, ElementBinding binding, List<Category> cats)
     {
         var diff = new List<string>();
+        if (definition.GetDataType() != p.Spec)
+            diff.Add("başka veri türü / another data type: " + definition.GetDataType().TypeId);
         if ((binding is InstanceBinding) != p.Instance)
             diff.Add(p.Instance ? "tip parametresi olarak bağlı / bound as a type parameter" : "örnek parametresi olarak bağlı / bound as an instance parameter");
         var lacking = cats.Where(c => !binding.Categories.Contains(c)).Select(c => c.Name).ToList();

@@ -17,8 +17,10 @@ internal static class Model
     [ModuleInitializer]
     internal static void Init()
     {
-        // The Documents folder counts only when it exists, so exports without a folder land there.
-        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
+        // A special folder counts only when it exists, so exports without a folder land in Documents
+        // and the add-in's data folder stays in the temporary home.
+        foreach (var folder in new[] { "Documents", Path.Combine(".local", "share"), ".config" })
+            Directory.CreateDirectory(Path.Combine(Home, folder));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));

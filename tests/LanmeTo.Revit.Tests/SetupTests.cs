@@ -60,9 +60,10 @@ public class SetupTests
     public void ApplyLeavesDifferentBindingsAndUnknownCategoriesAlone()
     {
         var (doc, _) = Model.Project();
-        SetupApplier.Parse("P\t\tLMT_Faz\t\t\t0\tOST_Walls").Apply(doc);
+        SetupApplier.Parse("P\t\tLMT_Faz\t\t\t0\tOST_Walls\nP\t\tLMT_Alan\t\t\t1\tOST_Walls").Apply(doc);
 
-        var r = Reply(SetupApplier.Parse("P\t\tLMT_Faz\t\t\t1\tOST_Walls,OST_Doors\nP\t\tLMT_Yok\t\t\t1\tOST_Nope,OST_Grids").Apply(doc));
+        var r = Reply(SetupApplier.Parse("P\t\tLMT_Faz\t\t\t1\tOST_Walls,OST_Doors\nP\t\tLMT_Yok\t\t\t1\tOST_Nope,OST_Grids\nP\t\tLMT_Alan\t"
+            + SpecTypeId.Area.TypeId + "\t\t1\tOST_Walls").Apply(doc));
 
         var rows = r.GetProperty("rows");
         Assert.Equal("different", rows[0].GetProperty("status").GetString());
@@ -71,9 +72,12 @@ public class SetupTests
         // A name that is no category, and one that takes no parameters, stop the row.
         Assert.Equal("noCategory", rows[1].GetProperty("status").GetString());
         Assert.Contains("OST_Nope, OST_Grids", rows[1].GetProperty("message").GetString());
+        // A parameter bound under the row's name with another data type does not meet the setup.
+        Assert.Equal("different", rows[2].GetProperty("status").GetString());
+        Assert.Contains("another data type", rows[2].GetProperty("message").GetString());
         Assert.Equal(0, r.GetProperty("changed").GetInt32());
-        var (_, binding) = Assert.Single(Bindings(doc));
-        Assert.IsType<TypeBinding>(binding);
+        Assert.Equal(2, Bindings(doc).Count);
+        Assert.IsType<TypeBinding>(Bindings(doc).Single(b => b.Name == "LMT_Faz").Binding);
         Assert.Throws<FormatException>(() => SetupApplier.Parse("P\tnot-a-guid\tX\t\t\t1\tOST_Walls"));
     }
 

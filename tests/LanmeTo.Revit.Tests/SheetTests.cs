@@ -189,7 +189,10 @@ public class SheetTests
         Assert.Equal(new[] { "notFound", "notPrintable", "invalidName", "done", "duplicate" }, Statuses(reply));
         Assert.Single(Directory.GetFiles(dir));
 
-        Assert.False(Reply(SheetExport.OpenFolder(Path.GetTempPath())).GetProperty("ok").GetBoolean());
+        // Bridge: "sheet-folder\n<path>". A folder outside the export root is refused; the last
+        // export folder reaches the open call, which has no explorer.exe here.
+        Assert.Equal("Klasör bulunamadı. / The folder was not found.", Reply(SheetExport.OpenFolder(Path.GetTempPath())).GetProperty("message").GetString());
+        Assert.Contains("explorer.exe", Reply(SheetExport.OpenFolder(dir)).GetProperty("message").GetString());
     }
 
     [Fact]

@@ -61,7 +61,12 @@ public class StartTests
         doc.PathName = Path.Combine(Model.Home, "central", "Proje_user.rvt");
         doc.EnableWorksharing("Shared Levels and Grids", "Mimari");
         doc.CentralPathName = Path.Combine(Model.Home, "central", "Proje.rvt");
+        var wall = Model.Change(doc, () => new Element(doc, BuiltInCategory.OST_Walls));
+        new Parameter(wall, "Edited by", StorageType.String, doc.Application.Username, BuiltInParameter.EDITED_BY);
+        Assert.True(doc.IsModified);
         Assert.Equal(Result.Succeeded, Run(new SyncRibbonCommand(), ui));
+        Assert.False(doc.IsModified);
+        Assert.Equal(CheckoutStatus.NotOwned, WorksharingUtils.GetCheckoutStatus(doc, wall.Id));
     }
 
     [Fact]
