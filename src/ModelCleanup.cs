@@ -176,14 +176,18 @@ internal static class ModelCleanup
             if (rows.Any(r => r.s == "deleted")) t.Commit(); else t.RollBack();
         }
 
-        // Worksets are handled only after the element transaction has been closed, and they never
-        // add to removedTotal.
+        // Worksets are handled only after the element transaction has been closed, in a transaction
+        // of their own that is kept only when a workset was deleted, and they never add to
+        // removedTotal.
         if (worksetPicks.Count > 0)
         {
             var empties = doc.IsWorkshared
                 ? EmptyWorksets(doc).ToDictionary(w => "ws:" + w.Id.IntegerValue.ToString(CultureInfo.InvariantCulture), w => w)
                 : new Dictionary<string, Workset>();
             var active = doc.IsWorkshared ? doc.GetWorksetTable().GetActiveWorksetId() : WorksetId.InvalidWorksetId;
+            using var wt = new Transaction(doc, "LanmeTo: workset temizliği");
+            wt.Start();
+            int worksetsDeleted = 0;
             foreach (var (_, uid) in worksetPicks)
             {
                 // The empty-workset set and the active workset are worked out again here. A
@@ -197,10 +201,12 @@ internal static class ModelCleanup
                     if (!WorksetTable.CanDeleteWorkset(doc, ws.Id, settings))
                     { rows.Add((uid, "failed", 0, "Revit bu workset'in silinmesine izin vermiyor. / Revit does not allow this workset to be deleted.")); continue; }
                     WorksetTable.DeleteWorkset(doc, ws.Id, settings);
+                    worksetsDeleted++;
                     rows.Add((uid, "deleted", 0, ""));
                 }
                 catch (Exception ex) { rows.Add((uid, "failed", 0, ex.Message)); }
             }
+            if (worksetsDeleted > 0) wt.Commit(); else wt.RollBack();
         }
 
         var outSb = new StringBuilder();

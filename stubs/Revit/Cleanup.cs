@@ -130,16 +130,18 @@ public partial class DeleteWorksetSettings
 
 public partial class WorksetTable
 {
-    /// <summary>A user workset can go unless it is the active one or the last user workset.</summary>
+    /// <summary>A user workset can go unless another user owns it, it is the active one or it is the last user workset.</summary>
     public static bool CanDeleteWorkset(Document document, WorksetId worksetId, DeleteWorksetSettings settings) =>
         document.IsWorkshared
-        && document.Worksets.Any(w => w.Id == worksetId && w.Kind == WorksetKind.UserWorkset)
+        && document.Worksets.Any(w => w.Id == worksetId && w.Kind == WorksetKind.UserWorkset
+            && (w.Owner.Length == 0 || w.Owner == document.Application.Username))
         && worksetId != document.ActiveWorksetId
         && document.Worksets.Count(w => w.Kind == WorksetKind.UserWorkset) > 1;
 
-    /// <summary>Like the other workset-table edits, this runs outside a transaction.</summary>
+    /// <summary>Like every other change, this needs an open transaction.</summary>
     public static void DeleteWorkset(Document document, WorksetId worksetId, DeleteWorksetSettings settings)
     {
+        document.Changing();
         if (!CanDeleteWorkset(document, worksetId, settings))
             throw new Autodesk.Revit.Exceptions.ArgumentException("The workset cannot be deleted.");
         document.Remove(document.Elements.Where(e => e.WorksetId == worksetId).ToList());

@@ -38,6 +38,8 @@ public partial class Element
         if (category != BuiltInCategory.INVALID) CategoryId = new ElementId(category);
         Id = document.Register(this);
         UniqueId = Guid.NewGuid().ToString() + "-" + Id.Value.ToString("x8");
+        // In a workshared model a new element goes on the active workset.
+        if (document.IsWorkshared && OnUserWorkset) document.PutOnWorkset(this, document.ActiveWorksetId);
     }
 
     public Document Document { get; }
@@ -75,7 +77,7 @@ public partial class Element
 
     /// <summary>Extent in model coordinates; null for elements without one.</summary>
     public BoundingBoxXYZ? Box { get; set; }
-    public BoundingBoxXYZ? get_BoundingBox(View? view) => Box is null ? null : new BoundingBoxXYZ { Min = Box.Min, Max = Box.Max };
+    public BoundingBoxXYZ? get_BoundingBox(View? view) => Box is null ? null : new BoundingBoxXYZ { Min = Box.Min, Max = Box.Max, Transform = Box.Transform };
 
     public Parameter? get_Parameter(BuiltInParameter parameter) =>
         Params.FirstOrDefault(p => p.Definition.BuiltInParameter == parameter && parameter != BuiltInParameter.INVALID);
@@ -301,7 +303,8 @@ public partial class Category
     {
         BuiltInCategory = bic;
         Id = new ElementId(bic);
-        Name = Words(bic.ToString().Replace("OST_", ""));
+        // Group categories are named without their "IOS" prefix, as Revit shows them.
+        Name = Words(bic.ToString().Replace("OST_", "").Replace("IOS", ""));
         CategoryType = Annotation.Contains(bic) ? CategoryType.Annotation
             : Internal.Contains(bic) ? CategoryType.Internal : CategoryType.Model;
     }
@@ -316,6 +319,7 @@ public partial class Category
         BuiltInCategory.OST_Levels, BuiltInCategory.OST_TextNotes, BuiltInCategory.OST_Lines,
         BuiltInCategory.OST_Viewports, BuiltInCategory.OST_Sheets, BuiltInCategory.OST_VolumeOfInterest,
         BuiltInCategory.OST_IOSDetailGroups, BuiltInCategory.OST_CLines, BuiltInCategory.OST_Dimensions,
+        BuiltInCategory.OST_Revisions, BuiltInCategory.OST_RevisionClouds,
     };
 
     private static readonly BuiltInCategory[] Internal = { BuiltInCategory.OST_Views, BuiltInCategory.OST_Schedules };

@@ -211,6 +211,10 @@ namespace Autodesk.Revit.DB
         {
             CategoryId = new ElementId(BuiltInCategory.OST_Sheets);
             sheetNumber = number;
+            // The latest revision the sheet shows, numbered as on the sheet.
+            new Parameter(this, LabelUtils.GetLabelFor(BuiltInParameter.SHEET_CURRENT_REVISION), StorageType.String,
+                builtIn: BuiltInParameter.SHEET_CURRENT_REVISION, isReadOnly: true)
+            { Derive = () => GetAllRevisionIds() is { Count: > 0 } ids ? GetRevisionNumberOnSheet(ids[^1]) : "" };
         }
 
         private string sheetNumber;
@@ -239,7 +243,13 @@ namespace Autodesk.Revit.DB
             {
                 if (document.GetElement(titleBlockTypeId) is not FamilySymbol tb)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("titleBlockTypeId is not a title block type.");
-                new FamilyInstance(document, tb) { OwnerViewId = sheet.Id };
+                // The title block spans the sheet size its type gives, from the sheet's origin.
+                new FamilyInstance(document, tb)
+                {
+                    OwnerViewId = sheet.Id,
+                    Box = new BoundingBoxXYZ { Max = new XYZ(tb.get_Parameter(BuiltInParameter.SHEET_WIDTH)?.AsDouble() ?? 0,
+                        tb.get_Parameter(BuiltInParameter.SHEET_HEIGHT)?.AsDouble() ?? 0, 0) },
+                };
             }
             return sheet;
         }

@@ -130,21 +130,24 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        /// <summary>Writes the model, or what a 3D view shows, as name.nwc.</summary>
+        /// <summary>Writes the model, or what a 3D view shows, as name.nwc; rooms only with their
+        /// geometry asked for, the other options in the header line.</summary>
         public void Export(string folder, string name, NavisworksExportOptions options)
         {
             if (!OptionalFunctionalityUtils.IsNavisworksExporterAvailable())
                 throw new Autodesk.Revit.Exceptions.OptionalFunctionalityNotAvailableException("The Navisworks exporter is not installed.");
             if (!Directory.Exists(folder)) throw new Autodesk.Revit.Exceptions.ArgumentException("The folder does not exist.");
             var items = new FilteredElementCollector(this).WhereElementIsNotElementType().WhereElementIsViewIndependent()
-                .Where(e => e is not View && e.Category?.CategoryType == CategoryType.Model);
+                .Where(e => e is not View && e.Category?.CategoryType == CategoryType.Model
+                    && (options.ExportRoomGeometry || e.Category.BuiltInCategory != BuiltInCategory.OST_Rooms));
             if (options.ExportScope == NavisworksExportScope.View)
             {
                 if (GetElement(options.ViewId) is not View3D { IsTemplate: false } view)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The view to export is not a 3D view.");
                 items = items.Where(view.Shows);
             }
-            Write(folder, name + ".nwc", "NWC " + options.Coordinates,
+            Write(folder, name + ".nwc", "NWC " + options.Coordinates + " links=" + options.ExportLinks
+                + " levels=" + options.DivideFileIntoLevels + " parameters=" + options.Parameters,
                 items.Select(e => (options.ExportElementIds ? e.Id + "\t" : "") + e.Category!.Name + "\t" + e.Name));
         }
 
@@ -154,7 +157,6 @@ namespace Autodesk.Revit.DB
             bool closed = options.GetOpenWorksetsConfiguration().Option == WorksetConfigurationOption.CloseAllWorksets;
             if (file.Workshared)
             {
-                IsWorkshared = true;
                 foreach (var w in file.Worksets) AddWorkset(w);
                 IsDetached = options.DetachFromCentralOption != DetachFromCentralOption.DoNotDetach;
             }
@@ -164,6 +166,8 @@ namespace Autodesk.Revit.DB
                 var e = new Element(this, category, name);
                 if (file.Workshared) PutOnWorkset(e, new WorksetId(workset));
             }
+            // Set last, so that the elements read keep the worksets the file gives them.
+            IsWorkshared = file.Workshared;
         }
 
         private static string Label(View v) => v is ViewSheet s ? s.SheetNumber + " - " + s.Name : v.ViewType + " - " + v.Name;

@@ -112,7 +112,7 @@ namespace Autodesk.Revit.DB
             if (document.Worksets.Any(w => w.Id != worksetId && string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The workset name is in use.");
             var old = document.Worksets[i];
-            document.Worksets[i] = new Workset(old.Id, name, old.Kind);
+            document.Worksets[i] = new Workset(old.Id, name, old.Kind) { Owner = old.Owner };
         }
     }
 

@@ -96,6 +96,10 @@ public partial class Parameter
 {
     private object? value;
 
+    /// <summary>Works a read-only value out from the model each time it is read.</summary>
+    internal Func<object?>? Derive;
+    internal object? Value => Derive is null ? value : Derive();
+
     /// <summary>Puts a parameter on an element, as the host does for its built-in and bound parameters.</summary>
     public Parameter(Element element, string name, StorageType storageType, object? value = null,
         BuiltInParameter builtIn = BuiltInParameter.INVALID, ForgeTypeId? dataType = null, Guid? guid = null, bool isReadOnly = false)
@@ -136,20 +140,20 @@ public partial class Parameter
     public StorageType StorageType { get; }
     public bool IsReadOnly { get; set; }
     public bool UserModifiable => !IsReadOnly;
-    public bool HasValue => value is not null;
+    public bool HasValue => Value is not null;
 
-    public string? AsString() => StorageType == StorageType.String ? (string?)value : null;
-    public int AsInteger() => value is int i ? i : 0;
-    public double AsDouble() => value is double d ? d : 0;
-    public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
+    public string? AsString() => StorageType == StorageType.String ? (string?)Value : null;
+    public int AsInteger() => Value is int i ? i : 0;
+    public double AsDouble() => Value is double d ? d : 0;
+    public ElementId AsElementId() => Value as ElementId ?? ElementId.InvalidElementId;
 
     /// <summary>The value as Revit shows it: lengths in millimetres, Yes/No as words, ids by name.</summary>
     public string? AsValueString()
     {
-        if (value is null) return StorageType == StorageType.String ? null : "";
+        if (Value is null) return StorageType == StorageType.String ? null : "";
         return StorageType switch
         {
-            StorageType.String => (string)value,
+            StorageType.String => (string)Value,
             StorageType.Integer when Definition.GetDataType() == SpecTypeId.Boolean.YesNo => AsInteger() != 0 ? "Yes" : "No",
             StorageType.Integer => AsInteger().ToString(CultureInfo.InvariantCulture),
             StorageType.Double when Definition.GetDataType() == SpecTypeId.Length => (AsDouble() * 304.8).ToString("0.##", CultureInfo.InvariantCulture),

@@ -81,11 +81,6 @@ public partial class ViewPlan
         new ViewPlan(target, ViewType, name, target.Elements.OfType<Level>().FirstOrDefault(l => l.Name == GenLevel?.Name), IsTemplate);
 }
 
-public partial class Parameter
-{
-    internal object? Value => value;
-}
-
 public enum DuplicateTypeAction { Abort, UseDestinationTypes }
 
 public partial class DuplicateTypeNamesHandlerArgs

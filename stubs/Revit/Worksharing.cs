@@ -13,7 +13,8 @@ public partial class Document
     public bool IsDetached { get; set; }
     public bool IsModelInCloud { get; set; }
 
-    /// <summary>Makes the model workshared with its two first user worksets; the second one is active.</summary>
+    /// <summary>Makes the model workshared with its two first user worksets; levels and grids go on the
+    /// first, the rest on the second, which is active.</summary>
     public void EnableWorksharing(string worksetNameGridLevel, string worksetName)
     {
         if (IsWorkshared || Open.Count > 0)
@@ -22,8 +23,8 @@ public partial class Document
         var grids = AddWorkset(worksetNameGridLevel);
         var main = AddWorkset(worksetName);
         ActiveWorksetId = main.Id;
-        foreach (var e in Elements.Where(e => e is not ElementType && e is not View).ToList())
-            PutOnWorkset(e, e is Level ? grids.Id : main.Id);
+        foreach (var e in Elements.Where(e => e.OnUserWorkset).ToList())
+            PutOnWorkset(e, e is Level or Grid ? grids.Id : main.Id);
     }
 
     internal Workset AddWorkset(string name)
@@ -45,6 +46,9 @@ public partial class Document
 
 public partial class Element
 {
+    /// <summary>Types and views are not on user worksets.</summary>
+    internal bool OnUserWorkset => this is not ElementType and not View;
+
     /// <summary>The workset, read from the element's Workset parameter.</summary>
     public WorksetId WorksetId =>
         get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM) is { } p ? new WorksetId(p.AsInteger()) : WorksetId.InvalidWorksetId;
@@ -75,7 +79,8 @@ public partial class Workset
     public bool IsOpen => true;
     public bool IsEditable => true;
     public bool IsVisibleByDefault => true;
-    public string Owner => "";
+    /// <summary>The user who holds the workset; "" when no one does.</summary>
+    public string Owner { get; set; } = "";
     public Guid UniqueId { get; } = Guid.NewGuid();
 
     public static Workset Create(Document document, string name)

@@ -259,10 +259,17 @@ public class ModelTests
     {
         var m = Cleanable();
         new Parameter(m.SpareFilter, "Edited by", StorageType.String, "someone", BuiltInParameter.EDITED_BY);
+        var empty = m.Doc.GetWorksetTable().GetWorkset(new WorksetId(3))!;
+        empty.Owner = "someone";
+        Assert.True(Json(ModelCleanup.Scan(m.Ui)).GetProperty("items").EnumerateArray()
+            .Single(i => i.GetProperty("uid").GetString() == "ws:3").GetProperty("owned").GetBoolean());
 
-        var root = Json(ModelCleanup.Run(m.Ui, "X\tfilter\t" + m.SpareFilter.UniqueId));
+        var root = Json(ModelCleanup.Run(m.Ui, "X\tfilter\t" + m.SpareFilter.UniqueId + "\nX\tworkset\tws:3"));
         Assert.Equal("owned", Rows(root)[m.SpareFilter.UniqueId]);
         Assert.NotNull(m.Doc.GetElement(m.SpareFilter.UniqueId));
+        // Revit refuses to delete a workset another user holds.
+        Assert.Equal("failed", Rows(root)["ws:3"]);
+        Assert.Contains(empty, new FilteredWorksetCollector(m.Doc));
 
         Assert.Equal("Nothing to delete.", Json(ModelCleanup.Run(m.Ui, "")).GetProperty("message").GetString()!.Split(" / ")[1]);
         var none = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
@@ -292,6 +299,7 @@ public class ModelTests
         var group = new ElementType(doc, BuiltInCategory.OST_IOSModelGroups, "Group A");
         new Element(doc, BuiltInCategory.OST_IOSModelGroups, "Group A").SetTypeIdOnCreate(group.Id);
         new Element(doc, BuiltInCategory.OST_IOSModelGroups, "Group A").SetTypeIdOnCreate(group.Id);
+        new ElementType(doc, BuiltInCategory.OST_IOSModelGroups, "Group B");
         new Autodesk.Revit.DB.Architecture.Room(doc, level, "101", "Office", XYZ.Zero, 10);
         new Autodesk.Revit.DB.Architecture.Room(doc, level, "102", "Open", XYZ.Zero, 0);
         new Autodesk.Revit.DB.Architecture.Room(doc, level, "103", "Store");
@@ -320,7 +328,7 @@ public class ModelTests
         var expected = new Dictionary<string, int>
         {
             ["inPlaceFamilies"] = 1, ["loadableFamilies"] = 1, ["importedCad"] = 1, ["linkedCad"] = 1, ["cadIn3d"] = 1,
-            ["imageTypes"] = 1, ["modelGroups"] = 2, ["modelGroupTypes"] = 1, ["detailGroups"] = 0, ["rooms"] = 3,
+            ["imageTypes"] = 1, ["modelGroups"] = 2, ["modelGroupTypes"] = 2, ["detailGroups"] = 0, ["rooms"] = 3,
             ["roomsUnplaced"] = 1, ["roomsNotEnclosed"] = 1, ["views"] = 1, ["viewsNotOnSheets"] = 0, ["viewTemplates"] = 2,
             ["unusedViewTemplates"] = 1, ["sheets"] = 1, ["viewsWithoutTemplate"] = 0, ["schedules"] = 2,
             ["schedulesNotOnSheets"] = 1, ["unpinnedLevels"] = 0, ["unpinnedLinks"] = 2, ["revitLinks"] = 2,
@@ -328,8 +336,8 @@ public class ModelTests
         };
         Assert.Equal(expected, expected.ToDictionary(kv => kv.Key, kv => root.GetProperty(kv.Key).GetInt32()));
         Assert.Equal(1, root.GetProperty("templatesInUse")[0].GetProperty("views").GetInt32());
-        Assert.Equal(2, root.GetProperty("purgeable").GetInt32());
-        Assert.Equal(new[] { "Family", "ImageType" },
+        Assert.Equal(3, root.GetProperty("purgeable").GetInt32());
+        Assert.Equal(new[] { "Family", "ImageType", "Model Groups" },
             root.GetProperty("purgeableByType").EnumerateArray().Select(t => t.GetProperty("name").GetString()).Order().ToArray());
     }
 

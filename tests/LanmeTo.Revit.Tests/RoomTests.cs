@@ -284,7 +284,9 @@ public class RoomTests
     public void SheetPlacesTheCalloutAndTheRoomElevations()
     {
         var s = Build();
-        var tb = new FamilySymbol(s.Doc, new Family(s.Doc, "A1", BuiltInCategory.OST_TitleBlocks), "Metric");
+        var tb = new FamilySymbol(s.Doc, new Family(s.Doc, "A3", BuiltInCategory.OST_TitleBlocks), "Metric");
+        new Parameter(tb, "Sheet Width", StorageType.Double, 420 / Ft, BuiltInParameter.SHEET_WIDTH);
+        new Parameter(tb, "Sheet Height", StorageType.Double, 297 / Ft, BuiltInParameter.SHEET_HEIGHT);
         var views = J(RoomViews.Run(s.Ui, $"M\tapply\nT\t{s.Elevation.UniqueId}\nR\t{s.Room.UniqueId}\t101 - A|101 - B|101 - C|101 - D"))
             .GetProperty("rows")[0].GetProperty("views").EnumerateArray().Select(v => v.GetString());
 
@@ -303,6 +305,9 @@ public class RoomTests
         var placed = sheet.GetAllPlacedViews();
         Assert.Contains(callout.Id, placed);
         Assert.Equal(5, placed.Count);
+        // The views are laid out on the title block's A3 sheet, not on an A1 one.
+        Assert.All(sheet.GetAllViewports().Select(id => ((Viewport)s.Doc.GetElement(id)!).GetBoxCenter()),
+            c => Assert.True(c.X > 0 && c.X < 420 / Ft && c.Y > 0 && c.Y < 297 / Ft));
     }
 
     [Fact]

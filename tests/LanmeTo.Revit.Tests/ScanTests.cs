@@ -31,6 +31,7 @@ public class ScanTests
         new Parameter(symbol, "Fire Rating", StorageType.String, "30");
         var door = new FamilyInstance(doc, symbol, new XYZ(5, 0, 0), a, level.Id);
         new Parameter(door, "Fire Rating", StorageType.String, "EI 60");
+        new Grid(doc, "A", Line.CreateBound(XYZ.Zero, new XYZ(0, 50, 0)));
         if (workshared) doc.EnableWorksharing("Shared Levels and Grids", "Workset1");
         return new Walls(doc, ui, level, a, curtain, owned, door);
     }
@@ -44,13 +45,17 @@ public class ScanTests
     public void ModelScanReadsElementsOfTheNamedCategories()
     {
         var m = Build("Scan");
-        var r = Json(ModelScan.Run(m.Ui, "C\tOST_Walls\r\nC\tOST_Doors\nC\tOST_Nothing\nP\tFire Rating\nP\tMark\nP\tComments"));
+        // A grid made once worksharing is on goes on the active workset.
+        var later = new Grid(m.Doc, "B", Line.CreateBound(XYZ.Zero, new XYZ(50, 0, 0)));
+        var r = Json(ModelScan.Run(m.Ui, "C\tOST_Walls\r\nC\tOST_Doors\nC\tOST_Nothing\nC\tOST_Grids\nP\tFire Rating\nP\tMark\nP\tComments"));
 
         Assert.True(r.GetProperty("ok").GetBoolean());
-        Assert.Equal(new[] { "OST_Walls:3", "OST_Doors:1" },
+        Assert.Equal(new[] { "OST_Walls:3", "OST_Doors:1", "OST_Grids:2" },
             r.GetProperty("categories").EnumerateArray().Select(c => c.GetProperty("key").GetString() + ":" + c.GetProperty("count").GetInt32()));
         Assert.Equal("OST_Nothing", r.GetProperty("unknown")[0].GetString());
-        Assert.Equal(4, r.GetProperty("elements").GetArrayLength());
+        Assert.Equal(6, r.GetProperty("elements").GetArrayLength());
+        Assert.Equal(new[] { "Shared Levels and Grids", "Workset1" },
+            r.GetProperty("elements").EnumerateArray().Where(e => e.GetProperty("cat").GetString() == "OST_Grids").Select(e => e.GetProperty("workset").GetString()));
 
         var wall = Row(r, m.Basic.UniqueId);
         Assert.Equal("OST_Walls", wall.GetProperty("cat").GetString());
@@ -193,7 +198,6 @@ public class ScanTests
         new ViewSchedule(m.Doc, "Revisions", isTitleblockRevisionSchedule: true);
         new Room(m.Doc, m.Level, "101", "Office", new XYZ(1, 1, 0), 20);
         new Room(m.Doc, m.Level, "102", "Store");
-        new Grid(m.Doc, "A", Line.CreateBound(XYZ.Zero, new XYZ(0, 50, 0)));
         new RevitLinkInstance(m.Doc, new RevitLinkType(m.Doc, "Structure.rvt"));
 
         var items = Json(QuickSearch.Index(m.Ui)).GetProperty("items").EnumerateArray()

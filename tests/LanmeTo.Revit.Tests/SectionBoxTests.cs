@@ -20,7 +20,9 @@ public class SectionBoxTests
         var plan = new ViewPlan(doc, ViewType.FloorPlan, "Level 1", new Level(doc, "Level 1", 0));
         ui.ActiveUIDocument!.ActiveView = plan;
         var a = Model.Box(doc, BuiltInCategory.OST_Walls, 0, 0, 0);
-        var b = Model.Box(doc, BuiltInCategory.OST_Walls, 5, 5, 5);
+        // The second box is kept in its own coordinates, moved by its transform into the model.
+        var b = Model.Box(doc, BuiltInCategory.OST_Walls, 0, 0, 0);
+        b.Box!.Transform = Transform.CreateTranslation(new XYZ(5, 5, 5));
         ui.ActiveUIDocument.Selection.SetElementIds(new[] { a.Id, b.Id });
 
         Assert.Equal(Result.Succeeded, Run(ui));

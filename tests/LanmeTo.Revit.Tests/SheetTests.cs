@@ -155,12 +155,19 @@ public class SheetTests
     public void SheetListAndSheetExportWritePdfAndDwgFilesNamedByThePayload()
     {
         var (doc, ui, sheet, plan) = Sheeted();
-        Model.Change(doc, () => Viewport.Create(doc, sheet.Id, plan.Id, XYZ.Zero));
+        new Revision(doc, "İhale");
+        var latest = new Revision(doc, "Uygulama");
+        Model.Change(doc, () =>
+        {
+            Viewport.Create(doc, sheet.Id, plan.Id, XYZ.Zero);
+            sheet.SetAdditionalRevisionIds(new[] { latest.Id });
+        });
         new ExportDWGSettings(doc, "AIA");
         var dir = Folder();
 
         var list = Reply(SheetExport.List(ui));
         Assert.True(list.GetProperty("sheets")[0].GetProperty("printable").GetBoolean());
+        Assert.Equal("2", list.GetProperty("sheets")[0].GetProperty("revision").GetString());
         Assert.Equal("[\"AIA\"]", list.GetProperty("dwgSetups").GetRawText());
 
         var payload = $"F\tpdf\nF\tdwg\nD\tAIA\nO\t{dir}\nE\t{sheet.UniqueId}\tA-101 Ground";
@@ -200,6 +207,8 @@ public class SheetTests
     {
         var (doc, ui) = Model.Project("Proje");
         var wall = Model.Box(doc, BuiltInCategory.OST_Walls, 0, 0, 0, name: "Duvar");
+        Model.Box(doc, BuiltInCategory.OST_Rooms, 0, 0, 0, name: "Oda");
+        new Revision(doc, "Görüş için");
         var coord = new View3D(doc, "Coord");
         var dir = Folder();
 
@@ -207,10 +216,15 @@ public class SheetTests
         Assert.True(info.GetProperty("available").GetBoolean());
         Assert.Equal(coord.UniqueId, info.GetProperty("views")[0].GetProperty("uniqueId").GetString());
 
-        var reply = Reply(NwcExport.Run(ui, $"C\tinternal\nW\t1\nD\t{dir}\nE\tmodel\tWhole model\nE\t{coord.UniqueId}\tCoord"));
+        var reply = Reply(NwcExport.Run(ui, $"C\tinternal\nW\t1\nP\tnone\nD\t{dir}\nE\tmodel\tWhole model\nE\t{coord.UniqueId}\tCoord"));
         Assert.Equal(new[] { "done", "done" }, Statuses(reply));
         Assert.Equal("Coord.nwc", reply.GetProperty("rows")[1].GetProperty("file").GetString());
-        Assert.Contains(wall.Id + "\tWalls\tDuvar", File.ReadAllText(Path.Combine(dir, "Whole model.nwc")));
+        var nwc = File.ReadAllText(Path.Combine(dir, "Whole model.nwc"));
+        Assert.Contains(wall.Id + "\tWalls\tDuvar", nwc);
+        // Rooms only with R 1; revisions are annotation, not model items.
+        Assert.StartsWith("NWC Internal links=False levels=True parameters=None\n", nwc);
+        Assert.DoesNotContain("Oda", nwc);
+        Assert.DoesNotContain("Revisions", nwc);
         Assert.True(File.Exists(Path.Combine(dir, "Coord.nwc")));
     }
 

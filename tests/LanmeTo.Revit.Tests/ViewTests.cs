@@ -192,8 +192,9 @@ public class ViewTests
         var wall = Model.Box(doc, BuiltInCategory.OST_Walls, 0, 0, 0);
         doc.EnableWorksharing("Shared Levels and Grids", "Architecture");
         var structure = Model.Change(doc, () => Workset.Create(doc, "Structure"));
+        doc.GetWorksetTable().SetActiveWorksetId(structure.Id);
         var beam = Model.Box(doc, BuiltInCategory.OST_StructuralFraming, 5, 0, 0);
-        new Parameter(beam, "Workset", StorageType.Integer, structure.Id.IntegerValue, BuiltInParameter.ELEM_PARTITION_PARAM);
+        doc.GetWorksetTable().SetActiveWorksetId(new WorksetId(2));
         var room = Model.Box(doc, BuiltInCategory.OST_Rooms, 9, 0, 0);
         var strLink = new RevitLinkInstance(doc, new RevitLinkType(doc, "Structure.rvt"));
         var mepLink = new RevitLinkInstance(doc, new RevitLinkType(doc, "MEP.rvt"));
