@@ -165,9 +165,6 @@ internal static class CoordViews
                     {
                         view = View3D.CreateIsometric(doc, type3d.Id);
                         view.Name = name;
-                        // The new view is added so that a later row with the same name updates it
-                        // rather than creating a second one.
-                        allViews.Add(view);
                     }
                     // The template is cleared first so the visibility settings below are made on
                     // the view itself.
@@ -222,6 +219,9 @@ internal static class CoordViews
                     }
 
                     sub.Commit();
+                    // A new view is added once its row has kept it, so that a later row with the
+                    // same name updates it rather than creating a second one.
+                    if (existing is null) allViews.Add(view);
                     done++;
                     rows.Add((name, existing is not null ? "updated" : "created", ""));
                 }
@@ -243,7 +243,12 @@ internal static class CoordViews
                 // undone.
                 if (done > 0)
                 {
-                    tx.Commit();
+                    // A commit that Revit rolls back keeps no view: those rows failed.
+                    if (tx.Commit() != TransactionStatus.Committed)
+                    {
+                        rows = rows.Select(r => r.Item2 is "created" or "updated" ? (r.Item1, "failed", "Revit değişikliği geri aldı. / Revit rolled the change back.") : r).ToList();
+                        done = 0;
+                    }
                 }
                 else
                 {

@@ -64,11 +64,11 @@ internal static class ParamWrite
                 // The same type twice in one transaction is written once.
                 var key = r.Level == "type" ? r.Owner!.Id.Value.ToString(CultureInfo.InvariantCulture) + "\t" + r.Name : "";
                 // The later row for an already written type is reported as written but not
-                // counted.
-                if (key.Length > 0 && !doneTypes.Add(key)) { r.Status = "written"; continue; }
+                // counted; after a failed write it tries again.
+                if (key.Length > 0 && doneTypes.Contains(key)) { r.Status = "written"; continue; }
                 try
                 {
-                    if (Set(r)) { r.Status = "written"; written++; }
+                    if (Set(r)) { r.Status = "written"; written++; doneTypes.Add(key); }
                     else { r.Status = "failed"; r.Message = "Revit değeri kabul etmedi. / Revit did not accept the value."; }
                 }
                 catch (Exception ex)
@@ -78,8 +78,10 @@ internal static class ParamWrite
                 }
             }
             // Commits when at least one write succeeded, keeping those writes even though other
-            // rows failed. Rolls back when none did.
-            if (written > 0) tx.Commit(); else tx.RollBack();
+            // rows failed. Rolls back when none did. A commit that Revit rolls back wrote nothing.
+            if (written == 0) tx.RollBack();
+            else if (tx.Commit() != TransactionStatus.Committed)
+                foreach (var r in rows.Where(x => x.Status == "written")) { r.Status = "failed"; r.Message = "Revit değişikliği geri aldı. / Revit rolled the change back."; }
         }
 
         var sb = new StringBuilder();

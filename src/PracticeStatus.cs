@@ -34,7 +34,7 @@ internal sealed class PracticeStatus : IDisposable
     /// or on the title when there is no path.
     /// </summary>
     private static string Key(Document doc) =>
-        doc.IsModelInCloud ? "cloud:" + doc.Title : (doc.PathName ?? doc.Title);
+        doc.IsModelInCloud ? "cloud:" + doc.Title : (string.IsNullOrEmpty(doc.PathName) ? doc.Title : doc.PathName);
 
     private void OnOpened(object? sender, DocumentOpenedEventArgs e)
     {

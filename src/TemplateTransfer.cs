@@ -158,7 +158,8 @@ internal static class TemplateTransfer
                 // batch.
                 ICollection<ElementId> created = ElementTransformUtils.CopyElements(
                     srcDoc, ids, doc, Transform.Identity, cpo);
-                tx.Commit();
+                // A commit that Revit rolls back leaves no created view: every pending row failed.
+                if (tx.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit kopyayı geri aldı. / Revit rolled the copy back.");
                 // A pending row counts as copied only if a created view carries its name. Any
                 // other pending row is reported as renamed.
                 var createdNames = new HashSet<string>(created.Select(id => doc.GetElement(id)).OfType<View>().Select(v => v.Name), StringComparer.OrdinalIgnoreCase);
@@ -292,7 +293,19 @@ internal static class TemplateTransfer
 
         if (count > 0)
         {
-            tx.Commit();
+            // A commit that Revit rolls back replaced nothing.
+            if (tx.Commit() != TransactionStatus.Committed)
+            {
+                for (var i = 0; i < status.Count; i++)
+                {
+                    if (status[i].Status == "replaced")
+                    {
+                        status[i] = (status[i].Name, "failed", "Revit değişikliği geri aldı. / Revit rolled the change back.");
+                    }
+                }
+
+                count = 0;
+            }
         }
         else
         {

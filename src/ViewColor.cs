@@ -74,6 +74,8 @@ internal static class ViewColor
         var fill = SolidFill(doc);
         var missing = new List<string>();
         int done = 0, restored = 0;
+        // Restored entries leave Before only once the transaction is committed; a rollback keeps them.
+        var restoredKeys = new List<string>();
         // Keys carry document path, title and view id, so the same element id in another view or
         // file keeps its own saved state. Example: "A.rvt|A|312|" + "4512".
         var banner = doc.PathName + "|" + doc.Title + "|" + view.Id.Value.ToString(CultureInfo.InvariantCulture) + "|";
@@ -96,9 +98,9 @@ internal static class ViewColor
                     if (Before.TryGetValue(key, out var prior))
                     {
                         view.SetElementOverrides(element.Id, prior);
-                        // The entry is dropped after restoring, so clearing the same element again
+                        // The entry is dropped after the commit, so clearing the same element again
                         // falls to the reset branch.
-                        Before.Remove(key);
+                        restoredKeys.Add(key);
                         restored++;
                     }
                     else
@@ -140,7 +142,8 @@ internal static class ViewColor
                 done++;
             }
 
-            tx.Commit();
+            if (tx.Commit() != TransactionStatus.Committed) return Fail("failed", "Revit değişikliği geri aldı. / Revit rolled the change back.");
+            foreach (var k in restoredKeys) Before.Remove(k);
         }
         catch (Exception ex)
         {

@@ -525,8 +525,9 @@ internal static class ViewTemplateStandard
                     rows.Add(Row(want.Name, status, diff, warnings.OrderBy(w => w).ToList(), warning));
                 }
                 // This commits even when some rows failed; their sub-transactions were already
-                // rolled back.
-                txn?.Commit();
+                // rolled back. A commit that Revit rolls back wrote no template.
+                if (txn is not null && txn.Commit() != TransactionStatus.Committed)
+                    return Fail("vtApply", "failed", "Revit değişikliği geri aldı. / Revit rolled the change back.");
             }
             finally { txn?.Dispose(); }
         }
@@ -572,7 +573,10 @@ internal static class ViewTemplateStandard
         if (want.Discipline.Length > 0 && Enum.TryParse(want.Discipline, out ViewDiscipline disc))
             Try(() => { if (target.HasViewDiscipline()) target.Discipline = disc; });
         if (Enum.TryParse(want.Display, out DisplayStyle ds)) Try(() => target.DisplayStyle = ds);
-        if (want.Phase.Length > 0 && phases.TryGetValue(want.Phase, out var phaseId))
+        // A recipe without a phase filter clears the template's own.
+        if (want.Phase.Length == 0)
+            Try(() => target.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER)?.Set(ElementId.InvalidElementId));
+        else if (phases.TryGetValue(want.Phase, out var phaseId))
             Try(() => target.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER)?.Set(phaseId));
 
         if (want.Range is not null && target is ViewPlan vp)

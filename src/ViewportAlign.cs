@@ -177,8 +177,9 @@ internal static class ViewportAlign
                 }
                 // An exception that escapes the per-row handling skips this commit. The
                 // transaction is then disposed uncommitted, and the caller gets only a Fail result
-                // with no rows.
-                tx?.Commit();
+                // with no rows, as it does when Revit rolls the commit back.
+                if (tx is not null && tx.Commit() != TransactionStatus.Committed)
+                    return Fail("viewportAlign", "failed", "Revit değişikliği geri aldı. / Revit rolled the change back.");
             }
             finally { tx?.Dispose(); }
         }

@@ -409,6 +409,7 @@ public partial class Transaction : IDisposable
     {
         if (status != TransactionStatus.Started)
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
+        foreach (var updater in document.Updaters.ToList()) updater.Execute(new UpdaterData(document));
         var preprocessor = options.GetFailuresPreprocessor();
         if (preprocessor is not null && document.PendingFailures.Count > 0)
         {
@@ -416,6 +417,8 @@ public partial class Transaction : IDisposable
             if (preprocessor.PreprocessFailures(accessor) == FailureProcessingResult.ProceedWithRollBack)
                 return RollBack();
         }
+        // An error that nothing resolved makes Revit's failure handling roll the transaction back.
+        if (document.PendingFailures.Any(m => m.Severity >= FailureSeverity.Error)) return RollBack();
         document.Warnings.AddRange(document.PendingFailures.Where(m => m.Severity == FailureSeverity.Warning));
         document.PendingFailures.Clear();
         document.Open.Pop();

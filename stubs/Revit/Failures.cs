@@ -1,6 +1,8 @@
 // A stand-in for Revit's API (RevitAPI.dll), written from the add-in's calls: warnings and the
 // failure handling of a transaction. A warning posted inside a transaction goes to the transaction's
-// preprocessor at Commit; what is left stays on the document's warning list.
+// preprocessor at Commit; what is left stays on the document's warning list, and an error left
+// rolls the transaction back. Another add-in's updater runs at each commit (the stand-in keeps no
+// triggers) and may post failures of its own.
 namespace Autodesk.Revit.DB;
 
 public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
@@ -74,6 +76,7 @@ public partial class Document
 {
     internal readonly List<FailureMessage> PendingFailures = new();
     internal readonly List<FailureMessage> Warnings = new();
+    internal readonly List<IUpdater> Updaters = new();
 
     /// <summary>Posts a failure in the open transaction; Commit hands it to the preprocessor.</summary>
     public void PostFailure(FailureMessage message)
@@ -84,4 +87,21 @@ public partial class Document
 
     public IList<FailureMessage> GetWarnings() =>
         Warnings.Where(w => w.GetFailingElements().All(id => GetElement(id) is not null)).ToList();
+}
+
+public interface IUpdater
+{
+    void Execute(UpdaterData data);
+}
+
+public partial class UpdaterData
+{
+    private readonly Document document;
+    internal UpdaterData(Document document) { this.document = document; }
+    public Document GetDocument() => document;
+}
+
+public static partial class UpdaterRegistry
+{
+    public static void RegisterUpdater(IUpdater updater, Document document) => document.Updaters.Add(updater);
 }

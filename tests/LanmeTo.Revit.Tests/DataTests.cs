@@ -203,6 +203,19 @@ public class DataTests
         Assert.Equal(900 / Ft, m.DoorType.LookupParameter("Width")!.AsDouble(), 9);
         Assert.Equal("", m.Door2.LookupParameter("Fire Rating")!.AsString());
         Assert.False(m.Doc.IsModifiable);
+
+        // Revit's failure handling rolls the commit back: no row was written.
+        UpdaterRegistry.RegisterUpdater(new PostsError(), m.Doc);
+        reply = Parse(ParamWrite.Run(m.Ui, $"M\tapply\nV\t{d1}\tFire Rating\tEI30"));
+        Assert.Equal(new[] { "failed" }, Statuses(reply));
+        Assert.Equal("EI90", m.Door.LookupParameter("Fire Rating")!.AsString());
+    }
+
+    /// <summary>Another add-in's updater that leaves an error on every commit.</summary>
+    private sealed class PostsError : IUpdater
+    {
+        public void Execute(UpdaterData data) => data.GetDocument().PostFailure(
+            new FailureMessage(new FailureDefinitionId(Guid.NewGuid())) { Severity = FailureSeverity.Error, Description = "Cannot keep the change." });
     }
 
     /// <summary>A project with a drafting type and two text types, 2.5 and 3.5 mm.</summary>
