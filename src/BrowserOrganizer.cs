@@ -293,7 +293,7 @@ internal sealed class BrowserOrganizer
         }
     }
 
-    /// <summary>Stage 2 — runs OFF Revit's main thread, drives its own window and reports back.</summary>
+    /// <summary>Runs OFF Revit's main thread, drives its own window and reports back.</summary>
     private void Run(int gen, int pid, bool tickOnly)
     {
         var touched = new List<nint>();
@@ -644,8 +644,8 @@ internal sealed class BrowserOrganizer
         // The row height sets both offsets, so the click lands half a row in from the left edge,
         // centred vertically. The floor of 8 keeps a zero-height rect at 4,4. For example, a row
         // with Top 34 and Bottom 51 gives a click at (Left + 8, 42).
-        var width = Math.Max(8, rect.Bottom - rect.Top);
-        var lParam = MakeLParam(rect.Left + (width / 2), rect.Top + (width / 2));
+        var rowHeight = Math.Max(8, rect.Bottom - rect.Top);
+        var lParam = MakeLParam(rect.Left + (rowHeight / 2), rect.Top + (rowHeight / 2));
         // The click is posted and returns at once, so the 300 ms pause lets the list handle both
         // messages before OK is checked.
         PostMessage(list, WM_LBUTTONDOWN, new nint(MK_LBUTTON), lParam);
@@ -831,7 +831,7 @@ internal sealed class BrowserOrganizer
 
     // ---- plumbing -----------------------------------------------------------------------------
 
-    /// <summary>Ends the attempt: bumping the generation keeps the stage-2 task from answering later.</summary>
+    /// <summary>Ends the attempt: bumping the generation keeps the task from answering later.</summary>
     private void Done(string json)
     {
         // The generation is bumped before _running is cleared, so a drive from this attempt is

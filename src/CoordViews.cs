@@ -187,7 +187,7 @@ internal static class CoordViews
                         foreach (var ws in worksets)
                         {
                             var wid = ws.Id.IntegerValue;
-                            // The comparison uses the same string form as the check at 121.
+                            // The comparison uses the same string form as the check above.
                             if (wid.ToString(CultureInfo.InvariantCulture) != id)
                             {
                                 view.SetWorksetVisibility(ws.Id, WorksetVisibility.Hidden);

@@ -89,7 +89,7 @@ internal static class DuplicateWalls
                 .Append(",\"owned\":").Append(OwnedByOther(doc, wall.Id) ? "true" : "false")
                 .Append(",\"level\":").Append(Json.Str(LevelName(doc, wall)))
                 .Append(",\"type\":").Append(Json.Str(doc.GetElement(wall.GetTypeId())?.Name ?? ""));
-            // Appends into the open wall object, which is closed at 398.
+            // Appends into the open wall object, which is closed after the insert list.
             WarningScan.AppendWall(doc, wall, sb);
             // Yerleşik listesi: her eleman için tür kimliği ve konumu (mm).
             sb.Append(",\"insertList\":[");
