@@ -14,7 +14,7 @@ internal static class RoomSheet
     /// Revit works in feet internally, so millimetre values are divided by this to get feet. For
     /// example, 500 mm / 304.8 ≈ 1.64 ft.
     /// </summary>
-    private const double Mm = 304.8;
+    private const double MmPerFoot = 304.8;
     private const string NoModel = "Açık bir proje modeli yok. / No project model is open.";
 
     /// <summary>Aktif projedeki yerleşik ve alanlı odaları, başlık bloğu
@@ -214,7 +214,7 @@ internal static class RoomSheet
                             var bb = room.get_BoundingBox(null); // oda çevresi, mm payı
                             // The pad is applied only in X and Y, while Z keeps the room's own
                             // extent.
-                            var pad = calloutMm / Mm;
+                            var pad = calloutMm / MmPerFoot;
                             var callout = ViewSection.CreateCallout(
                                 doc, planView.Id, planView.GetTypeId(),
                                 new XYZ(bb.Min.X - pad, bb.Min.Y - pad, bb.Min.Z),
@@ -296,7 +296,7 @@ internal static class RoomSheet
         if (max.U - min.U < 0.1 || max.V - min.V < 0.1) // boş/yetersiz sheet → A1 varsayımı
         {
             min = new UV(0, 0);
-            max = new UV(841 / Mm, 594 / Mm);
+            max = new UV(841 / MmPerFoot, 594 / MmPerFoot);
         }
         // Each side is inset by 8% of its length. For A1, the 841 mm width loses about 67 mm on
         // each side.

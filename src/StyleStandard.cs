@@ -17,7 +17,7 @@ internal static class StyleStandard
     private const string NoModel = "Açık bir proje modeli yok. / No project model is open.";
 
     // Revit lengths are internal feet.
-    private const double Mm = 304.8;
+    private const double MmPerFoot = 304.8;
 
     private sealed class TextStyle
     {
@@ -58,7 +58,7 @@ internal static class StyleStandard
         {
             Name = t.Name,
             Font = t.get_Parameter(BuiltInParameter.TEXT_FONT)?.AsString() ?? "",
-            SizeMm = Math.Round(D(BuiltInParameter.TEXT_SIZE) * Mm, 2),
+            SizeMm = Math.Round(D(BuiltInParameter.TEXT_SIZE) * MmPerFoot, 2),
             Width = Math.Round(D(BuiltInParameter.TEXT_WIDTH_SCALE), 2),
             Bold = I(BuiltInParameter.TEXT_STYLE_BOLD) == 1,
             Italic = I(BuiltInParameter.TEXT_STYLE_ITALIC) == 1,
@@ -256,7 +256,7 @@ internal static class StyleStandard
     {
         var c = ParseColor(want.Color);
         t.get_Parameter(BuiltInParameter.TEXT_FONT)?.Set(want.Font);
-        t.get_Parameter(BuiltInParameter.TEXT_SIZE)?.Set(want.SizeMm / Mm);
+        t.get_Parameter(BuiltInParameter.TEXT_SIZE)?.Set(want.SizeMm / MmPerFoot);
         t.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.Set(want.Width);
         t.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD)?.Set(want.Bold ? 1 : 0);
         t.get_Parameter(BuiltInParameter.TEXT_STYLE_ITALIC)?.Set(want.Italic ? 1 : 0);

@@ -24,7 +24,7 @@ namespace LanmeTo.Revit
         /// <summary>
         /// Millimetres per foot. Revit stores lengths in feet.
         /// </summary>
-        private const double Mm = 304.8;
+        private const double MmPerFoot = 304.8;
 
         public static string Run(UIApplication ui, string payload)
         {
@@ -108,7 +108,7 @@ namespace LanmeTo.Revit
                 .FirstOrDefault(t => t.ViewFamily == ViewFamily.Drafting);
             // TEXT_SIZE is in feet. A type without it counts as size 0.
             TextNoteType text = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>()
-                .OrderBy(t => Math.Abs((t.get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 0) * Mm - textMm))
+                .OrderBy(t => Math.Abs((t.get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 0) * MmPerFoot - textMm))
                 .FirstOrDefault();
 
             // The checks run in this order, so a taken name hides a missing drafting type. A
@@ -123,7 +123,7 @@ namespace LanmeTo.Revit
                 try
                 {
                     // At scale 50, a 30 mm column becomes 30 × 50 / 304.8 ≈ 4.92 feet in the view.
-                    double k = scale / Mm;   // sheet millimetres to the view drawing's feet
+                    double k = scale / MmPerFoot;   // sheet millimetres to the view drawing's feet
                     ViewDrafting view = ViewDrafting.Create(doc, type.Id);
                     view.Name = name;
                     view.Scale = scale;

@@ -10,7 +10,7 @@ namespace LanmeTo.Revit;
 internal static class TitleBlockStandard
 {
     // Revit lengths are internal feet.
-    private const double Mm = 304.8;
+    private const double MmPerFoot = 304.8;
 
     /// <summary>
     /// Lists every title block type of the open model with its sheet size (from a sample of its
@@ -65,8 +65,8 @@ internal static class TitleBlockStandard
                 // 304.8 = 839.99, written as 840.
                 sb.Append("{\"family\":").Append(Json.Str(type.FamilyName)).Append(",\"type\":").Append(Json.Str(type.Name))
                     .Append(",\"uid\":").Append(Json.Str(type.UniqueId))
-                    .Append(",\"widthMm\":").Append(Math.Round(width * Mm).ToString(System.Globalization.CultureInfo.InvariantCulture))
-                    .Append(",\"heightMm\":").Append(Math.Round(height * Mm).ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Append(",\"widthMm\":").Append(Math.Round(width * MmPerFoot).ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    .Append(",\"heightMm\":").Append(Math.Round(height * MmPerFoot).ToString(System.Globalization.CultureInfo.InvariantCulture))
                     .Append(",\"used\":").Append((used?.Count ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture))
                     .Append('}');
             }

@@ -11,7 +11,7 @@ namespace LanmeTo.Revit;
 /// </summary>
 internal static class ViewRange
 {
-    private const double Mm = 304.8; // 1 ft
+    private const double MmPerFoot = 304.8; // 1 ft
     private const string NoModel = "Açık bir proje modeli yok. / No project model is open.";
 
     private static readonly (string Key, PlanViewPlane Plane)[] Planes =
@@ -60,7 +60,7 @@ internal static class ViewRange
                   .Append(",\"range\":{");
                 sb.Append(string.Join(",", Planes.Select(p =>
                     Json.Str(p.Key) + ":{\"level\":" + Json.Str(LevelKey(doc, v, vr.GetLevelId(p.Plane)))
-                    + ",\"offsetMm\":" + Math.Round(vr.GetOffset(p.Plane) * Mm, 1)
+                    + ",\"offsetMm\":" + Math.Round(vr.GetOffset(p.Plane) * MmPerFoot, 1)
                         .ToString(CultureInfo.InvariantCulture) + "}")));
                 sb.Append("}}");
             }
@@ -132,7 +132,7 @@ internal static class ViewRange
         if (ui.ActiveUIDocument?.Document is not { } doc || doc.IsFamilyDocument)
             return Fail("rangeApply", "noDocument", NoModel);
         bool apply = false;
-        var apply_ = new List<(PlanViewPlane, string, double)>();
+        var settings = new List<(PlanViewPlane, string, double)>();
         var views = new List<string>();
         foreach (var ln in (payload ?? "").Split('\n'))
         {
@@ -142,7 +142,7 @@ internal static class ViewRange
             else if (p[0] == "P" && p.Length >= 4
                 && Planes.FirstOrDefault(x => x.Key == p[1].Trim()).Key is not null
                 && double.TryParse(p[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var off))
-                apply_.Add((Planes.First(x => x.Key == p[1].Trim()).Plane, p[2].Trim(), off));
+                settings.Add((Planes.First(x => x.Key == p[1].Trim()).Plane, p[2].Trim(), off));
             else if (p[0] == "V" && p.Length >= 2) views.Add(p[1].Trim());
         }
         var rows = new List<string>();
@@ -177,13 +177,13 @@ internal static class ViewRange
                             var vr = v.GetViewRange();
                             // Settings apply in payload order, so a plane listed twice ends with
                             // its last setting.
-                            foreach (var (plane, key, off) in apply_)
+                            foreach (var (plane, key, off) in settings)
                             {
                                 vr.SetLevelId(plane, LevelId(key));
                                 // For "unlimited" the offset from the payload is ignored and the
                                 // plane's existing offset stays.
                                 if (key != "unlimited")
-                                    vr.SetOffset(plane, off / Mm);
+                                    vr.SetOffset(plane, off / MmPerFoot);
                             }
                             // The whole range is written in one call. If Revit rejects the
                             // combination, the sub-transaction rolls back and the row reports

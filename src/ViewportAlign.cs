@@ -15,7 +15,7 @@ internal static class ViewportAlign
     /// Revit stores lengths in feet, and 1 ft is 304.8 mm. So 152.4 mm becomes 0.5 ft, and a box
     /// center X of 2 ft is reported as 609.60.
     /// </summary>
-    private const double Mm = 304.8; // 1 ft
+    private const double MmPerFoot = 304.8; // 1 ft
     private const string NoModel = "Açık bir proje modeli yok. / No project model is open.";
 
     /// <summary>
@@ -50,15 +50,15 @@ internal static class ViewportAlign
                   .Append(",\"number\":").Append(Json.Str(s.SheetNumber))
                   .Append(",\"name\":").Append(Json.Str(s.Name))
                   .Append(",\"viewports\":[");
-                bool fv = true;
+                bool firstViewport = true;
                 if (vps.TryGetValue(s.Id, out var list))
                     foreach (var vp in list)
                     {
-                        // Viewports whose view cannot be resolved are skipped. The fv flag only
+                        // Viewports whose view cannot be resolved are skipped. The firstViewport flag only
                         // tracks viewports actually written, so the commas stay correct.
                         if (doc.GetElement(vp.ViewId) is not View view) continue;
-                        if (!fv) sb.Append(',');
-                        fv = false;
+                        if (!firstViewport) sb.Append(',');
+                        firstViewport = false;
                         AppendViewport(sb, vp, view);
                     }
                 sb.Append("]}");
@@ -78,7 +78,7 @@ internal static class ViewportAlign
           .Append(",\"level\":").Append(Json.Str(lvl))
           .Append(",\"scale\":").Append(v.Scale.ToString(CultureInfo.InvariantCulture))
           .Append(",\"rotation\":").Append(Json.Str(vp.Rotation.ToString()))
-          .Append(",\"center\":[").Append(N(c.X * Mm, "F2")).Append(',').Append(N(c.Y * Mm, "F2")).Append(']')
+          .Append(",\"center\":[").Append(N(c.X * MmPerFoot, "F2")).Append(',').Append(N(c.Y * MmPerFoot, "F2")).Append(']')
           .Append(",\"pinned\":").Append(vp.Pinned ? "true" : "false");
         // Görünüm portu: projection-to-sheet transform maps viewport-local
         // coords to sheet coordinates (origin/basis).
@@ -89,7 +89,7 @@ internal static class ViewportAlign
             if (vp.HasViewportTransforms())
             {
                 var t = vp.GetProjectionToSheetTransform();
-                sb.Append(",\"origin\":[").Append(N(t.Origin.X * Mm, "F2")).Append(',').Append(N(t.Origin.Y * Mm, "F2")).Append(']')
+                sb.Append(",\"origin\":[").Append(N(t.Origin.X * MmPerFoot, "F2")).Append(',').Append(N(t.Origin.Y * MmPerFoot, "F2")).Append(']')
                   .Append(",\"basis\":[").Append(N(t.BasisX.X, "R")).Append(',').Append(N(t.BasisX.Y, "R")).Append(']');
             }
         }
@@ -159,7 +159,7 @@ internal static class ViewportAlign
                             // A pinned viewport is unpinned only for the move and re-pinned
                             // afterwards. Its pin state is unchanged when the move succeeds.
                             if (pinned) vp.Pinned = false;
-                            vp.SetBoxCenter(vp.GetBoxCenter() + new XYZ(dxMm / Mm, dyMm / Mm, 0));
+                            vp.SetBoxCenter(vp.GetBoxCenter() + new XYZ(dxMm / MmPerFoot, dyMm / MmPerFoot, 0));
                             if (pinned) vp.Pinned = true;
                             sub.Commit();
                             status = "moved";
