@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
-using BimId = LanmeTo.Revit.IfcGuid;
 
 namespace LanmeTo.Revit;
 
@@ -40,9 +39,9 @@ internal static class ElementLookup
         var found = new Dictionary<string, Element>(StringComparer.Ordinal);
         var wanted = new List<string>();
         var unique = new HashSet<string>(StringComparer.Ordinal);
-        // Ids that fail BimId.IsValid, and repeats, are dropped before any query, so the logged
+        // Ids that fail IfcGuid.IsValid, and repeats, are dropped before any query, so the logged
         // counts are of distinct valid ids.
-        foreach(var id in globalIds) if(BimId.IsValid(id) && unique.Add(id)) wanted.Add(id);
+        foreach(var id in globalIds) if(IfcGuid.IsValid(id) && unique.Add(id)) wanted.Add(id);
         if(wanted.Count == 0) return found;
 
         var timer = Stopwatch.StartNew();
@@ -112,7 +111,7 @@ internal static class ElementLookup
         {
             try
             {
-                if(BimId.Compress(ExportUtils.GetExportId(doc, e.Id)) == globalId) return e;
+                if(IfcGuid.Compress(ExportUtils.GetExportId(doc, e.Id)) == globalId) return e;
             }
             catch { }
         }
@@ -140,7 +139,7 @@ internal static class ElementLookup
         {
             n++;
             string guid;
-            try { guid = BimId.Compress(ExportUtils.GetExportId(doc, id)); }
+            try { guid = IfcGuid.Compress(ExportUtils.GetExportId(doc, id)); }
             catch { continue; }
             // Remove rather than Contains: each guid is claimed by the first element that exports
             // it, and the loop ends once all are found.

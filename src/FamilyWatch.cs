@@ -110,8 +110,7 @@ internal sealed class FamilyWatch : IDisposable
             if (new FilteredElementCollector(doc).OfClass(typeof(Family)).Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase))) return;
             // This is reached only for a new, unapproved family in a project model.
             e.Cancel();
-            var rms = $"{{\"type\":\"familyBlocked\",\"name\":{Json.Str(name)},\"file\":{Json.Str(file)},\"document\":{Json.Str(doc.Title)},\"at\":{Json.Str(DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture))}}}";
-            _send(rms);
+            _send($"{{\"type\":\"familyBlocked\",\"name\":{Json.Str(name)},\"file\":{Json.Str(file)},\"document\":{Json.Str(doc.Title)},\"at\":{Json.Str(DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture))}}}");
         }
         catch (Exception ex) { Log.Write("FamilyWatch block", ex); }
     }

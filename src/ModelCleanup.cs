@@ -431,8 +431,7 @@ internal static class ModelCleanup
             switch (kind)
             {
                 case "purge":
-                    var cat = e.Category;
-                    return cat?.Name ?? e.GetType().Name;
+                    return e.Category?.Name ?? e.GetType().Name;
                 case "template":
                 case "view":
                     return ((View)e).ViewType.ToString();

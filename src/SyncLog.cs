@@ -49,8 +49,7 @@ internal sealed class SyncLog : IDisposable
     {
         if (!doc.IsModelInCloud)
         {
-            var path = doc.PathName;
-            return path ?? doc.Title;
+            return doc.PathName ?? doc.Title;
         }
         // The "cloud:" prefix keeps a cloud model's title from colliding with a local key of the
         // same text.

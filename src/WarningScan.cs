@@ -64,29 +64,29 @@ internal static class WarningScan
                 try { ids.AddRange(w.GetFailingElements()); } catch (Exception) { /* orphan: yok */ }
                 try { ids.AddRange(w.GetAdditionalElements()); } catch (Exception) { /* orphan: yok */ }
                 var refs = new List<int>();
-                int noDoc = 0;
+                int more = 0;
                 // Distinct stops an element listed as both failing and additional from being
                 // referenced twice by one warning.
                 foreach (ElementId id in ids.Distinct())
                 {
                     // After 20 references for one warning, further elements are only counted in
                     // "more" and are not written.
-                    if (refs.Count >= MaxPerWarning) { noDoc++; continue; }
-                    long key2 = IdValue(id);
-                    if (!nodes.TryGetValue(key2, out int r))
+                    if (refs.Count >= MaxPerWarning) { more++; continue; }
+                    long elementKey = IdValue(id);
+                    if (!nodes.TryGetValue(elementKey, out int r))
                     {
                         // Once 40000 distinct elements are stored, new ones are only counted and
                         // the reply is marked truncated. Elements already stored can still be
                         // referenced.
-                        if (nodes.Count >= MaxElements) { noDoc++; truncated = true; continue; }
+                        if (nodes.Count >= MaxElements) { more++; truncated = true; continue; }
                         Element? e = doc.GetElement(id);
                         // Eleman silinmiş olabilir; referans konumu boş kalmasın, ignore edilmiş sayılır.
-                        if (e is null) { noDoc++; continue; }
+                        if (e is null) { more++; continue; }
                         // r is taken before the insert, so it equals the element's zero-based
                         // position in "elements". The comma below relies on r being 0 only for the
                         // first element.
                         r = nodes.Count;
-                        nodes[key2] = r;
+                        nodes[elementKey] = r;
                         if (r > 0) { nodesSb.Append(','); }
                         AppendElement(doc, e, nodesSb);
                     }
@@ -98,7 +98,7 @@ internal static class WarningScan
                     .Append(string.Join(",", refs)).Append(']');
                 // "more" is left out when zero. It adds up deleted elements and elements cut by
                 // either cap.
-                if (noDoc > 0) { outSb.Append(",\"more\":").Append(noDoc); }
+                if (more > 0) { outSb.Append(",\"more\":").Append(more); }
                 outSb.Append('}');
             }
             var sb = new StringBuilder(nodesSb.Length + outSb.Length + 4096);
@@ -197,7 +197,7 @@ internal static class WarningScan
             XYZ m = c.Evaluate(0.5, true);
             int inserts = 0;
             // If this fails, inserts stays 0 while the other wall fields are still written.
-            try { inserts = ((HostObject)w).FindInserts(true, false, false, false).Count; }
+            try { inserts = w.FindInserts(true, false, false, false).Count; }
             catch (Exception) { }
             sb.Append(",\"wall\":{\"typeUid\":").Append(Json.Str(doc.GetElement(w.GetTypeId())?.UniqueId ?? ""))
                 .Append(",\"a\":").Append(P(a)).Append(",\"b\":").Append(P(b)).Append(",\"m\":").Append(P(m))
@@ -285,8 +285,7 @@ internal static class WarningScan
     {
         try
         {
-            FailureSeverity s = w.GetSeverity();
-            return s.ToString();
+            return w.GetSeverity().ToString();
         }
         catch (Exception)
         {
