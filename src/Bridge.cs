@@ -160,8 +160,8 @@ namespace LanmeTo.Revit
                     var action = command.Substring(0, sep);
                     if (action == "organize")
                     {
-                        var ordered = SetupApplier.Parse(command.Substring(sep + 1));
-                        _organizer.Start(ui, ordered.BrowserGroups, ordered.BrowserSort);
+                        var setup = SetupApplier.Parse(command.Substring(sep + 1));
+                        _organizer.Start(ui, setup.BrowserGroups, setup.BrowserSort);
                         return;
                     }
                     if (action == "issue-goto") { Send(_issues.Goto(ui, command.Substring(sep + 1))); return; }

@@ -29,17 +29,17 @@ internal static class ModelHealth
 
         // The JSON is built by hand, so every later field must start with a comma and every string
         // must go through Json.Str.
-        var out_ = new StringBuilder("{\"type\":\"modelHealth\",\"status\":\"ok\"");
-        out_.Append(",\"document\":").Append(Json.Str(doc.Title));
-        out_.Append(",\"central\":").Append(Json.Str(SyncLog.CentralName(doc)));
-        out_.Append(",\"fileBytes\":").Append(Num(Try(() => FileBytes(doc))));
+        var sb = new StringBuilder("{\"type\":\"modelHealth\",\"status\":\"ok\"");
+        sb.Append(",\"document\":").Append(Json.Str(doc.Title));
+        sb.Append(",\"central\":").Append(Json.Str(SyncLog.CentralName(doc)));
+        sb.Append(",\"fileBytes\":").Append(Num(Try(() => FileBytes(doc))));
 
         IList<FailureMessage>? warnings = null;
         try { warnings = doc.GetWarnings(); } catch (Exception ex) { Log.Write("ModelHealth warnings", ex); }
         // A failed read gives null here and an empty warningTypes array, so null and 0 mean
         // different things.
-        out_.Append(",\"warnings\":").Append(warnings == null ? "null" : warnings.Count.ToString(CultureInfo.InvariantCulture));
-        out_.Append(",\"warningTypes\":[");
+        sb.Append(",\"warnings\":").Append(warnings == null ? "null" : warnings.Count.ToString(CultureInfo.InvariantCulture));
+        sb.Append(",\"warningTypes\":[");
         if (warnings != null)
         {
             // Grouping is by trimmed description text. Unreadable texts all become one entry with
@@ -48,19 +48,19 @@ internal static class ModelHealth
                 .Select(g => new { Text = g.Key, Count = g.Count() })
                 .OrderByDescending(g => g.Count).ThenBy(g => g.Text, StringComparer.Ordinal)
                 .Take(MaxWarningTypes);
-            out_.Append(string.Join(",", types.Select(g =>
+            sb.Append(string.Join(",", types.Select(g =>
                 "{\"text\":" + Json.Str(g.Text) + ",\"count\":" + g.Count.ToString(CultureInfo.InvariantCulture) + "}")));
         }
-        out_.Append("]");
+        sb.Append("]");
 
-        out_.Append(",\"inPlaceFamilies\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Count(f => f.IsInPlace))));
-        out_.Append(",\"loadableFamilies\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Count(f => !f.IsInPlace))));
+        sb.Append(",\"inPlaceFamilies\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Count(f => f.IsInPlace))));
+        sb.Append(",\"loadableFamilies\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Count(f => !f.IsInPlace))));
 
         // Purge Unused öncesi sayı.
         ISet<ElementId>? unused = null;
         try { unused = doc.GetUnusedElements(new HashSet<ElementId>()); } catch (Exception ex) { Log.Write("ModelHealth purge", ex); }
-        out_.Append(",\"purgeable\":").Append(Num(unused == null ? (long?)null : unused.Count));
-        out_.Append(",\"purgeableByType\":[");
+        sb.Append(",\"purgeable\":").Append(Num(unused == null ? (long?)null : unused.Count));
+        sb.Append(",\"purgeableByType\":[");
         if (unused != null)
         {
             var byCat = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -80,40 +80,40 @@ internal static class ModelHealth
                 byCat.TryGetValue(name, out var c);
                 byCat[name] = c + 1;
             }
-            out_.Append(string.Join(",", byCat.OrderByDescending(kv => kv.Value).Take(15)
+            sb.Append(string.Join(",", byCat.OrderByDescending(kv => kv.Value).Take(15)
                 .Select(kv => "{\"name\":" + Json.Str(kv.Key) + ",\"count\":" + kv.Value.ToString(CultureInfo.InvariantCulture) + "}")));
         }
-        out_.Append("]");
+        sb.Append("]");
 
         // İçe aktarılmış (link değil) CAD — gizlendiği yerlerden de sayılabilsin diye görünüm sınırı yok.
-        out_.Append(",\"importedCad\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Count(i => !i.IsLinked))));
-        out_.Append(",\"linkedCad\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Count(i => i.IsLinked))));
+        sb.Append(",\"importedCad\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Count(i => !i.IsLinked))));
+        sb.Append(",\"linkedCad\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Count(i => i.IsLinked))));
         // This counts both imported and linked CAD that is not view-specific.
-        out_.Append(",\"cadIn3d\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Count(i => !i.ViewSpecific))));
-        out_.Append(",\"imageTypes\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImageType)).GetElementCount())));
+        sb.Append(",\"cadIn3d\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImportInstance)).Cast<ImportInstance>().Count(i => !i.ViewSpecific))));
+        sb.Append(",\"imageTypes\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(ImageType)).GetElementCount())));
 
-        out_.Append(",\"designOptions\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(DesignOption)).GetElementCount())));
-        out_.Append(",\"detailGroups\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSDetailGroups).WhereElementIsNotElementType().GetElementCount())));
-        out_.Append(",\"detailGroupTypes\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSDetailGroups).WhereElementIsElementType().GetElementCount())));
-        out_.Append(",\"modelGroups\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSModelGroups).WhereElementIsNotElementType().GetElementCount())));
-        out_.Append(",\"modelGroupTypes\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSModelGroups).WhereElementIsElementType().GetElementCount())));
+        sb.Append(",\"designOptions\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(DesignOption)).GetElementCount())));
+        sb.Append(",\"detailGroups\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSDetailGroups).WhereElementIsNotElementType().GetElementCount())));
+        sb.Append(",\"detailGroupTypes\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSDetailGroups).WhereElementIsElementType().GetElementCount())));
+        sb.Append(",\"modelGroups\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSModelGroups).WhereElementIsNotElementType().GetElementCount())));
+        sb.Append(",\"modelGroupTypes\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_IOSModelGroups).WhereElementIsElementType().GetElementCount())));
 
         // If something throws partway through, fields set before it keep their values and the rest
         // stay null.
-        long? unplacedRooms = null, notEnclosed = null, placesTotal = null;
+        long? unplacedRooms = null, notEnclosed = null, roomsTotal = null;
         try
         {
             var rooms = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().OfType<Room>().ToList();
-            placesTotal = rooms.Count;
+            roomsTotal = rooms.Count;
             unplacedRooms = rooms.Count(r => r.Location == null);
             // Placed rooms with area zero or below are reported as not enclosed. Unplaced rooms
             // are counted only by the line above.
             notEnclosed = rooms.Count(r => r.Location != null && r.Area <= 0);
         }
         catch (Exception ex) { Log.Write("ModelHealth rooms", ex); }
-        out_.Append(",\"rooms\":").Append(Num(placesTotal));
-        out_.Append(",\"roomsUnplaced\":").Append(Num(unplacedRooms));
-        out_.Append(",\"roomsNotEnclosed\":").Append(Num(notEnclosed));
+        sb.Append(",\"rooms\":").Append(Num(roomsTotal));
+        sb.Append(",\"roomsUnplaced\":").Append(Num(unplacedRooms));
+        sb.Append(",\"roomsNotEnclosed\":").Append(Num(notEnclosed));
 
         long? viewsTotal = null, viewsNotOnSheets = null, templates = null, unusedTemplates = null, sheetsTotal = null;
         try
@@ -134,13 +134,13 @@ internal static class ModelHealth
             viewsNotOnSheets = placeable.Count(v => !placed.Contains(v.Id.Value));
         }
         catch (Exception ex) { Log.Write("ModelHealth views", ex); }
-        out_.Append(",\"views\":").Append(Num(viewsTotal));
-        out_.Append(",\"viewsNotOnSheets\":").Append(Num(viewsNotOnSheets));
-        out_.Append(",\"viewTemplates\":").Append(Num(templates));
-        out_.Append(",\"unusedViewTemplates\":").Append(Num(unusedTemplates));
-        out_.Append(",\"sheets\":").Append(Num(sheetsTotal));
+        sb.Append(",\"views\":").Append(Num(viewsTotal));
+        sb.Append(",\"viewsNotOnSheets\":").Append(Num(viewsNotOnSheets));
+        sb.Append(",\"viewTemplates\":").Append(Num(templates));
+        sb.Append(",\"unusedViewTemplates\":").Append(Num(unusedTemplates));
+        sb.Append(",\"sheets\":").Append(Num(sheetsTotal));
 
-        long? activeViews = null, dependentViews = null, summarySchedules = null, schedulesNotOnSheets = null;
+        long? viewsWithoutTemplate = null, dependentViews = null, schedulesTotal = null, schedulesNotOnSheets = null;
         var templateCount = new Dictionary<string, int>(StringComparer.Ordinal);
         try
         {
@@ -175,30 +175,30 @@ internal static class ModelHealth
                     templateCount[tn] = c + 1;
                 }
             }
-            activeViews = noTemplate;
+            viewsWithoutTemplate = noTemplate;
             dependentViews = dependentTotal;
             // Schedules sit on sheets as ScheduleSheetInstance rather than Viewport, so they need
             // their own placed set.
             var placedSchedules = new HashSet<long>(new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Select(s => s.ScheduleId.Value));
             var schedules = new FilteredElementCollector(doc).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>()
                 .Where(s => !s.IsTemplate && !s.IsTitleblockRevisionSchedule && !s.IsInternalKeynoteSchedule).ToList();
-            summarySchedules = schedules.Count;
+            schedulesTotal = schedules.Count;
             schedulesNotOnSheets = schedules.Count(s => !placedSchedules.Contains(s.Id.Value));
         }
         catch (Exception ex) { Log.Write("ModelHealth view hygiene", ex); }
-        out_.Append(",\"viewsWithoutTemplate\":").Append(Num(activeViews));
-        out_.Append(",\"dependentViews\":").Append(Num(dependentViews));
-        out_.Append(",\"schedules\":").Append(Num(summarySchedules));
-        out_.Append(",\"schedulesNotOnSheets\":").Append(Num(schedulesNotOnSheets));
-        out_.Append(",\"templatesInUse\":[");
+        sb.Append(",\"viewsWithoutTemplate\":").Append(Num(viewsWithoutTemplate));
+        sb.Append(",\"dependentViews\":").Append(Num(dependentViews));
+        sb.Append(",\"schedules\":").Append(Num(schedulesTotal));
+        sb.Append(",\"schedulesNotOnSheets\":").Append(Num(schedulesNotOnSheets));
+        sb.Append(",\"templatesInUse\":[");
         // This list is not capped, unlike warningTypes (25) and purgeableByType (15).
-        out_.Append(string.Join(",", templateCount.OrderByDescending(kv => kv.Value).Select(kv =>
+        sb.Append(string.Join(",", templateCount.OrderByDescending(kv => kv.Value).Select(kv =>
             "{\"name\":" + Json.Str(kv.Key) + ",\"views\":" + kv.Value.ToString(CultureInfo.InvariantCulture) + "}")));
-        out_.Append("]");
+        sb.Append("]");
 
-        out_.Append(",\"unpinnedLevels\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Level)).Count(e => !e.Pinned))));
-        out_.Append(",\"unpinnedGrids\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Grid)).Count(e => !e.Pinned))));
-        out_.Append(",\"unpinnedLinks\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Count(e => !e.Pinned))));
+        sb.Append(",\"unpinnedLevels\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Level)).Count(e => !e.Pinned))));
+        sb.Append(",\"unpinnedGrids\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(Grid)).Count(e => !e.Pinned))));
+        sb.Append(",\"unpinnedLinks\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Count(e => !e.Pinned))));
 
         long? revitLinksTotal = null, revitLinksUnloaded = null;
         try
@@ -209,16 +209,16 @@ internal static class ModelHealth
             revitLinksUnloaded = types.Count(t => !RevitLinkType.IsLoaded(doc, t.Id));
         }
         catch (Exception ex) { Log.Write("ModelHealth links", ex); }
-        out_.Append(",\"revitLinks\":").Append(Num(revitLinksTotal));
-        out_.Append(",\"revitLinksUnloaded\":").Append(Num(revitLinksUnloaded));
+        sb.Append(",\"revitLinks\":").Append(Num(revitLinksTotal));
+        sb.Append(",\"revitLinksUnloaded\":").Append(Num(revitLinksUnloaded));
         // The value is null for non-workshared models, and only user worksets are counted.
-        out_.Append(",\"worksets\":").Append(Num(doc.IsWorkshared ? Try(() => (long)new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset).ToWorksets().Count) : null));
-        out_.Append(",\"elements\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount())));
+        sb.Append(",\"worksets\":").Append(Num(doc.IsWorkshared ? Try(() => (long)new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset).ToWorksets().Count) : null));
+        sb.Append(",\"elements\":").Append(Num(Try(() => (long)new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount())));
         // The ms figure covers every query above but not the final append and the log call.
-        out_.Append(",\"ms\":").Append(sw.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture));
-        out_.Append("}");
+        sb.Append(",\"ms\":").Append(sw.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture));
+        sb.Append("}");
         Log.Info($"ModelHealth {sw.ElapsedMilliseconds} ms");
-        return out_.ToString();
+        return sb.ToString();
     }
 
     private static bool Placeable(ViewType t) =>

@@ -175,10 +175,10 @@ internal static class ModelRename
             // because taken reflects the model before any row is written.
             if (holder is not null && holder != r.Key) { r.Status = "blocked"; continue; }
 
-            if (!wanted.TryGetValue(scope, out var w2)) wanted[scope] = w2 = new HashSet<string>(Cmp);
+            if (!wanted.TryGetValue(scope, out var wantedNames)) wanted[scope] = wantedNames = new HashSet<string>(Cmp);
             // When two rows want one name, the row earlier in the payload gets it and the later
             // rows are blocked.
-            if (!w2.Add(r.New)) { r.Status = "blocked"; continue; }
+            if (!wantedNames.Add(r.New)) { r.Status = "blocked"; continue; }
             r.Status = "ready";
         }
     }

@@ -182,10 +182,10 @@ internal static class ParamWrite
 
     private static bool ParseInteger(Parameter p, string text, out int value)
     {
-        bool jes = false;
+        bool isYesNo = false;
         // If the data type cannot be read, the value is parsed as a plain integer.
-        try { jes = p.Definition.GetDataType() == SpecTypeId.Boolean.YesNo; } catch (Exception) { }
-        if (jes)
+        try { isYesNo = p.Definition.GetDataType() == SpecTypeId.Boolean.YesNo; } catch (Exception) { }
+        if (isYesNo)
         {
             // Yes/No accepts Turkish and English words as well as 1 and 0.
             var t = text.Trim().ToLowerInvariant();

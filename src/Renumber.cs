@@ -44,14 +44,14 @@ internal static class Renumber
             sb.Append(Json.Str(p.Name));
         }
         sb.Append("],\"rooms\":[");
-        var f2 = true;
+        var firstRoom = true;
         foreach (Element e in new FilteredElementCollector(doc)
             .OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType())
         {
             if (e is not Room r) continue;
             if (e.Location is not LocationPoint lp) continue;
-            if (!f2) sb.Append(',');
-            f2 = false;
+            if (!firstRoom) sb.Append(',');
+            firstRoom = false;
             string phase = "";
             // A phase that cannot be read leaves the field empty and does not fail the scan.
             try { phase = r.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsValueString() ?? ""; }
@@ -68,7 +68,7 @@ internal static class Renumber
               .Append('}');
         }
         sb.Append("],\"doors\":[");
-        var f3 = true;
+        var firstDoor = true;
         foreach (Element e in new FilteredElementCollector(doc)
             .OfCategory(BuiltInCategory.OST_Doors).WhereElementIsNotElementType())
         {
@@ -84,8 +84,8 @@ internal static class Renumber
                 else { toR = d.ToRoom; fromR = d.FromRoom; }
             }
             catch (Exception) { }
-            if (!f3) sb.Append(',');
-            f3 = false;
+            if (!firstDoor) sb.Append(',');
+            firstDoor = false;
             sb.Append("{\"uid\":").Append(Json.Str(e.UniqueId))
               .Append(",\"id\":").Append(IdValue(e.Id).ToString(CultureInfo.InvariantCulture))
               .Append(",\"mark\":").Append(Json.Str(Safe(() => d.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString())))

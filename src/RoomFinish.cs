@@ -54,7 +54,7 @@ internal static class RoomFinish {
             .Where(r => r.Location != null && r.Area > 0)
             .ToList();
         Dictionary<ElementId, Found> existing = Existing(doc, rooms);
-        Dictionary<string, List<ElementId>> fascia = OurWalls(doc);
+        Dictionary<string, List<ElementId>> ourWalls = OurWalls(doc);
 
         var sb = new StringBuilder(
             $"{{\"type\":\"roomFinishScan\",\"ok\":true,\"document\":{Json.Str(doc.Title)},\"rooms\":[");
@@ -76,7 +76,7 @@ internal static class RoomFinish {
               .Append(",\"ceilingsOurs\":").Append((f?.CeilingsOurs ?? 0).ToString(CultureInfo.InvariantCulture))
               .Append(",\"floors\":").Append((f?.Floors ?? 0).ToString(CultureInfo.InvariantCulture))
               .Append(",\"floorsOurs\":").Append((f?.FloorsOurs ?? 0).ToString(CultureInfo.InvariantCulture))
-              .Append(",\"wallsOurs\":").Append((fascia.TryGetValue(WallKey(r), out List<ElementId> fw) ? fw.Count : 0)
+              .Append(",\"wallsOurs\":").Append((ourWalls.TryGetValue(WallKey(r), out List<ElementId> fw) ? fw.Count : 0)
                   .ToString(CultureInfo.InvariantCulture))
               .Append('}');
         }
@@ -179,8 +179,8 @@ internal static class RoomFinish {
         }
 
         bool apply = false, ceilingMode = true, wallMode = false;
-        double baseMm = 0, outsetMm = 0, slope = 0;
-        string baseType = "", outlineType = "";
+        double bandWidthMm = 0, bandHeightMm = 0, slope = 0;
+        string bandTypeId = "", fasciaTypeId = "";
         var rows = new List<(string room, string type, double offset, double outset, bool replaceExisting)>();
         // One tab-separated record per line, keyed by the first field. Lines with fewer than two
         // fields and unknown keys are ignored; a later M, K, B or S overrides an earlier one.
@@ -194,7 +194,7 @@ internal static class RoomFinish {
                 case "B":
                     // B: band width mm, band ceiling type uid, band height mm, fascia wall type
                     // uid.
-                    if (p.Length >= 5) { baseMm = Num(p[1]); baseType = p[2].Trim(); outsetMm = Num(p[3]); outlineType = p[4].Trim(); }
+                    if (p.Length >= 5) { bandWidthMm = Num(p[1]); bandTypeId = p[2].Trim(); bandHeightMm = Num(p[3]); fasciaTypeId = p[4].Trim(); }
                     break;
                 case "S": slope = Num(p[1]); break;
                 case "R":
@@ -213,17 +213,17 @@ internal static class RoomFinish {
         // A negative outset becomes 0, which leaves the lid on the plain finish boundary.
         rows = rows.Select(r => (r.room, r.type, r.offset, Math.Max(0, r.outset), r.replaceExisting)).ToList();
 
-        List<Room> byRoom = rows.Select(r => doc.GetElement(r.room)).OfType<Room>().ToList();
-        Dictionary<ElementId, Found> existing = Existing(doc, byRoom);
-        CeilingType bandType = ceilingMode && baseMm > 0
-            ? doc.GetElement(baseType) as CeilingType : null;
-        if (ceilingMode && baseMm > 0 && bandType == null) {
+        List<Room> rooms = rows.Select(r => doc.GetElement(r.room)).OfType<Room>().ToList();
+        Dictionary<ElementId, Found> existing = Existing(doc, rooms);
+        CeilingType bandType = ceilingMode && bandWidthMm > 0
+            ? doc.GetElement(bandTypeId) as CeilingType : null;
+        if (ceilingMode && bandWidthMm > 0 && bandType == null) {
             return Fail("roomFinish", "failed",
                 "Bant tavan tipi bulunamadı. / The band ceiling type was not found.");
         }
         WallType fasciaType = null;
         // A fascia type value of one character or less means no fascia walls.
-        if (bandType != null && outlineType.Length > 1) fasciaType = doc.GetElement(outlineType) as WallType;
+        if (bandType != null && fasciaTypeId.Length > 1) fasciaType = doc.GetElement(fasciaTypeId) as WallType;
         Dictionary<string, List<ElementId>> fasciaWalls =
             ceilingMode ? FasciaWalls(doc) : new Dictionary<string, List<ElementId>>();
 
@@ -275,17 +275,17 @@ internal static class RoomFinish {
             try { loops = Loops(room, outMm / MmPerFoot); }
             catch (Exception ex) { status.Add((roomId, "failed", 0, ex.Message)); continue; }
             if (loops.Count == 0) { status.Add((roomId, "failed", 0, "Sınır okunamadı. / The boundary could not be read.")); continue; }
-            List<CurveLoop> fascia = null;
+            List<CurveLoop> bandLoops = null;
             if (bandType != null) {
                 try {
                     // loops[0] becomes the band's outer edge and the inset copy becomes its hole,
                     // giving a ring; the lid keeps only the inset loop.
-                    CurveLoop inner = Inward(loops[0], baseMm / MmPerFoot);
-                    fascia = new List<CurveLoop> { loops[0], inner };
+                    CurveLoop inner = Inward(loops[0], bandWidthMm / MmPerFoot);
+                    bandLoops = new List<CurveLoop> { loops[0], inner };
                     // Hole loops go with whichever ceiling contains them.
                     var main = new List<CurveLoop> { inner };
                     foreach (CurveLoop hole in loops.Skip(1))
-                        (Inside(inner, hole.First().GetEndPoint(0)) ? main : fascia).Add(hole);
+                        (Inside(inner, hole.First().GetEndPoint(0)) ? main : bandLoops).Add(hole);
                     loops = main;
                 } catch (Exception ex) {
                     status.Add((roomId, "failed", 0, "Bant: " + ex.Message)); continue;
@@ -322,21 +322,21 @@ internal static class RoomFinish {
                                                    : BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.Set(offMm / MmPerFoot);
                     made.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(Tag + room.Number);
 
-                    if (bandType != null && fascia != null) {
-                        Ceiling band = Ceiling.Create(doc, fascia, bandType.Id, room.LevelId);
+                    if (bandType != null && bandLoops != null) {
+                        Ceiling band = Ceiling.Create(doc, bandLoops, bandType.Id, room.LevelId);
                         // The band takes its height from the B line; the lid takes each row's
                         // offset.
-                        band.get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)?.Set(outsetMm / MmPerFoot);
+                        band.get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)?.Set(bandHeightMm / MmPerFoot);
                         band.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.Set(Tag + room.Number);
                         // Fascia walls close the step between the band and the
                         // inner lid, from the lower of the two up to the higher.
-                        double diffMm = Math.Abs(offMm - outsetMm);
+                        double diffMm = Math.Abs(offMm - bandHeightMm);
                         // Steps of 1 mm or less get no fascia walls.
                         if (fasciaType != null && diffMm > 1.0) {
                             // After the band split, loops[0] is the inner lid edge, so the fascia
                             // follows the step rather than the room boundary.
                             Fascia(doc, loops[0], fasciaType, room,
-                                Math.Min(offMm, outsetMm) / MmPerFoot, diffMm / MmPerFoot);
+                                Math.Min(offMm, bandHeightMm) / MmPerFoot, diffMm / MmPerFoot);
                         }
                     }
                     sub.Commit();
@@ -421,9 +421,9 @@ internal static class RoomFinish {
         // the offset with the larger area is the outward one.
         double half = type.Width / 2;
         CurveLoop outside = CurveLoop.CreateViaOffset(inner, half, XYZ.BasisZ);
-        CurveLoop ported = CurveLoop.CreateViaOffset(inner, -half, XYZ.BasisZ);
-        CurveLoop line = Area(outside) > Area(ported) ? outside : ported;
-        foreach (Curve c in line) {
+        CurveLoop inside = CurveLoop.CreateViaOffset(inner, -half, XYZ.BasisZ);
+        CurveLoop centreline = Area(outside) > Area(inside) ? outside : inside;
+        foreach (Curve c in centreline) {
             if (c.Length < 0.05) continue;
             Wall w = Wall.Create(doc, c, type.Id, room.LevelId, heightFt, baseFt, false, false);
             // Room bounding is turned off so the new walls do not cut the room whose boundary they

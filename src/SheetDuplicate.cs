@@ -44,8 +44,8 @@ internal static class SheetDuplicate
             }
         }
 
-        var src0 = doc.GetElement(src) as ViewSheet;
-        if (src0 is null || src0.IsPlaceholder)
+        var sourceSheet = doc.GetElement(src) as ViewSheet;
+        if (sourceSheet is null || sourceSheet.IsPlaceholder)
             return Fail("noSource", "Kaynak pafta bulunamadı. / The source sheet was not found.");
 
         // Var olan pafta numaraları; çoğaltılan ve önizlemede hazır olan numaralar da eklenir.
@@ -56,9 +56,9 @@ internal static class SheetDuplicate
         // Kaynak pafta bu seçenekle çoğaltılabilir mi; istisna olursa çoğaltılamaz sayılır.
         var can = false;
         // This check runs once for the source and option and applies to every row.
-        try { can = src0.CanBeDuplicated(option); } catch (Exception) { }
+        try { can = sourceSheet.CanBeDuplicated(option); } catch (Exception) { }
 
-        var id = 0;
+        var done = 0;
         var results = new System.Collections.Generic.List<string>();
 
         try
@@ -87,23 +87,23 @@ internal static class SheetDuplicate
                         sub.Start();
                         try
                         {
-                            var s0 = (ViewSheet)doc.GetElement(src0.Duplicate(option));
-                            s0.SheetNumber = r.Number;
+                            var copy = (ViewSheet)doc.GetElement(sourceSheet.Duplicate(option));
+                            copy.SheetNumber = r.Number;
                             // If the name is empty, the copy keeps the name Revit gave it.
-                            if (r.Name.Length > 0) s0.Name = r.Name;
+                            if (r.Name.Length > 0) copy.Name = r.Name;
                             sub.Commit();
                             status = "done";
-                            nid = s0.UniqueId;
+                            nid = copy.UniqueId;
                             // Only "done" rows are counted, so a preview always reports 0.
-                            id++;
+                            done++;
                         }
-                        catch (Exception en)
+                        catch (Exception ex)
                         {
                             // The rollback also removes the new copy when assigning the number or
                             // name throws.
                             sub.RollBack();
                             status = "failed";
-                            message = en.Message;
+                            message = ex.Message;
                         }
                     }
                     // A number is reserved once it is ready or done, so a repeated number later in
@@ -131,7 +131,7 @@ internal static class SheetDuplicate
             .Append("{\"type\":\"sheetDuplicate\",\"ok\":true,\"mode\":")
             .Append(Json.Str(apply ? "apply" : "preview"))
             .Append(",\"document\":").Append(Json.Str(doc.Title))
-            .Append(",\"done\":").Append(id.ToString(System.Globalization.CultureInfo.InvariantCulture))
+            .Append(",\"done\":").Append(done.ToString(System.Globalization.CultureInfo.InvariantCulture))
             .Append(",\"rows\":[").Append(string.Join(",", results)).Append("]}")
             .ToString();
     }

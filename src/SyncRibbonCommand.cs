@@ -21,9 +21,9 @@ public class SyncRibbonCommand : IExternalCommand
         var tr = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "tr";
         try
         {
-            var json = SyncCommand.Run(data.Application, out var liste);
-            // When liste is true, the command ends without a dialog.
-            if (liste) return Result.Succeeded;
+            var json = SyncCommand.Run(data.Application, out var ok);
+            // When ok is true, the command ends without a dialog.
+            if (ok) return Result.Succeeded;
             var text = ExtractMessage(json);
             // Messages read "Turkish / English" and are split at the first " / " only. For
             // example, "… / No project model is open." gives "No project model is open.".

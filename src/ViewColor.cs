@@ -78,7 +78,7 @@ internal static class ViewColor
         var restoredKeys = new List<string>();
         // Keys carry document path, title and view id, so the same element id in another view or
         // file keeps its own saved state. Example: "A.rvt|A|312|" + "4512".
-        var banner = doc.PathName + "|" + doc.Title + "|" + view.Id.Value.ToString(CultureInfo.InvariantCulture) + "|";
+        var keyPrefix = doc.PathName + "|" + doc.Title + "|" + view.Id.Value.ToString(CultureInfo.InvariantCulture) + "|";
 
         // The name differs per mode so the undo list shows which action ran.
         using var tx = new Transaction(doc, mode == "clear" ? "LanmeTo: renkleri temizle" : "LanmeTo: renklendir");
@@ -91,7 +91,7 @@ internal static class ViewColor
                 var element = ElementLookup.ByUniqueId(doc, item.UniqueId);
                 if (element == null) { missing.Add(item.UniqueId); continue; }
 
-                var key = banner + element.Id.Value.ToString(CultureInfo.InvariantCulture);
+                var key = keyPrefix + element.Id.Value.ToString(CultureInfo.InvariantCulture);
 
                 if (mode == "clear")
                 {

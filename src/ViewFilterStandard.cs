@@ -552,15 +552,15 @@ namespace LanmeTo.Revit
                         default: throw new System.FormatException($"Bilinmeyen karşılaştırma. / Unknown operator: {n.Op}");
                     }
                 case "integer":
-                    int mantissa = int.Parse(n.Text, NumberStyles.Integer, CultureInfo.InvariantCulture);
+                    int number = int.Parse(n.Text, NumberStyles.Integer, CultureInfo.InvariantCulture);
                     switch (n.Op)
                     {
-                        case "equals": return ParameterFilterRuleFactory.CreateEqualsRule(id, mantissa);
-                        case "notEquals": return ParameterFilterRuleFactory.CreateNotEqualsRule(id, mantissa);
-                        case "greater": return ParameterFilterRuleFactory.CreateGreaterRule(id, mantissa);
-                        case "greaterOrEqual": return ParameterFilterRuleFactory.CreateGreaterOrEqualRule(id, mantissa);
-                        case "less": return ParameterFilterRuleFactory.CreateLessRule(id, mantissa);
-                        case "lessOrEqual": return ParameterFilterRuleFactory.CreateLessOrEqualRule(id, mantissa);
+                        case "equals": return ParameterFilterRuleFactory.CreateEqualsRule(id, number);
+                        case "notEquals": return ParameterFilterRuleFactory.CreateNotEqualsRule(id, number);
+                        case "greater": return ParameterFilterRuleFactory.CreateGreaterRule(id, number);
+                        case "greaterOrEqual": return ParameterFilterRuleFactory.CreateGreaterOrEqualRule(id, number);
+                        case "less": return ParameterFilterRuleFactory.CreateLessRule(id, number);
+                        case "lessOrEqual": return ParameterFilterRuleFactory.CreateLessOrEqualRule(id, number);
                         default: throw new System.FormatException($"Bilinmeyen karşılaştırma. / Unknown operator: {n.Op}");
                     }
                 case "double":

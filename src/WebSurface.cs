@@ -39,7 +39,7 @@ internal sealed class WebSurface : ContentControl
     /// Creates one WebView2 environment for the whole process. Both surfaces must use the same one:
     /// two environments cannot share the same user-data folder.
     /// </summary>
-    private static Task<CoreWebView2Environment> Environment2()
+    private static Task<CoreWebView2Environment> SharedEnvironment()
     {
         if (_env is not null) return _env;
         // Unpackaged add-in: the SDK content package ships bare DLLs, so loader-folder discovery
@@ -70,7 +70,7 @@ internal sealed class WebSurface : ContentControl
         _started = true;
         try
         {
-            var env = await Environment2();
+            var env = await SharedEnvironment();
             await _web.EnsureCoreWebView2Async(env);
             var core = _web.CoreWebView2;
             // DevTools are on only when the variable is exactly "1".

@@ -25,14 +25,14 @@ internal static class WorksetMove
         if (!doc.IsWorkshared) return Fail("notWorkshared", "Model paylaşımlı (workshared) değil. / The model is not workshared.");
 
         // Only a mode of exactly "apply" changes the model; anything else is a preview.
-        bool mode = false; var rows = new List<Row>();
+        bool apply = false; var rows = new List<Row>();
         foreach (string line in (payload ?? "").Split('\n'))
         {
             string[] f = line.TrimEnd('\r').Split('\t');
             // Payload lines are tab-separated: "M" then the mode, with the last such line winning,
             // or "T" then category, source and target. Other lines are ignored. The source name is
             // not trimmed, so it must match exactly.
-            if (f.Length >= 2 && f[0] == "M") mode = f[1] == "apply";
+            if (f.Length >= 2 && f[0] == "M") apply = f[1] == "apply";
             else if (f.Length >= 4 && f[0] == "T")
                 rows.Add(new Row { Category = f[1].Trim(), From = f[2], To = f[3].Trim() });
         }
@@ -45,7 +45,7 @@ internal static class WorksetMove
 
         foreach (Row r in rows) Plan(doc, table, worksets, r);
 
-        if (mode)
+        if (apply)
         {
             // A transaction is opened only when at least one row is ready.
             if (rows.Any(r => r.Status == "ready"))
@@ -79,7 +79,7 @@ internal static class WorksetMove
         }
 
         var sb = new StringBuilder();
-        sb.Append("{\"type\":\"worksetMove\",\"ok\":true,\"mode\":\"").Append(mode ? "apply" : "preview")
+        sb.Append("{\"type\":\"worksetMove\",\"ok\":true,\"mode\":\"").Append(apply ? "apply" : "preview")
           .Append("\",\"document\":").Append(Json.Str(doc.Title)).Append(",\"rows\":[");
         for (int i = 0; i < rows.Count; i++)
         {
